@@ -1,0 +1,53 @@
+using SelleLio.Core.Scene;
+using SelleLio.Core.StarRemoval;
+
+namespace SelleLio.App;
+
+/// <summary>機能系 MainViewModel の partial class 分割。
+/// 選択肢・定数・補助レコードを集約する。
+/// </summary>
+public sealed partial class MainViewModel
+{
+    // ───── 選択肢 ─────
+    public static IReadOnlyList<StarNetArgStyle> ArgStyles { get; } = Enum.GetValues<StarNetArgStyle>();
+
+    /// <summary>
+    /// Each label pairs by index with RenderScaleValues, so both lists must keep the same order and
+    /// length; "1/4" maps to 0.25.
+    /// </summary>
+    public static IReadOnlyList<string> RenderScales { get; } = ["1/8", "1/4", "1/2", "1/1"];
+    // RenderScales と同じ並びの倍率
+    private static readonly double[] RenderScaleValues = [0.125, 0.25, 0.5, 1.0];
+
+    public static IReadOnlyList<double> FrameRates { get; } = [15, 24, 25, 30, 50, 60];
+
+    // ───── 状態表示 ─────
+    private static readonly HashSet<string> StatusTriggers = new()
+    {
+        "AstapPath", "StarNetPath", "Image", "Wcs", "OverlayStars", "Starless",
+        "Photometry", "SceneInfo", "TimelineInfo", "PathInfo",
+    };
+
+    /// <summary>
+    /// These names, unlike StatusTriggers, are the properties whose values change rather than the
+    /// ones that cause a refresh.
+    /// </summary>
+    private static readonly string[] StatusNames =
+    [
+        "IsToolsDone", "ToolsWarning", "ToolsSummary", "IsImageDone", "IsSolveDone", "IsCatalogDone",
+        "IsStarlessDone", "IsPhotometryDone", "IsPrepareDone", "IsSceneDone", "IsCameraDone", "IsSceneTabDone",
+    ];
+
+    // ───── 補助レコード ─────
+    private sealed record OverlayJob(CameraPath Path, FlightOverlayOptions Options, double PixelScale, string TargetName);
+
+    public sealed record ResolutionPreset(string Name, int Width, int Height)
+    {
+        public string DisplayName => $"{Name}  ({Width} × {Height})";
+        /// <summary>
+        /// Integer division is avoided by casting Width first; 1920 × 1080 gives 1.777…. A zero
+        /// Height yields infinity or NaN rather than an exception.
+        /// </summary>
+        public double AspectRatio => (double)Width / Height;
+    }
+}

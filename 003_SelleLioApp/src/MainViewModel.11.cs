@@ -1,0 +1,274 @@
+using System.Diagnostics;
+using CommunityToolkit.Mvvm.ComponentModel;
+using SkiaSharp;
+using SelleLio.Core.Astrometry;
+using SelleLio.Core.Catalog;
+using SelleLio.Core.Imaging;
+using SelleLio.Core.Overlay;
+using SelleLio.Core.Scene;
+
+namespace SelleLio.App;
+
+/// <summary>
+/// Estado de la aplicación y lógica de presentación.
+/// El cálculo pesado (parseo FITS, estiramiento, plate solving, consultas)
+/// se ejecuta fuera del hilo de interfaz.
+/// </summary>
+public sealed partial class MainViewModel : ObservableObject
+{
+    /// <summary>
+    /// Carga una imagen, la estira fuera del hilo de interfaz y recupera lo que ya
+    /// se hubiera calculado para ella (WCS, starless, catálogo, fotometría).
+    /// </summary>
+    public async Task LoadImageAsync(string path)
+    {
+        // IsBusy is cleared in the finally block, so the busy state ends even when loading fails.
+        IsBusy = true;
+        try
+        {
+            try
+            {
+                Log(SelleLio.Core.Localization.Loc.Format("strLogLoading", path));
+                // The saved rotation is read on the UI thread and handed to the background load,
+                // which then applies it.
+                var rotation = SavedRotation(path);
+                var (image, stretch, pixels) = await Task.Run(() => LoadAndStretch(path, rotation));
+                // Earlier phase results are reset only after a successful load, so a failed load
+                // leaves the previous image and its data in place.
+                ResetPhase2();
+                ResetPhase3();
+                _stretch = stretch;
+                _previewOriginal = CreateBitmap(image.Width, image.Height, pixels);
+                Image = image;
+                ShowPreview();
+                // Coordinates and catalogue data from the previous image are cleared before any
+                // new source is looked up.
+                Wcs = null;
+                _catalog = Array.Empty<GaiaStar>();
+                OverlayStars = Array.Empty<OverlayStar>();
+                CatalogInfo = SelleLio.Core.Localization.Loc.Get("strNoCatalog");
+                ImageInfo = ImageInfoText(image);
+                OnPropertyChanged("ImageRotationDegrees");
+                Log(ImageInfo);
+                PrefillFromHeader(image.Header);
+                UpdateFieldFromOptics();
+
+                // A WCS file next to the image takes priority over the FITS header. If that file
+                // cannot be read, the header is not tried and the image stays without coordinates.
+                string text = AstapSolver.FindExistingWcs(path);
+                if (text != null)
+                {
+                    try
+                    {
+                        SetWcs(Wcs.FromFile(text), SelleLio.Core.Localization.Loc.Format("strSourceFrom", Path.GetFileName(text)));
+                    }
+                    catch (Exception ex)
+                    {
+                        Log(SelleLio.Core.Localization.Loc.Format("strLogWcsUnusable", ex.Message));
+                    }
+                }
+                else if (Wcs.TryFromHeader(image.Header, out var wcs))
+                {
+                    SetWcs(wcs, SelleLio.Core.Localization.Loc.Get("strSourceFitsHeader"));
+                }
+                else
+                {
+                    WcsInfo = SelleLio.Core.Localization.Loc.Get("strNoWcs");
+                }
+
+                await TryLoadExistingStarlessAsync(path);
+                await TryRestoreCatalogFromCacheAsync();
+                // The star table is read from disk only when no photometry could be restored.
+                if (!await TryRestorePhotometryAsync())
+                {
+                    await TryLoadExistingStarTableAsync(path);
+                }
+                LoadPhase4(path);
+                LoadPhase5(path);
+            }
+            catch (Exception ex)
+            {
+                // Load errors are logged and not rethrown, so callers never see an exception from
+                // here.
+                Log(SelleLio.Core.Localization.Loc.Format("strLogLoadError", ex.Message));
+            }
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>
+    /// Vista previa de la capa sin estrellas: se recalcula fuera del hilo de interfaz;
+    /// si llega otra petición mientras corre, se repite al terminar.
+    /// </summary>
+    private async void RefreshPreviewAsync()
+    {
+        // Leaving the starless view frees its cached bitmap, unless that bitmap is still the one
+        // on screen.
+        if (ViewLayer != ViewLayer.Starless)
+        {
+            SKBitmap sKBitmap = _previewStarless;
+            _previewStarless = null;
+            if (sKBitmap != null && Preview != sKBitmap)
+            {
+                sKBitmap.Dispose();
+            }
+            return;
+        }
+        // Only one refresh runs at a time. Requests that arrive meanwhile set a flag, and the loop
+        // runs once more with the latest state.
+        if (_starlessRefreshRunning)
+        {
+            _starlessRefreshPending = true;
+            return;
+        }
+        _starlessRefreshRunning = true;
+        try
+        {
+            try
+            {
+                do
+                {
+                    // The flag is cleared before the state is captured, so a request made during
+                    // the await triggers another pass.
+                    _starlessRefreshPending = false;
+                    var image = Image;
+                    var starless = Starless;
+                    var stretch = _stretch;
+                    if (image == null || starless == null || stretch == null)
+                    {
+                        return;
+                    }
+                    var tone = CurrentBackgroundTone();
+                    byte[] array = await Task.Run(() => StretchStarless(starless, stretch, tone));
+                    // If the image or the starless layer changed during the await, the result is
+                    // stale and is dropped.
+                    if (Image != image || Starless != starless)
+                    {
+                        return;
+                    }
+                    SKBitmap sKBitmap2 = CreateBitmap(starless.Width, starless.Height, array);
+                    SKBitmap startValue = _previewStarless;
+                    _previewStarless = sKBitmap2;
+                    // The new bitmap is cached even when the view has changed, but it is shown
+                    // only in the starless view.
+                    if (ViewLayer == ViewLayer.Starless)
+                    {
+                        Preview = sKBitmap2;
+                    }
+                    // The old bitmap is disposed only after the new one has replaced it, so the
+                    // preview never points to a freed bitmap.
+                    startValue?.Dispose();
+                }
+                while (_starlessRefreshPending);
+            }
+            catch (Exception ex)
+            {
+                Log(SelleLio.Core.Localization.Loc.Format("strLogPreviewError", ex.Message));
+            }
+        }
+        finally
+        {
+            // This method is async void, so every exception is caught above and the running flag
+            // is always reset.
+            _starlessRefreshRunning = false;
+        }
+    }
+
+    /// <summary>
+    /// Vista previa de la escena: renderiza el fotograma actual fuera del hilo de interfaz;
+    /// si llega otra petición mientras corre, se repite al terminar.
+    /// </summary>
+    private async void RenderPreviewAsync()
+    {
+        if (ViewLayer != ViewLayer.Scene || Image == null)
+        {
+            return;
+        }
+        // This uses the same coalescing scheme as the starless refresh: one render at a time, with
+        // pending requests repeated.
+        if (_renderRunning)
+        {
+            _renderPending = true;
+            return;
+        }
+        _renderRunning = true;
+        try
+        {
+            try
+            {
+                do
+                {
+                    _renderPending = false;
+                    var image = Image;
+                    StarScene scene = await EnsureSceneAsync();
+                    if (scene == null || _stretch == null || Image != image)
+                    {
+                        return;
+                    }
+                    var cam = _path.WithMotion(CurrentCameraState, TimelineTime).ToCamera(scene);
+                    // Clamping keeps an out-of-range index from throwing. An index of -1, for
+                    // example, selects the first scale.
+                    var scale = RenderScaleValues[Math.Clamp(RenderScaleIndex, 0, RenderScaleValues.Length - 1)];
+                    var opts = CurrentRenderOptions();
+                    // All values are captured on the UI thread before the background render, so
+                    // later property changes cannot affect this frame.
+                    var stretch = _stretch;
+                    var overlayJob = CaptureOverlayJob(true);
+                    var overlayAll = CaptureOverlayJob(false);
+                    var overlayTime = TimelineTime;
+                    var videoW = ExportWidth;
+                    var videoH = ExportHeight;
+                    var videoFit = (ExportFitIndex == 1) ? FrameFit.Crop : FrameFit.Pad;
+                    Stopwatch stopwatch = Stopwatch.StartNew();
+                    (RenderResult item, byte[] item2, (SKBitmap, int, int)? item3, FlightTelemetry item4) =
+                        await Task.Run(() => RenderFrame(scene, cam, scale, opts, stretch, overlayJob, overlayAll, overlayTime, videoW, videoH, videoFit));
+                    // A stale frame is dropped, and its overlay bitmap is disposed because nothing
+                    // else owns it.
+                    if (Image != image || ViewLayer != ViewLayer.Scene)
+                    {
+                        item3?.Item1.Dispose();
+                        return;
+                    }
+                    SKBitmap sKBitmap = CreateBitmap(item.Width, item.Height, item2);
+                    if (item3.HasValue)
+                    {
+                        (SKBitmap, int, int) value = item3.Value;
+                        // The overlay bitmap is drawn at its offset and disposed right after.
+                        using (value.Item1)
+                        using (SKCanvas sKCanvas = new SKCanvas(sKBitmap))
+                        {
+                            sKCanvas.DrawBitmap(value.Item1, value.Item2, value.Item3);
+                        }
+                    }
+                    UpdateOverlayInfo(item4, overlayAll?.Options ?? CurrentOverlayOptions());
+                    SKBitmap startValue = _previewScene;
+                    _previewScene = sKBitmap;
+                    Preview = sKBitmap;
+                    startValue?.Dispose();
+                    _renderCount++;
+                    // Roll is converted from radians to degrees, so π/2 shows as 90. At T of zero
+                    // or less, the distance shows as "0 pc".
+                    TravelInfo = SelleLio.Core.Localization.Loc.Format("strTravelInfo", cam.T,
+                        scene.BackgroundDepth,
+                        cam.T > 0 ? FormatDistance(scene.DistanceOf(cam.T)) : "0 pc",
+                        scene.BackgroundMagnification(cam),
+                        cam.Zoom, item.VisibleStars,
+                        scene.PassedCount(cam.T), item.Width, item.Height,
+                        stopwatch.ElapsedMilliseconds, cam.Roll != 0 ? SelleLio.Core.Localization.Loc.Format("strTravelInfoRoll", cam.Roll * 180 / Math.PI) : "");
+                }
+                while (_renderPending);
+            }
+            catch (Exception ex)
+            {
+                Log(SelleLio.Core.Localization.Loc.Format("strLogRenderError", ex.Message));
+            }
+        }
+        finally
+        {
+            _renderRunning = false;
+        }
+    }
+}
