@@ -1,0 +1,53 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using SelleLio.Core.Localization;
+using SelleLio.Core.Localization.Generated;
+
+namespace SelleLio.Tests;
+
+[Collection(CultureCollection.Name)]
+public class LocalizationTests
+{
+    [Fact]
+    public void EveryKeyTheSourcesUseHasAnEnglishAndAGermanEntry()
+    {
+        string root = TestPaths.RepoRoot;
+        var used = new SortedSet<string>(StringComparer.Ordinal);
+        foreach (var dir in new[] { "001_SelleLioApp", "002_SelleLioCore", "003_SelleLioApp" })
+            foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*.*", SearchOption.AllDirectories)
+                         .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml"))
+                         .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")))
+            {
+                string text = File.ReadAllText(file);
+                foreach (Match m in Regex.Matches(text, @"""(str[A-Z]\w*)""|\bS\.(str\w+)|Loc\.\w+\(\s*""(\w+)"""))
+                    used.Add(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
+            }
+        Assert.True(used.Count > 300);
+
+        string resx = Path.Combine(root, "002_SelleLioCore", "src", "Localization");
+        foreach (var name in new[] { "Strings.resx", "Strings.de.resx" })
+        {
+            var keys = XDocument.Load(Path.Combine(resx, name)).Root!.Elements("data")
+                .Select(d => (string)d.Attribute("name")!).ToHashSet();
+            Assert.Empty(used.Where(k => !keys.Contains(k)).Select(k => name + ": " + k));
+        }
+    }
+
+    [Fact]
+    public void SetCultureSwitchesTheLanguageAndFormatUsesItsNumbers()
+    {
+        try
+        {
+            Loc.SetCulture("en");
+            Assert.Equal("ly", Loc.Get(S.strUnitLy));
+            Loc.SetCulture("de-DE");
+            Assert.Equal("Lj", Loc.Get(S.strUnitLy));
+            Assert.Equal("de", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+        }
+        finally
+        {
+            Loc.SetCulture("en");
+        }
+    }
+}
