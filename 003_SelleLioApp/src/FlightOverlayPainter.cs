@@ -137,11 +137,11 @@ public sealed class FlightOverlayPainter : IFrameOverlay
 
         // --- corner placement in the frame ---
         int margin = (int)Math.Round(referenceHeight * 0.03);
-        // Middle centres horizontally but falls to the bottom row vertically, like the bottom
+        // BottomCenter centres horizontally and sits on the bottom row vertically, like the bottom
         // corners.
         int x = _o.Corner is OverlayCorner.BottomRight or OverlayCorner.TopRight
             ? area.Right - margin - pw
-            : _o.Corner == OverlayCorner.Middle ? area.Left + (area.Width - pw) / 2 : area.Left + margin;
+            : _o.Corner == OverlayCorner.BottomCenter ? area.Left + (area.Width - pw) / 2 : area.Left + margin;
         int py = _o.Corner is OverlayCorner.TopLeft or OverlayCorner.TopRight ? area.Top + margin : area.Bottom - margin - ph;
         // Keep the panel inside the area.
         x = Math.Clamp(x, area.Left, Math.Max(area.Left, area.Right - pw));
@@ -187,7 +187,7 @@ public sealed class FlightOverlayPainter : IFrameOverlay
                 // the panel's corners.
                 if (pa == 0) continue;
                 int inv = 255 - pa;
-                if (format == FramePixelFormat.Rgba8)
+                if (format == FramePixelFormat.Bgra8)
                 {
                     // The 8-bit path writes bytes 0..2 in the panel's BGRA order and leaves the
                     // frame's fourth byte unchanged.

@@ -20,9 +20,9 @@ public sealed partial class KeyframeItem : ObservableObject
         _easingChoices ??= new[]
         {
             new EasingChoice(SelleLio.Core.Scene.Easing.Linear, SelleLio.Core.Localization.Loc.Get("strEasingLinear")),
-            new EasingChoice(SelleLio.Core.Scene.Easing.In, SelleLio.Core.Localization.Loc.Get("strEasingIn")),
-            new EasingChoice(SelleLio.Core.Scene.Easing.Out, SelleLio.Core.Localization.Loc.Get("strEasingOut")),
-            new EasingChoice(SelleLio.Core.Scene.Easing.InOut, SelleLio.Core.Localization.Loc.Get("strEasingInOut")),
+            new EasingChoice(SelleLio.Core.Scene.Easing.EaseIn, SelleLio.Core.Localization.Loc.Get("strEasingIn")),
+            new EasingChoice(SelleLio.Core.Scene.Easing.EaseOut, SelleLio.Core.Localization.Loc.Get("strEasingOut")),
+            new EasingChoice(SelleLio.Core.Scene.Easing.EaseInOut, SelleLio.Core.Localization.Loc.Get("strEasingInOut")),
         };
 
     /// <summary>Anzeige + Tastaturreihenfolge.</summary>

@@ -142,7 +142,7 @@ public sealed partial class MainViewModel : ObservableObject
                         return;
                     }
                     var tone = CurrentBackgroundTone();
-                    byte[] array = await Task.Run(() => StretchStarless(starless, stretch, tone));
+                    byte[] array = await Task.Run(() => StarlessBgra(starless, stretch, tone));
                     // If the image or the starless layer changed during the await, the result is
                     // stale and is dropped.
                     if (Image != image || Starless != starless)
@@ -221,7 +221,7 @@ public sealed partial class MainViewModel : ObservableObject
                     var overlayTime = TimelineTime;
                     var videoW = ExportWidth;
                     var videoH = ExportHeight;
-                    var videoFit = (ExportFitIndex == 1) ? FrameFit.Crop : FrameFit.Pad;
+                    var videoFit = (ExportFitIndex == 1) ? FrameFit.Fill : FrameFit.Fit;
                     Stopwatch stopwatch = Stopwatch.StartNew();
                     (RenderResult item, byte[] item2, (SKBitmap, int, int)? item3, FlightTelemetry item4) =
                         await Task.Run(() => RenderFrame(scene, cam, scale, opts, stretch, overlayJob, overlayAll, overlayTime, videoW, videoH, videoFit));
@@ -271,4 +271,39 @@ public sealed partial class MainViewModel : ObservableObject
             _renderRunning = false;
         }
     }
+
+    /// <summary>
+    /// Loads an image turned by its saved rotation, with its display stretch and the stretched
+    /// BGRA pixels of the preview.
+    /// </summary>
+    private static (AstroImage Image, StretchParams Stretch, byte[] Pixels) LoadAndStretch(string path, int rotation)
+    {
+        var image = ImageLoader.Load(path).Rotated(rotation);
+        var stretch = AutoStretch.Compute(image);
+        return (image, stretch, AutoStretch.ToBgra(image, stretch));
+    }
+
+    /// <summary>
+    /// Renders one scene frame and its stretched BGRA pixels; with overlayJob the overlay panel
+    /// and its offset inside the framed area, with overlayAll the telemetry for the overlay info.
+    /// </summary>
+    private static (RenderResult Result, byte[] Pixels, (SKBitmap, int, int)? Overlay, FlightTelemetry? Telemetry) RenderFrame(
+        StarScene scene, Camera cam, double scale, RenderOptions opts, StretchParams stretch,
+        OverlayJob? overlayJob, OverlayJob? overlayAll, double time, int videoW, int videoH, FrameFit fit)
+    {
+        var result = SceneRenderer.Render(scene, cam, scale, opts);
+        byte[] pixels = AutoStretch.ToBgra(result.Width, result.Height, result.Planes.Length,
+            (c, i) => result.Planes[c][i], stretch);
+        (SKBitmap, int, int)? overlay = null;
+        if (overlayJob is not null)
+        {
+            var (area, height) = PreviewFrameArea(scene.Width, scene.Height, result.Width, result.Height, videoW, videoH, fit);
+            overlay = BuildOverlayPainter(scene, overlayJob, PreviewOverlaySamples).Painter.Render(time, height, area);
+        }
+        return (result, pixels, overlay,
+            overlayAll is null ? null : BuildOverlayPainter(scene, overlayAll, PreviewOverlaySamples).Tel);
+    }
+
+    // A coarser arc table than the export's keeps each preview frame quick.
+    private const int PreviewOverlaySamples = 2000;
 }

@@ -104,7 +104,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Forcing a fresh lookup lets the user re-resolve the same name on purpose.
         await EnsureTargetAsync(force: true);
-        await FindObjectDistanceAsync(openInBrowserOnFail: false);
+        await FindObjectDistanceAsync(force: false);
     }
 
     /// <summary>Löst den Zielnamen einmalig auf (sonst Doppel-Log + Mehrfach-Netz).</summary>

@@ -57,53 +57,6 @@ public sealed partial class MainViewModel : ObservableObject
         await LoadImageAsync(path);
     }
 
-    public async Task LoadImageAsync(string path)
-    {
-        IsBusy = true;
-        Log(Loc.Format("strLogLoading", Path.GetFileName(path)));
-        try
-        {
-            // Decoding runs off the UI thread. Image is assigned only after it succeeds, so a
-            // failed load leaves the previous image in place.
-            var loaded = await Task.Run(() => ImageLoader.Load(path, stretchMode: ""));
-            Image = loaded;
-            // State tied to the previous image is reset before the new preview and WCS are set.
-            ResetHere();
-            Preview = CreateBitmap(loaded.Width, loaded.Height, loaded.BgraPixels);
-            ImageInfo = Loc.Format("strImageInfo", loaded.FitsWidth, loaded.FitsHeight,
-                loaded.Bitpix, loaded.Channels, loaded.OriginalFormat);
-            foreach (var line in loaded.Warnings) Log("  " + line);
-            Log(ImageInfo);
-
-            // WCS はサイドカー (.wcs) を優先し、なければ FITS ヘッダのものを使う
-            var wcs = await Task.Run(() => WcsIo.TryLoadSide(path));
-            // A sidecar WCS takes precedence over one embedded in the FITS header. With neither,
-            // the initial centre is set instead.
-            if (wcs is not null)
-                SetWcs(wcs, Loc.Format("strSourceSideCar", Path.GetFileName(WcsIo.FindWcsPath(path)!)));
-            else if (loaded.Wcs is not null)
-                SetWcs(loaded.Wcs, Loc.Get("strSourceFitsHeader"));
-            else
-                SetInitialCenter();
-
-            // Gaia はネットワーク依存なので、キャッシュがあるものだけここで復元する
-            await TryRestoreCatalogFromCacheAsync();
-
-            // Auto-tuning applies only to photo flat-field mode and uses the larger of the two
-            // FWHM estimates.
-            if (loaded.FlatFieldMode == FlatFieldMode.Photo && Math.Max(loaded.Fwhm, loaded.RingMedianFwhm) is { } photoFw)
-                AutoTuneFromFwhm(photoFw, SelleLio.Core.Localization.Loc.Get("strStatusAutoTuned"), log: false, SelleLio.Core.Localization.Loc.Get("strLogAutoTuned"));
-        }
-        catch (Exception ex)
-        {
-            Log(Loc.Format("strLogLoadError", ex.Message));
-        }
-        finally
-        {
-            IsBusy = false;
-        }
-    }
-
     [RelayCommand]
     private async Task BrowseAstapAsync()
     {
@@ -125,7 +78,7 @@ public sealed partial class MainViewModel : ObservableObject
             await EnsureTargetAsync();
             // The target is resolved first, because both the distance lookup and the RA/Dec hints
             // below depend on it.
-            distance = FindObjectDistanceAsync();
+            distance = FindObjectDistanceAsync(force: false);
             if (FieldHeightDeg <= 0)
                 Log(Loc.Get("strLogSolveTip"));
             Log(Loc.Get("strLogSolving"));

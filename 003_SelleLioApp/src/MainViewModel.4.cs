@@ -337,7 +337,7 @@ namespace SelleLio.App
             if (_loadingOverlay) return;
             _path.Overlay = CurrentOverlayOptions();
             ScheduleSavePath();
-            RequestSceneRender();
+            RenderPreviewAsync();
         }
     }
 }

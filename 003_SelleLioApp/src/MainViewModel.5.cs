@@ -3,19 +3,13 @@ using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SkiaSharp;
-using SelleLio.App.Resources;
 using SelleLio.Core.Astrometry;
 using SelleLio.Core.Catalog;
-using SelleLio.Core.DataSources;
 using SelleLio.Core.Imaging;
 using SelleLio.Core.Localization;
 using SelleLio.Core.Photometry;
-using SelleLio.Core.Render;
-using SelleLio.Core.Rendering;
 using SelleLio.Core.Scene;
-using SelleLio.Core.Spectra;
 using SelleLio.Core.StarRemoval;
-using SelleLio.Core.Util;
 
 namespace SelleLio.App;
 
@@ -28,7 +22,7 @@ public sealed partial class MainViewModel : ObservableObject
 {
     /// <summary>
     /// Values are clamped here, so a stored or bound value out of range never reaches the render.
-    /// Unit index 1 means light-years and any other value parsecs. The corner index is kept within
+    /// Unit index 1 means parsecs and any other value light-years. The corner index is kept within
     /// the defined corners.
     /// </summary>
     private FlightOverlayOptions CurrentOverlayOptions() => new()
@@ -42,7 +36,7 @@ public sealed partial class MainViewModel : ObservableObject
         ShowFromEarth = OverlayFromEarth,
         ShowNearestStar = OverlayNearestStar,
         ShowProgress = OverlayProgress,
-        Unit = OverlayUnitIndex == 1 ? OverlayDistanceUnit.Ly : OverlayDistanceUnit.Pc,
+        Unit = OverlayUnitIndex == 1 ? OverlayDistanceUnit.Parsec : OverlayDistanceUnit.LightYears,
         IncludeOrbit = OverlayIncludeOrbit,
         SmoothingSeconds = Math.Clamp(OverlaySmoothing, 0, 5),
         Corner = (OverlayCorner)Math.Clamp(OverlayCornerIndex, 0, OverlayCorners.Count - 1),
@@ -78,7 +72,7 @@ public sealed partial class MainViewModel : ObservableObject
             OverlayFromEarth = o.ShowFromEarth;
             OverlayNearestStar = o.ShowNearestStar;
             OverlayProgress = o.ShowProgress;
-            OverlayUnitIndex = o.Unit == OverlayDistanceUnit.Ly ? 1 : 0;
+            OverlayUnitIndex = o.Unit == OverlayDistanceUnit.Parsec ? 1 : 0;
             OverlayIncludeOrbit = o.IncludeOrbit;
             OverlaySmoothing = o.SmoothingSeconds;
             OverlayCornerIndex = (int)o.Corner;
@@ -369,7 +363,7 @@ public sealed partial class MainViewModel : ObservableObject
             };
             Preview = shown;
             if (ViewLayer == ViewLayer.Scene)
-                RequestSceneRender();   // refresh the 3D sketch
+                RenderPreviewAsync();   // refresh the 3D sketch
         }
         catch (Exception ex)
         {
@@ -419,7 +413,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Same conform as a fresh StarNet run.
             SetStarless(
                 await Task.Run(() => StarNetRunner.Conform(
-                    img, ImageLoader.Load(file).Rotated(img.Rotation))),
+                    img, ImageLoader.Load(file).Rotated(img.Rotation), null)),
                 Loc.Format("strSourceFrom", Path.GetFileName(file)));
         }
         catch (Exception ex)

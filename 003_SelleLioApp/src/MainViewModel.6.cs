@@ -119,10 +119,11 @@ public sealed partial class MainViewModel : ObservableObject
             }
 
             SetStarless(result.Starless, Loc.Format("strSourceStarNet", result.Duration));
-            // Auto detected the legacy argument style, so it is pinned to Legacy for later runs.
-            if (StarNetArgStyle == StarNetArgStyle.Auto && result.UsedStyle == StarNetArgStyle.Legacy)
+            // Auto detected the older positional argument style, so it is pinned to Positional for
+            // later runs.
+            if (StarNetArgStyle == StarNetArgStyle.Auto && result.UsedStyle == StarNetArgStyle.Positional)
             {
-                StarNetArgStyle = StarNetArgStyle.Legacy;
+                StarNetArgStyle = StarNetArgStyle.Positional;
                 Log(Loc.Get("strLogStarNetOldStyle"));
             }
 
@@ -196,7 +197,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The loaded file is rotated to match the current image before Conform, the reverse of
             // the save in RunStarNetAsync.
             var conformed = await Task.Run(() =>
-                StarNetRunner.Conform(img, ImageLoader.Load(path).Rotated(img.Rotation)));
+                StarNetRunner.Conform(img, ImageLoader.Load(path).Rotated(img.Rotation), null));
             SetStarless(conformed, Loc.Format("strSourceFrom", Path.GetFileName(path)));
             ViewLayer = ViewLayer.Starless;
         }
@@ -336,7 +337,7 @@ public sealed partial class MainViewModel : ObservableObject
             string? reason = null;
             PhotometryResult? result = await Task.Run(() =>
                 PhotometryCache.TryLoad(file,
-                    PhotometryCache.KeyFor(img, sl, stars), out reason));
+                    PhotometryCache.KeyFor(img, sl, stars), stars, out reason));
             // Same check as after measuring: a result for an image that has since been replaced is
             // dropped.
             if (!ReferenceEquals(Image, img)) return false;

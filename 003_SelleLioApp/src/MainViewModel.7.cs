@@ -30,6 +30,21 @@ public sealed partial class MainViewModel
     [ObservableProperty] public partial double RollDegrees { get; set; }
     [ObservableProperty] public partial bool RollCover { get; set; }
     [ObservableProperty] public partial string MotionInfo { get; private set; }
+    [ObservableProperty] public partial double TravelFraction { get; set; }
+    [ObservableProperty] public partial int PsfIndex { get; set; }
+    [ObservableProperty] public partial double MoffatBeta { get; set; }
+    [ObservableProperty] public partial double FwhmOverride { get; set; }
+    [ObservableProperty] public partial double HaloExponent { get; set; }
+    [ObservableProperty] public partial double DepthGamma { get; set; }
+    [ObservableProperty] public partial double BackgroundDistancePc { get; set; }
+    [ObservableProperty] public partial int RenderScaleIndex { get; set; }
+    [ObservableProperty] public partial int StarColorIndex { get; set; }
+    [ObservableProperty] public partial double StarSaturation { get; set; }
+    [ObservableProperty] public partial double StarSize { get; set; }
+    [ObservableProperty] public partial double StarBrightness { get; set; }
+    [ObservableProperty] public partial string SceneInfo { get; private set; }
+    [ObservableProperty] public partial string StarColorInfo { get; private set; }
+    [ObservableProperty] public partial string TravelInfo { get; private set; }
 
     // --- 计划三状态 ------------------------------------------------------
 
@@ -135,7 +150,7 @@ public sealed partial class MainViewModel
         UpdateStarColorInfo();
 
         UpdateBackgroundGapWarning();
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     private async Task TryLoadExistingStarTableAsync(string imagePath)

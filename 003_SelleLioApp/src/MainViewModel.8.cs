@@ -53,7 +53,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (ExportQuality == VideoQuality.Custom && ExportBitrate > 0) return ExportBitrate;
             var (w, h) = EffectiveExportSize;
             // „Vlastní" bez zadaného bitrate se odhaduje jako Auto.
-            var effectiveQuality = ExportQuality == VideoQuality.Custom ? VideoQuality.Auto : ExportQuality;
+            var effectiveQuality = ExportQuality == VideoQuality.Custom ? VideoQuality.High : ExportQuality;
             return VideoCodecs.QualityBitrateMbps(effectiveQuality, ExportCodec, w, h, ValidFps);
         }
     }
@@ -82,7 +82,7 @@ public sealed partial class MainViewModel : ObservableObject
             // formatted numbers in the hint follow it.
             _ = CultureInfo.CurrentCulture; // formát podle jazyka
             double seconds = ExportSeconds;
-            if (ExportCodec == VideoCodec.PngSequence)
+            if (ExportCodec == VideoCodec.Png16)
             {
                 var (w, h) = EffectiveExportSize;
                 const double flightRawPerPixel = 6.0;
@@ -100,11 +100,11 @@ public sealed partial class MainViewModel : ObservableObject
             string size = seconds > 0
                 ? Loc.Format("strSizeVideo", mbit, FormatBytes(mbit * 1e6 / 8 * seconds), seconds)
                 : Loc.Format("strSizeVideoPerMinute", mbit, FormatBytes(mbit * 1e6 / 8 * 60));
-            // The HEVC suggestion takes precedence, so the blocking hint is shown for Low/Medium
+            // The HEVC suggestion takes precedence, so the blocking hint is shown for Small/Medium
             // only when the H.264 hint does not apply.
             if (ExportCodec == VideoCodec.H264 && ExportQuality != VideoQuality.Custom && IsAvailable(VideoCodec.Hevc))
                 size += Loc.Get("strSizeHevcHint");
-            else if (ExportQuality is VideoQuality.Low or VideoQuality.Medium)
+            else if (ExportQuality is VideoQuality.Small or VideoQuality.Medium)
                 size += Loc.Get("strSizeBlockingHint");
             return size;
         }
@@ -138,7 +138,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Neparsovatelná nebo neznámá kvalita: bitrate > 0 → Custom (zachovat explicitní nastavení), jinak Auto.
         ExportQuality = Enum.TryParse<VideoQuality>(_settings.ExportQuality, out var q) && Enum.IsDefined(q)
             ? q
-            : ExportBitrate > 0 ? VideoQuality.Custom : VideoQuality.Auto;
+            : ExportBitrate > 0 ? VideoQuality.Custom : VideoQuality.High;
         RebuildExportFormats();
         _ = InitEncodersAsync();
     }
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         VideoCodec.H264 => _videoEncoders?.HasH264 ?? true,
         VideoCodec.Hevc => _videoEncoders?.HasHevc ?? false,
-        VideoCodec.PngSequence => true,
+        VideoCodec.Png16 => true,
         _ => false,
     };
 
@@ -269,11 +269,11 @@ public sealed partial class MainViewModel : ObservableObject
     {
         var codec = ExportCodec;
         string? path = await _dialogs.SaveFileAsync(
-            codec == VideoCodec.PngSequence ? Loc.Get("strFilterPng") : Loc.Get("strFilterMp4"),
+            codec == VideoCodec.Png16 ? Loc.Get("strFilterPng") : Loc.Get("strFilterMp4"),
             Path.GetFileName(ExportOutput!),
             VideoCodecs.Extension(codec),
             Path.GetDirectoryName(ExportOutput!),
-            codec == VideoCodec.PngSequence ? Loc.Get("strSavePngTitle") : Loc.Get("strSaveVideoTitle"));
+            codec == VideoCodec.Png16 ? Loc.Get("strSavePngTitle") : Loc.Get("strSaveVideoTitle"));
         if (path is null) return false;
         ExportOutput = path;
         return true;
@@ -321,7 +321,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // Video kodeky vyžadují sudé rozměry.
-        if (codec != VideoCodec.PngSequence && (exportW % 2 != 0 || exportH % 2 != 0))
+        if (codec != VideoCodec.Png16 && (exportW % 2 != 0 || exportH % 2 != 0))
         {
             // Even rounds to the nearest even number and never goes below 2. For example, 1081 →
             // 1082 and 1 → 2, because Math.Round uses banker's rounding on 540.5 → 540, giving
@@ -363,11 +363,11 @@ public sealed partial class MainViewModel : ObservableObject
             Quality = ExportQuality,
             // Jen vlastní režim používá ExportBitrate; ostatní předávají 0 = automaticky.
             BitrateMbps = ExportQuality == VideoQuality.Custom ? Math.Max(0, ExportBitrate) : 0,
-            Fit = ExportFitIndex == 1 ? FrameFit.Crop : FrameFit.FullBleed,
+            Fit = ExportFitIndex == 1 ? FrameFit.Fill : FrameFit.Fit,
             FirstFrame = firstFrame,
             LastFrame = lastFrame,
         };
-        IVideoSink sink = codec == VideoCodec.PngSequence
+        IVideoSink sink = codec == VideoCodec.Png16
             ? new PngSequenceSink(settings)
             : _videoEncoderService.CreateSink(settings);
         SaveSettings();

@@ -306,8 +306,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(BackgroundGammaSlider));
         OnPropertyChanged(nameof(BackgroundGammaText));
-        RefreshStarlessPreview();
-        RequestSceneRender();
+        RefreshPreviewAsync();
+        RenderPreviewAsync();
         // While a stored gamma is being loaded, the value is applied to the view but not written
         // back to settings.
         if (!_loadingBackgroundGamma)
@@ -407,13 +407,13 @@ public sealed partial class MainViewModel : ObservableObject
         ShowPreview();
     }
 
-    partial void OnPsfIndexChanged(int value) => RequestSceneRender();
+    partial void OnPsfIndexChanged(int value) => RenderPreviewAsync();
 
-    partial void OnMoffatBetaChanged(double value) => RequestSceneRender();
+    partial void OnMoffatBetaChanged(double value) => RenderPreviewAsync();
 
-    partial void OnFwhmOverrideChanged(double value) => RequestSceneRender();
+    partial void OnFwhmOverrideChanged(double value) => RenderPreviewAsync();
 
-    partial void OnHaloExponentChanged(double value) => RequestSceneRender();
+    partial void OnHaloExponentChanged(double value) => RenderPreviewAsync();
 
     partial void OnDepthGammaChanged(double value)
     {
@@ -421,42 +421,42 @@ public sealed partial class MainViewModel : ObservableObject
         // dropped instead of only re-rendered.
         _scene = null;
         UpdateBackgroundGapWarning();
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     partial void OnBackgroundDistancePcChanged(double value)
     {
         _scene = null;
         UpdateBackgroundGapWarning();
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
-    partial void OnRenderScaleIndexChanged(int value) => RequestSceneRender();
+    partial void OnRenderScaleIndexChanged(int value) => RenderPreviewAsync();
 
     partial void OnStarColorIndexChanged(int value)
     {
         UpdateStarColorInfo();
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     partial void OnStarSaturationChanged(double value)
     {
         OnPropertyChanged(nameof(StarSaturationText));
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     partial void OnStarSizeChanged(double value)
     {
         OnPropertyChanged(nameof(StarSizeSlider));
         OnPropertyChanged(nameof(StarSizeText));
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     partial void OnStarBrightnessChanged(double value)
     {
         OnPropertyChanged(nameof(StarBrightnessSlider));
         OnPropertyChanged(nameof(StarBrightnessText));
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     partial void OnTravelFractionChanged(double value) => CameraControlsChanged();
@@ -544,7 +544,7 @@ public sealed partial class MainViewModel : ObservableObject
         // re-rendered only when the overlay is on.
         if (OverlayEnabled)
         {
-            RequestSceneRender();
+            RenderPreviewAsync();
         }
     }
 
@@ -554,7 +554,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ExportAspectHint));
         if (OverlayEnabled)
         {
-            RequestSceneRender();
+            RenderPreviewAsync();
         }
     }
 
@@ -564,7 +564,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ExportAspectHint));
         if (OverlayEnabled)
         {
-            RequestSceneRender();
+            RenderPreviewAsync();
         }
     }
 

@@ -159,7 +159,7 @@ public sealed partial class MainViewModel
         if (_syncingKeyframe) return;
         ApplyMotionSettings();
         ScheduleSavePath();
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     private void UpdateMotionInfo()
@@ -206,7 +206,7 @@ public sealed partial class MainViewModel
             RebuildPath(true);
         }
         NotifyCameraState();
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     private void SetCameraControls(CameraState s)
@@ -223,7 +223,7 @@ public sealed partial class MainViewModel
         }
         finally { _applyingCamera = false; }
         NotifyCameraState();
-        RequestSceneRender();
+        RenderPreviewAsync();
     }
 
     // ---------------- kulcsképpontok ----------------
@@ -310,10 +310,10 @@ public sealed partial class MainViewModel
         _defaultFlightDone = true;
 
         var start = CameraState.Initial(img.Width, img.Height);
-        var kf0 = new KeyframeItem { Duration = 0, Easing = Easing.Ease };
+        var kf0 = new KeyframeItem { Duration = 0, Easing = Easing.EaseInOut };
         kf0.SetState(start);
-        var kf1 = new KeyframeItem { Duration = DefaultFlightDuration, Easing = Easing.Ease };
-        var after = start; after.Travel = DefaultFlightTravel;
+        var kf1 = new KeyframeItem { Duration = DefaultFlightDuration, Easing = Easing.EaseInOut };
+        var after = start with { Travel = DefaultFlightTravel };
         kf1.SetState(after);
 
         _syncingKeyframe = true;
@@ -342,7 +342,7 @@ public sealed partial class MainViewModel
         if (Image is null) return;
         // The first keyframe has zero duration; later ones reuse the duration of the selected or
         // last keyframe, or 5 seconds when that one has none.
-        var k = new KeyframeItem { Duration = Keyframes.Count == 0 ? 0 : (SelectedKeyframe ?? Keyframes[^1]) is { Duration: > 0 } prev ? prev.Duration : 5, Easing = Easing.Ease };
+        var k = new KeyframeItem { Duration = Keyframes.Count == 0 ? 0 : (SelectedKeyframe ?? Keyframes[^1]) is { Duration: > 0 } prev ? prev.Duration : 5, Easing = Easing.EaseInOut };
         k.SetState(CurrentCameraState);
         // The new keyframe goes right after the selected one, otherwise at the end.
         int position = SelectedKeyframe != null ? Keyframes.IndexOf(SelectedKeyframe) + 1 : Keyframes.Count;
@@ -530,8 +530,8 @@ public sealed partial class MainViewModel
     /// <summary>A választható videóminőségek.</summary>
     public static IReadOnlyList<ExportQualityItem> ExportQualities => _exportQualities ??=
     [
-        new(VideoQuality.Finest, Loc.Get("strQualityHighest")),
-        new(VideoQuality.Fine, Loc.Get("strQualityHigh")),
+        new(VideoQuality.Highest, Loc.Get("strQualityHighest")),
+        new(VideoQuality.High, Loc.Get("strQualityHigh")),
         new(VideoQuality.Medium, Loc.Get("strQualityMedium")),
         new(VideoQuality.Small, Loc.Get("strQualitySmall")),
         new(VideoQuality.VerySmall, Loc.Get("strQualityVerySmall")),
@@ -542,7 +542,7 @@ public sealed partial class MainViewModel
     private static (VideoCodec Codec, string Name)[] FormatNames => [
         (VideoCodec.H264, Loc.Get("strFormatH264")),
         (VideoCodec.Hevc, Loc.Get("strFormatHevc")),
-        (VideoCodec.Png, Loc.Get("strFormatPng"))];
+        (VideoCodec.Png16, Loc.Get("strFormatPng"))];
 
     [ObservableProperty]
     public partial string EncoderInfo { get; private set; }

@@ -109,21 +109,11 @@ public sealed partial class MainViewModel : ObservableObject
     private CancellationTokenSource? _exportCts;
     private VideoEncoders? _videoEncoders;
 
-    private static IReadOnlyList<ResolutionPreset> _exportPresets =
-    [
-        new(Loc.Get("resPreset720p"), 1280, 720),
-        new(Loc.Get("resPreset1080p"), 1920, 1080),
-        new(Loc.Get("resPreset4K"), 3840, 2160),
-    ];
+    private static IReadOnlyList<ResolutionPreset>? _exportPresets;
 
     private const int DefaultFormatLongSide = 1920;
 
-    private static IReadOnlyList<ExportQualityItem> _exportQualities =
-    [
-        new("', 'values'(문서)\n"),
-        new("', 'values'(좋음)\n"),
-        new("', 'values'(최고)\n"),
-    ];
+    private static IReadOnlyList<ExportQualityItem>? _exportQualities;
 
     public static IReadOnlyList<string> BackgroundModes =>
     [
@@ -189,7 +179,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Dropping the scene forces it to be rebuilt with the new plane depth on the next render.
         _scene = null;
-        RequestSceneRender();
+        RenderPreviewAsync();
         if (!_loadingBackground)
             ScheduleSavePath();
     }
