@@ -166,8 +166,8 @@ public sealed class HipparcosClient
                 SourceId: 0, Ra: ra.Value, Dec: de.Value,
                 PmRa: D(iPmra) is { } a ? a * DegToMas : (double?)null,
                 PmDec: D(iPmde) is { } b ? b * DegToMas : (double?)null,
-                Magnitude: chi, BpRp: w, Parallax: dist,
-                RadialVelocity: null, VarRadialVelocity: null, VarParallax: null)
+                GMag: chi, BpRp: w, DistGeo: dist,
+                DistGeoLo: null, DistGeoHi: null, DistPhotoGeo: null)
             { Epoch = HipparcosEpoch, Catalog = "Hipparcos", HipId = iHip >= 0
                     && int.TryParse(f[iHip], out var hip) ? hip : null });
         }

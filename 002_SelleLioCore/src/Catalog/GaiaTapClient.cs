@@ -1,0 +1,146 @@
+using System.Globalization;
+using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace SelleLio.Core.Catalog;
+
+/// <summary>
+/// Gaia-DR3-Client: Kegelsuche per TAP (ADQL, Antwort als CSV) mit den geometrischen und
+/// photogeometrischen Distanzen nach Bailer-Jones, hellste Sterne zuerst, mit Datei-Cache.
+/// </summary>
+public sealed class GaiaTapClient
+{
+    /// <summary>Standard-TAP-Endpunkt des Gaia-Archivs.</summary>
+    public const string DefaultEndpoint = "https://gea.esac.esa.int/tap-server/tap/sync";
+
+    /// <summary>TAP-Synchron-Endpunkt (gaiadr3.gaia_source, external.gaiaedr3_distance).</summary>
+    public string Endpoint { get; init; } = DefaultEndpoint;
+
+    /// <summary>Lokales Cache-Verzeichnis für Gaia-Abfragen (neben dem Hipparcos-Cache). Null
+    /// schaltet den Cache aus.</summary>
+    public string? CacheDirectory { get; init; } =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                     "DeepFlight", "gaia-cache");
+
+    /// <summary>Ergebnis der letzten Abfrage (aus dem Netz oder dem Cache); null vor der ersten.</summary>
+    public GaiaQueryInfo? LastQuery { get; private set; }
+
+    // One shared client for all instances; Gaia cone queries can take minutes.
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
+
+    /// <summary>ADQL-Kegelsuche: TOP maxStars, nach G sortiert (hellste zuerst), Distanzen per
+    /// LEFT JOIN, damit Sterne ohne Distanz erhalten bleiben.</summary>
+    public static string BuildQuery(double raDeg, double decDeg, double radiusDeg, double magLimit, int maxStars)
+    {
+        // Invariant culture with round-trip format keeps the decimal point and full precision.
+        return string.Format(CultureInfo.InvariantCulture,
+            "SELECT TOP {4} g.source_id, g.ra, g.dec, g.pmra, g.pmdec, g.phot_g_mean_mag, g.bp_rp," +
+            " d.r_med_geo, d.r_lo_geo, d.r_hi_geo, d.r_med_photogeo" +
+            " FROM gaiadr3.gaia_source AS g LEFT OUTER JOIN external.gaiaedr3_distance AS d" +
+            " ON g.source_id = d.source_id" +
+            " WHERE 1 = CONTAINS(POINT('ICRS', g.ra, g.dec), CIRCLE('ICRS', {0:R}, {1:R}, {2:R}))" +
+            " AND g.phot_g_mean_mag <= {3:R} ORDER BY g.phot_g_mean_mag",
+            raDeg, decDeg, radiusDeg, magLimit, maxStars);
+    }
+
+    /// <summary>Kegelsuche über TAP; dieselbe Abfrage wird aus dem Cache gelesen.</summary>
+    public async Task<IReadOnlyList<GaiaStar>> QueryConeAsync(
+        double raDeg, double decDeg, double radiusDeg, double magLimit, int maxStars,
+        IProgress<string>? log = null, CancellationToken ct = default)
+    {
+        if (await TryLoadCachedAsync(raDeg, decDeg, radiusDeg, magLimit, maxStars, log, ct) is { } cached)
+            return cached;
+
+        var adql = BuildQuery(raDeg, decDeg, radiusDeg, magLimit, maxStars);
+        log?.Report(Localization.Loc.Format("strLogGaiaTap", Endpoint));
+        var form = new Dictionary<string, string>
+        {
+            ["REQUEST"] = "doQuery",
+            ["LANG"] = "ADQL",
+            ["FORMAT"] = "csv",
+            ["QUERY"] = adql,
+        };
+        using var content = new FormUrlEncodedContent(form);
+        using var resp = await Http.PostAsync(Endpoint, content, ct);
+        var csv = await resp.Content.ReadAsStringAsync(ct);
+        // Errors can come with a success status and a VOTable body, as with Hipparcos.
+        if (!resp.IsSuccessStatusCode || csv.TrimStart().StartsWith('<'))
+            throw new TapException($"Gaia: HTTP {(int)resp.StatusCode}: {Truncate(csv.Trim(), 300)}");
+
+        var result = ParseCsv(csv);
+        // Only a parsed answer is cached, so a malformed one is fetched again next time.
+        if (CacheFile(adql) is { } cacheFile)
+        {
+            Directory.CreateDirectory(CacheDirectory!);
+            await File.WriteAllTextAsync(cacheFile, csv, ct);
+        }
+        SetLastQuery(result, maxStars);
+        log?.Report(Localization.Loc.Format("strLogGaiaReceived", result.Count));
+        return result;
+    }
+
+    /// <summary>Dieselbe Abfrage nur aus dem lokalen Cache (ohne Netz); null, wenn nichts
+    /// gespeichert ist.</summary>
+    public async Task<IReadOnlyList<GaiaStar>?> TryLoadCachedAsync(
+        double raDeg, double decDeg, double radiusDeg, double magLimit, int maxStars,
+        IProgress<string>? log = null, CancellationToken ct = default)
+    {
+        var cacheFile = CacheFile(BuildQuery(raDeg, decDeg, radiusDeg, magLimit, maxStars));
+        if (cacheFile is null || !File.Exists(cacheFile)) return null;
+        log?.Report(Localization.Loc.Format("strLogGaiaFromCache", cacheFile));
+        var result = ParseCsv(await File.ReadAllTextAsync(cacheFile, ct));
+        SetLastQuery(result, maxStars);
+        return result;
+    }
+
+    /// <summary>Cache file keyed like HipparcosClient's: SHA-256 over endpoint and ADQL.</summary>
+    private string? CacheFile(string adql)
+    {
+        if (CacheDirectory is null) return null;
+        var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Endpoint + "\n" + adql)))[..16];
+        return Path.Combine(CacheDirectory, key + ".csv");
+    }
+
+    private void SetLastQuery(IReadOnlyList<GaiaStar> stars, int maxStars)
+    {
+        // The answer is sorted by G, so a full answer is complete down to its faintest star.
+        bool truncated = stars.Count >= maxStars;
+        LastQuery = new GaiaQueryInfo(stars.Count, truncated,
+            truncated && stars.Count > 0 ? stars.Max(s => s.GMag) : double.NaN);
+    }
+
+    /// <summary>Parst die Gaia-CSV nach <see cref="GaiaStar"/> (Epoche J2016.0); Zeilen ohne
+    /// Position oder G-Helligkeit fallen weg.</summary>
+    public static IReadOnlyList<GaiaStar> ParseCsv(string csv)
+    {
+        var lines = csv.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        if (lines.Length == 0) return [];
+        var cols = lines[0].Trim().Split(',');
+        int Col(string name) => Array.FindIndex(cols, c => c.Trim('"').Equals(name, StringComparison.OrdinalIgnoreCase));
+        int iId = Col("source_id"), iRa = Col("ra"), iDec = Col("dec"), iPmra = Col("pmra"), iPmdec = Col("pmdec");
+        int iMag = Col("phot_g_mean_mag"), iBpRp = Col("bp_rp");
+        int iGeo = Col("r_med_geo"), iLo = Col("r_lo_geo"), iHi = Col("r_hi_geo"), iPhoto = Col("r_med_photogeo");
+        if (iId < 0 || iRa < 0 || iDec < 0 || iMag < 0)
+            throw new TapException($"Gaia: {Truncate(lines[0].Trim(), 300)}");
+
+        var list = new List<GaiaStar>(lines.Length - 1);
+        for (int i = 1; i < lines.Length; i++)
+        {
+            // Gaia's CSV has no quoted fields in these numeric columns.
+            var f = lines[i].Trim().Split(',');
+            if (f.Length < cols.Length) continue;
+            double? D(int col) => col >= 0 && double.TryParse(f[col], NumberStyles.Float,
+                CultureInfo.InvariantCulture, out var v) ? v : null;
+            var ra = D(iRa); var dec = D(iDec); var g = D(iMag);
+            if (ra is null || dec is null || g is null || !long.TryParse(f[iId], out var id)) continue;
+            list.Add(new GaiaStar(id, ra.Value, dec.Value, D(iPmra), D(iPmdec), g.Value, D(iBpRp),
+                D(iGeo), D(iLo), D(iHi), D(iPhoto)));
+        }
+        return list;
+    }
+
+    /// <summary>Keeps exception messages short when the service returns a long error page.</summary>
+    private static string Truncate(string s, int n) => s.Length > n ? s[..n] + "…" : s;
+}
