@@ -60,6 +60,8 @@ public sealed class GaiaTapClient
             ["REQUEST"] = "doQuery",
             ["LANG"] = "ADQL",
             ["FORMAT"] = "csv",
+            // The service's own row limit could otherwise cut the answer short of TOP.
+            ["MAXREC"] = maxStars.ToString(CultureInfo.InvariantCulture),
             ["QUERY"] = adql,
         };
         using var content = new FormUrlEncodedContent(form);
