@@ -18,19 +18,21 @@ public sealed class UpdateService : IUpdateService
     private const string FeedUrl = "https://www.product-site.example/updates";
 
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private readonly string _feedUrl;
     private readonly UpdateManager? _manager;
     private UpdateInfo? _update;
     private IReadOnlyList<UpdateRelease> _newerReleases = [];
 
     /// <summary>
     /// A failed Velopack init leaves the manager null, so the service reports not installed instead
-    /// of throwing from the constructor.
+    /// of throwing from the constructor. The feed is the product's own unless another is given.
     /// </summary>
-    public UpdateService()
+    public UpdateService(string feedUrl = FeedUrl)
     {
+        _feedUrl = feedUrl;
         try
         {
-            _manager = new UpdateManager(FeedUrl);
+            _manager = new UpdateManager(feedUrl);
         }
         catch (Exception ex)
         {
@@ -98,11 +100,11 @@ public sealed class UpdateService : IUpdateService
 
     // --- multi-version notes -------------------------------------------------
 
-    private static async Task<IReadOnlyList<UpdateRelease>> LoadNewerReleasesAsync()
+    private async Task<IReadOnlyList<UpdateRelease>> LoadNewerReleasesAsync()
     {
         // The tick count makes each request URL unique, so a cached copy of the feed index is not
         // served.
-        var url = FeedUrl.TrimEnd('/') + "/releases.win.json?t=" + DateTime.UtcNow.Ticks;
+        var url = _feedUrl.TrimEnd('/') + "/releases.win.json?t=" + DateTime.UtcNow.Ticks;
         // A leading byte-order mark is stripped because JsonDocument.Parse rejects it.
         var text = (await _http.GetStringAsync(url)).TrimStart('\uFEFF');
         var current = ParseVersion(CurrentVersion);
