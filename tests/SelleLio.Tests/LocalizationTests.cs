@@ -41,9 +41,12 @@ public class LocalizationTests
         {
             Loc.SetCulture("en");
             Assert.Equal("ly", Loc.Get(S.strUnitLy));
+            Assert.Contains("1.50", Loc.Format("strOverviewCameraAt", 1.5));
             Loc.SetCulture("de-DE");
             Assert.Equal("Lj", Loc.Get(S.strUnitLy));
             Assert.Equal("de", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+            // {0:F2} takes the decimal comma of the culture set.
+            Assert.Contains("1,50", Loc.Format("strOverviewCameraAt", 1.5));
         }
         finally
         {
