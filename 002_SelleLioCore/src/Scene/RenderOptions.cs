@@ -42,7 +42,7 @@ public sealed record RenderOptions
     public BackgroundTone BackgroundTone { get; init; } = BackgroundTone.White;
 
     /// <summary>星点颜色来源。</summary>
-    public StarColorSource StarColorSource { get; init; } = StarColorSource.XpPseudo;
+    public StarColorSource StarColorSource { get; init; } = StarColorSource.Gaia;
 
     /// <summary>星点颜色饱和度系数。</summary>
     public double StarSaturation { get; init; } = MathConstants.DefaultStarSaturation;

@@ -62,9 +62,7 @@ public static class SceneRenderer
         double factor = kFrame / kTexture;
         // A factor at or below 1 would zoom out, so the camera is returned unchanged.
         if (factor <= 1) return cam;
-        var covered = cam;
-        covered.Zoom = cam.Zoom * factor;
-        return covered;
+        return cam with { Zoom = cam.Zoom * factor };
     }
 
     private static void DrawBackground(StarScene scene, Camera cam, float[][] planes,
@@ -161,7 +159,7 @@ public static class SceneRenderer
     private static double Radius(RenderOptions o, double fwhm, double flux)
     {
         double halo;
-        if (o.Psf == StarPsf.Moffat)
+        if (o.Psf == PsfKind.Moffat)
         {
             // Beta is held above 1 because the (beta - 1) normalisation reaches zero at 1.
             double beta = Math.Max(1.05, o.MoffatBeta);
@@ -203,7 +201,7 @@ public static class SceneRenderer
             {
                 if (sp.Y1 < ly0 || sp.Y0 > ly1) continue;
                 int y0 = Math.Max(sp.Y0, ly0), y1 = Math.Min(sp.Y1, ly1);
-                if (o.Psf == StarPsf.Moffat)
+                if (o.Psf == PsfKind.Moffat)
                     DrawMoffat(sp, Math.Max(1.05, o.MoffatBeta), y0, y1, planes, outW, channels);
                 else
                     DrawGauss(sp, y0, y1, planes, outW, channels);
