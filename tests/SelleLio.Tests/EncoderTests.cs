@@ -1,10 +1,33 @@
+using System.Diagnostics;
 using SelleLio.App.Export;
 using SelleLio.Core.Export;
+using SelleLio.Core.Scene;
 
 namespace SelleLio.Tests;
 
 public class EncoderTests
 {
+    [Fact]
+    public async Task AnH264ExportGivesAnMp4OfTheAskedSizeAndFrameCount()
+    {
+        var service = new MediaFoundationEncoderService();
+        await service.QueryAsync();
+        var settings = new VideoExportSettings
+        {
+            OutputPath = Path.Combine(TestPaths.NewTempDir(), "flight.mp4"), Width = 64, Height = 48, Fps = 10,
+        };
+        var result = await VideoExporter.ExportAsync(SceneTests.SmallScene(), SceneTests.Flight(0.5), ExportTests.Stretch,
+            new RenderOptions(), settings, service.CreateSink(settings), null, CancellationToken.None);
+
+        var probe = Process.Start(new ProcessStartInfo("ffprobe",
+            ["-v", "error", "-count_frames", "-select_streams", "v:0",
+             "-show_entries", "stream=width,height,nb_read_frames", "-of", "csv=p=0", result.OutputPath])
+            { RedirectStandardOutput = true })!;
+        string line = (await probe.StandardOutput.ReadToEndAsync()).Trim();
+        await probe.WaitForExitAsync();
+        Assert.Equal("64,48,6", line);
+    }
+
     [Fact]
     public async Task AFailingEncoderReportsFfmpegsMessageFromFinish()
     {
