@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    public partial string BackgroundGapWarning { private set; get; }
+    public partial string BackgroundGapWarning { private set; get; } = "";
 
     /// <summary>
     /// The warning is logged only when it first appears, not while a path is loading, and not again
