@@ -410,7 +410,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The image is captured before the background work, so the conform runs against the
             // frame that was current when loading began.
             AstroImage img = Image;
-            // Same conform as a fresh StarNet run.
+            // Same conform as a fresh StarNet run, without its stretch: the saved file is linear.
             SetStarless(
                 await Task.Run(() => StarNetRunner.Conform(
                     img, ImageLoader.Load(file).Rotated(img.Rotation), null)),

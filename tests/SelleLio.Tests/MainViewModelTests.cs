@@ -161,7 +161,9 @@ public class MainViewModelTests
             // One keyframe halfway in, so no default flight moves the camera.
             vm.AddKeyframeCommand.Execute(null);
             vm.TravelFraction = 0.5;
+            (vm.OverlayProgress, vm.OverlayInPreview, vm.OverlayEnabled) = (true, true, true);
             var first = await Frame(() => vm.ViewLayer = ViewLayer.Scene);
+            Assert.Equal(Loc.Get("strOverlayNeedsKeyframes"), vm.OverlayInfo);   // drawn over a path of one keyframe
             string scene = vm.SceneInfo;
             var gamma = await Frame(() => vm.DepthGamma = 1.2);
             var manual = await Frame(() => { vm.BackgroundDistancePc = 200; vm.BackgroundModeIndex = 2; });
