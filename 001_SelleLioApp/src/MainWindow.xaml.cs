@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             foreach (var star in _vm.OverlayStars)
             {
                 var p = At(star.X, star.Y);
-                var brush = new SolidColorBrush(Color.FromRgb(star.Color.Red, star.Color.Green, star.Color.Blue));
+                var brush = new SolidColorBrush(Color.FromRgb(star.R, star.G, star.B));
                 Add(new Ellipse { Width = 2 * PickRadius, Height = 2 * PickRadius, Stroke = brush }, p - new Vector(PickRadius, PickRadius));
                 if (_vm.ShowLabels && star.Star.Name is { Length: > 0 } name)
                     Add(new TextBlock { Text = name, Foreground = brush, FontSize = 10 }, p + new Vector(PickRadius, -PickRadius));
