@@ -20,8 +20,9 @@ public class LocalizationTests
                          .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")))
             {
                 string text = File.ReadAllText(file);
-                foreach (Match m in Regex.Matches(text, @"""(str[A-Z]\w*)""|\bS\.(str\w+)|Loc\.\w+\(\s*""(\w+)"""))
-                    used.Add(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
+                // Keys in quotes, S.strX constants, any literal handed to Loc, and XAML's {app:Loc strX}.
+                foreach (Match m in Regex.Matches(text, @"""(str[A-Z]\w*)""|\bS\.(str\w+)|Loc\.\w+\(\s*""(\w+)""|\{app:Loc (str\w+)\}"))
+                    used.Add(m.Groups.Values.Skip(1).First(g => g.Success).Value);
             }
         Assert.True(used.Count > 300);
 
