@@ -7,31 +7,31 @@ using System.Text;
 namespace SelleLio.Core.Catalog;
 
 /// <summary>
-/// Gaia-DR3-Client: Kegelsuche per TAP (ADQL, Antwort als CSV) mit den geometrischen und
-/// photogeometrischen Distanzen nach Bailer-Jones, hellste Sterne zuerst, mit Datei-Cache.
+/// Gaia DR3 client: cone search over TAP (ADQL, answered as CSV) with the Bailer-Jones geometric
+/// and photogeometric distances, brightest stars first, with a file cache.
 /// </summary>
 public sealed class GaiaTapClient
 {
-    /// <summary>Standard-TAP-Endpunkt des Gaia-Archivs.</summary>
+    /// <summary>The Gaia archive's TAP endpoint.</summary>
     public const string DefaultEndpoint = "https://gea.esac.esa.int/tap-server/tap/sync";
 
-    /// <summary>TAP-Synchron-Endpunkt (gaiadr3.gaia_source, external.gaiaedr3_distance).</summary>
+    /// <summary>TAP sync endpoint (gaiadr3.gaia_source, external.gaiaedr3_distance).</summary>
     public string Endpoint { get; init; } = DefaultEndpoint;
 
-    /// <summary>Lokales Cache-Verzeichnis für Gaia-Abfragen (neben dem Hipparcos-Cache). Null
-    /// schaltet den Cache aus.</summary>
+    /// <summary>Local cache folder for Gaia queries (beside the Hipparcos cache); null turns the
+    /// cache off.</summary>
     public string? CacheDirectory { get; init; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                      "DeepFlight", "gaia-cache");
 
-    /// <summary>Ergebnis der letzten Abfrage (aus dem Netz oder dem Cache); null vor der ersten.</summary>
+    /// <summary>The last query's answer (from the network or the cache); null before the first.</summary>
     public GaiaQueryInfo? LastQuery { get; private set; }
 
     // One shared client for all instances; Gaia cone queries can take minutes.
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
-    /// <summary>ADQL-Kegelsuche: TOP maxStars, nach G sortiert (hellste zuerst), Distanzen per
-    /// LEFT JOIN, damit Sterne ohne Distanz erhalten bleiben.</summary>
+    /// <summary>ADQL cone search: TOP maxStars sorted by G (brightest first), the distances by
+    /// LEFT JOIN so that stars without one are kept.</summary>
     public static string BuildQuery(double raDeg, double decDeg, double radiusDeg, double magLimit, int maxStars)
     {
         // Invariant culture with round-trip format keeps the decimal point and full precision.
@@ -45,7 +45,7 @@ public sealed class GaiaTapClient
             raDeg, decDeg, radiusDeg, magLimit, maxStars);
     }
 
-    /// <summary>Kegelsuche über TAP; dieselbe Abfrage wird aus dem Cache gelesen.</summary>
+    /// <summary>Cone search over TAP; a query asked before is read from the cache.</summary>
     public async Task<IReadOnlyList<GaiaStar>> QueryConeAsync(
         double raDeg, double decDeg, double radiusDeg, double magLimit, int maxStars,
         IProgress<string>? log = null, CancellationToken ct = default)
@@ -83,8 +83,8 @@ public sealed class GaiaTapClient
         return result;
     }
 
-    /// <summary>Dieselbe Abfrage nur aus dem lokalen Cache (ohne Netz); null, wenn nichts
-    /// gespeichert ist.</summary>
+    /// <summary>The same query from the local cache only (no network); null when nothing is
+    /// cached.</summary>
     public async Task<IReadOnlyList<GaiaStar>?> TryLoadCachedAsync(
         double raDeg, double decDeg, double radiusDeg, double magLimit, int maxStars,
         IProgress<string>? log = null, CancellationToken ct = default)
@@ -113,8 +113,8 @@ public sealed class GaiaTapClient
             truncated && stars.Count > 0 ? stars.Max(s => s.GMag) : double.NaN);
     }
 
-    /// <summary>Parst die Gaia-CSV nach <see cref="GaiaStar"/> (Epoche J2016.0); Zeilen ohne
-    /// Position oder G-Helligkeit fallen weg.</summary>
+    /// <summary>Parses the Gaia CSV into <see cref="GaiaStar"/> (epoch J2016.0); rows without a
+    /// position or G magnitude are dropped.</summary>
     public static IReadOnlyList<GaiaStar> ParseCsv(string csv)
     {
         var lines = csv.Split('\n', StringSplitOptions.RemoveEmptyEntries);
