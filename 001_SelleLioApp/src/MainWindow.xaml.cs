@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -14,6 +15,8 @@ public partial class MainWindow : Window
 {
     // Pick and grab radius around stars and keyframe targets, in screen pixels.
     private const double PickRadius = 8;
+    // The mark of a star whose photometry was predicted, not measured: a small triangle, drawn below its circle.
+    private static readonly Geometry PredictedMark = Geometry.Parse("M 0,6 L 8,6 4,0 Z");
 
     private readonly MainViewModel _vm;
     private WriteableBitmap? _preview, _original;
@@ -34,10 +37,9 @@ public partial class MainWindow : Window
         {
             case nameof(MainViewModel.Preview):
                 // The view model disposes a replaced bitmap right after this event, so the pixels
-                // are copied now.
+                // are copied now. The overlay follows through SizeChanged where the size changes.
                 _preview = ToBitmap(_vm.Preview, _preview);
                 PreviewImage.Source = _preview;
-                DrawPreviewOverlay();
                 break;
             case nameof(MainViewModel.Image):
                 // OriginalPreview has no event of its own; it changes together with the image.
@@ -46,13 +48,16 @@ public partial class MainWindow : Window
                 DrawPreviewOverlay();
                 break;
             case nameof(MainViewModel.OverlayStars) or nameof(MainViewModel.ShowOverlay) or nameof(MainViewModel.ShowLabels)
-                or nameof(MainViewModel.MarkPredicted) or nameof(MainViewModel.Photometry) or nameof(MainViewModel.ViewLayer):
+                or nameof(MainViewModel.MarkPredicted) or nameof(MainViewModel.Photometry):
+                DrawStarMarks();
+                break;
+            case nameof(MainViewModel.ViewLayer):
                 DrawPreviewOverlay();
                 break;
             case nameof(MainViewModel.KeyframeTargets) or nameof(MainViewModel.SelectedKeyframe)
                 or nameof(MainViewModel.FrameBaseWidth) or nameof(MainViewModel.FrameBaseHeight):
                 UpdateOverview();
-                DrawPreviewOverlay();
+                DrawKeyframeTargets();
                 break;
         }
     }
@@ -75,33 +80,73 @@ public partial class MainWindow : Window
     /// <summary>Catalogue stars and keyframe targets over the image; the scene view has neither.</summary>
     private void DrawPreviewOverlay()
     {
-        PreviewOverlay.Children.Clear();
+        DrawStarMarks();
+        DrawKeyframeTargets();
+    }
+
+    /// <summary>Image pixels to overlay coordinates; null while the overlay shows nothing.</summary>
+    private Func<double, double, Point>? ImageToOverlay()
+    {
         var image = _vm.Image;
-        if (image is null || PreviewImage.ActualWidth <= 0 || _vm.ViewLayer == ViewLayer.Scene) return;
+        if (image is null || PreviewImage.ActualWidth <= 0 || _vm.ViewLayer == ViewLayer.Scene) return null;
         double scale = PreviewImage.ActualWidth / image.Width;
         var origin = PreviewImage.TranslatePoint(new Point(0, 0), PreviewOverlay);
-        Point At(double x, double y) => new(origin.X + x * scale, origin.Y + y * scale);
-        void Add(UIElement element, Point p)
-        {
-            Canvas.SetLeft(element, p.X);
-            Canvas.SetTop(element, p.Y);
-            PreviewOverlay.Children.Add(element);
-        }
+        return (x, y) => new(origin.X + x * scale, origin.Y + y * scale);
+    }
 
-        if (_vm.ShowOverlay)
+    /// <summary>
+    /// The catalogue marks as one cached drawing of the overlay's size: a field holds up to MaxStars stars,
+    /// far too many for an element each. Built only when the stars, their display options or the size change.
+    /// </summary>
+    private void DrawStarMarks()
+    {
+        StarMarks.Source = null;
+        if (ImageToOverlay() is not { } at || !_vm.ShowOverlay) return;
+        var area = new Rect(PreviewOverlay.RenderSize);
+        var typeface = new Typeface(FontFamily, FontStyle, FontWeight, FontStretch);
+        double pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        var drawing = new DrawingGroup();
+        using (var dc = drawing.Open())
+        {
+            // The clipped transparent area makes the drawing's bounds the overlay's, so it lies at its origin.
+            dc.PushClip(new RectangleGeometry(area));
+            dc.DrawRectangle(Brushes.Transparent, null, area);
             foreach (var star in _vm.OverlayStars)
             {
-                var p = At(star.X, star.Y);
+                var p = at(star.X, star.Y);
                 var brush = new SolidColorBrush(Color.FromRgb(star.R, star.G, star.B));
-                Add(new Ellipse { Width = 2 * PickRadius, Height = 2 * PickRadius, Stroke = brush }, p - new Vector(PickRadius, PickRadius));
+                brush.Freeze();
+                var pen = new Pen(brush, 1);
+                pen.Freeze();
+                dc.DrawEllipse(null, pen, p, PickRadius, PickRadius);
                 if (_vm.ShowLabels && star.Star.Name is { Length: > 0 } name)
-                    Add(new TextBlock { Text = name, Foreground = brush, FontSize = 10 }, p + new Vector(PickRadius, -PickRadius));
+                    dc.DrawText(new FormattedText(name, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 10, brush, pixelsPerDip),
+                        p + new Vector(PickRadius, -PickRadius));
                 if (_vm.MarkPredicted && _vm.MeasurementFor(star.Star) is { Predicted: true })
-                    Add(new Polygon { Points = [new(0, 6), new(8, 6), new(4, 0)], Stroke = brush }, p + new Vector(-4, PickRadius + 2));
+                {
+                    dc.PushTransform(new TranslateTransform(p.X - 4, p.Y + PickRadius + 2));
+                    dc.DrawGeometry(null, pen, PredictedMark);
+                    dc.Pop();
+                }
             }
+        }
+        drawing.Freeze();
+        StarMarks.Source = new DrawingImage(drawing);
+    }
+
+    /// <summary>The keyframe targets: few elements, redrawn on every keyframe edit and drag.</summary>
+    private void DrawKeyframeTargets()
+    {
+        PreviewOverlay.Children.Clear();
+        if (ImageToOverlay() is not { } at) return;
         foreach (var (x, y) in _vm.KeyframeTargets)
-            Add(new Rectangle { Width = 2 * PickRadius, Height = 2 * PickRadius, Stroke = Brushes.Orange, StrokeThickness = 2 },
-                At(x, y) - new Vector(PickRadius, PickRadius));
+        {
+            var target = new Rectangle { Width = 2 * PickRadius, Height = 2 * PickRadius, Stroke = Brushes.Orange, StrokeThickness = 2 };
+            var p = at(x, y) - new Vector(PickRadius, PickRadius);
+            Canvas.SetLeft(target, p.X);
+            Canvas.SetTop(target, p.Y);
+            PreviewOverlay.Children.Add(target);
+        }
     }
 
     /// <summary>The mouse position in image pixels (whatever layer and scale the preview shows).</summary>

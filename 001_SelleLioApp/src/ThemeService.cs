@@ -6,7 +6,8 @@ namespace SelleLio.App;
 public sealed class ThemeService : IThemeService
 {
     // Resource key, light colour, dark colour. The windows use the own keys through
-    // DynamicResource; the system keys are replaced too so the standard controls follow.
+    // DynamicResource; the system keys are replaced too so the standard controls follow. The menu keys
+    // stay the system's: context menus keep their own light ground (App.xaml styles the menu bar).
     private static readonly (object Key, Color Light, Color Dark)[] Brushes =
     [
         ("BackgroundBrush", Color.FromRgb(0xF3, 0xF3, 0xF3), Color.FromRgb(0x20, 0x20, 0x24)),
@@ -17,8 +18,6 @@ public sealed class ThemeService : IThemeService
         (SystemColors.WindowTextBrushKey, Color.FromRgb(0x1A, 0x1A, 0x1A), Color.FromRgb(0xE6, 0xE6, 0xE6)),
         (SystemColors.ControlBrushKey, Color.FromRgb(0xF3, 0xF3, 0xF3), Color.FromRgb(0x20, 0x20, 0x24)),
         (SystemColors.ControlTextBrushKey, Color.FromRgb(0x1A, 0x1A, 0x1A), Color.FromRgb(0xE6, 0xE6, 0xE6)),
-        (SystemColors.MenuBrushKey, Color.FromRgb(0xF3, 0xF3, 0xF3), Color.FromRgb(0x2C, 0x2C, 0x32)),
-        (SystemColors.MenuTextBrushKey, Color.FromRgb(0x1A, 0x1A, 0x1A), Color.FromRgb(0xE6, 0xE6, 0xE6)),
         (SystemColors.GrayTextBrushKey, Color.FromRgb(0x80, 0x80, 0x80), Color.FromRgb(0x90, 0x90, 0x98)),
     ];
 
