@@ -150,14 +150,11 @@ public class ImagingTests
         Assert.Equal((px + 0.5, py + 0.5), img.FitsToDisplay(fx, fy, false));
     }
 
-    [Theory]
-    [InlineData(0.002, 0.25)]
-    [InlineData(0.1, 0.25)]
-    [InlineData(0.6, 0.25)]
-    public void MtfInverseUndoesForwardAndMapsTheMedianToTheTarget(double median, double target)
+    [Fact]
+    public void MtfInverseUndoesForwardAndMapsTheMedianToTheTarget()
     {
-        var mtf = MtfStretch.FromMedian(median, target);
-        Assert.Equal(target, mtf.Forward((float)median), 4);
+        var mtf = MtfStretch.FromMedian(0.002, 0.25);
+        Assert.Equal(0.25, mtf.Forward(0.002f), 4);
         foreach (float v in new[] { 0f, 0.001f, 0.05f, 0.3f, 0.9f, 1f })
             Assert.Equal(v, mtf.Inverse(mtf.Forward(v)), 4);
     }

@@ -150,26 +150,25 @@ public class MainViewModelTests
         await using var s = await Session.Start(Stage.Measured);
         await s.Ui(async vm =>
         {
-            // Each change renders one new frame, at the default render scale of 1/4.
-            async Task<byte[]> Frame(Action change)
+            // Waits for a scene frame, at the default render scale of 1/4, that differs from the previous one: a
+            // frame started before the change may still arrive after it. A change that alters nothing times out.
+            async Task<byte[]> Frame(byte[] previous, Action change)
             {
-                var previous = vm.Preview;
                 change();
-                await Session.Until(() => vm.Preview != previous && vm.Preview!.Width == Session.W / 4);
-                return vm.Preview!.Bytes;
+                byte[] bytes = [];
+                await Session.Until(() => vm.Preview is { } p && p.Width == Session.W / 4 && !(bytes = p.Bytes).SequenceEqual(previous));
+                return bytes;
             }
             // One keyframe halfway in, so no default flight moves the camera.
             vm.AddKeyframeCommand.Execute(null);
             vm.TravelFraction = 0.5;
             (vm.OverlayProgress, vm.OverlayInPreview, vm.OverlayEnabled) = (true, true, true);
-            var first = await Frame(() => vm.ViewLayer = ViewLayer.Scene);
+            var first = await Frame([], () => vm.ViewLayer = ViewLayer.Scene);
             Assert.Equal(Loc.Get("strOverlayNeedsKeyframes"), vm.OverlayInfo);   // drawn over a path of one keyframe
             string scene = vm.SceneInfo;
-            var gamma = await Frame(() => vm.DepthGamma = 1.2);
-            var manual = await Frame(() => { vm.BackgroundDistancePc = 200; vm.BackgroundModeIndex = 2; });
+            var gamma = await Frame(first, () => vm.DepthGamma = 1.2);
+            await Frame(gamma, () => { vm.BackgroundDistancePc = 200; vm.BackgroundModeIndex = 2; });
             Assert.NotEqual(scene, vm.SceneInfo);
-            Assert.NotEqual(first, gamma);
-            Assert.NotEqual(gamma, manual);
         });
     }
 

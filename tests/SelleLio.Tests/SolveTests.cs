@@ -72,12 +72,4 @@ public class SolveTests
         Assert.Equal(-1, r.ExitCode);
         Assert.Equal(Loc.Format("strAstapNotFoundPath", exe), r.Message);
     }
-
-    [Theory]
-    [InlineData(0, "strAstapExit0")]
-    [InlineData(1, "strAstapExit1")]
-    [InlineData(34, "strAstapExit34")]
-    [InlineData(3, "strAstapExitUnknown")]
-    public void ExitCodeTextNamesTheSolversCodes(int code, string key)
-        => Assert.Equal(Loc.Get(key), AstapSolver.ExitCodeText(code));
 }

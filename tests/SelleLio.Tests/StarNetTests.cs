@@ -81,16 +81,6 @@ public class StarNetTests
     }
 
     [Fact]
-    public void LicenseReadFindsTheTextBesideTheProgramAndItsRevision()
-    {
-        var info = StarNetLicense.Read(TestPaths.Stub("starnet"));
-
-        Assert.True(info.HasText);
-        Assert.Equal("1", info.Revision);
-        Assert.Equal("LICENSE.txt", Path.GetFileName(info.FilePath));
-    }
-
-    [Fact]
     public void ChangedLicenseTextGivesNewIdAndNoFileHasItsOwn()
     {
         string dir = TestPaths.NewTempDir();

@@ -112,7 +112,7 @@ public sealed class HipparcosClient
     /// <summary>
     /// Parst die Hipparcos-CSV nach <see cref="GaiaStar"/> (Epoch =
     /// <see cref="HipparcosEpoch"/>). Sterne ohne verlässliche Parallaxe
-    /// (leer, ≤ 0 oder π/σ_π &lt; 3) bekommen <c>Parallax=null</c>, sonst
+    /// (leer, ≤ 0 oder π/σ_π &lt; 3) bekommen <c>DistGeo=null</c>, sonst
     /// 1000/π. <c>hipno</c> → HipId. <c>sptype</c> →
     /// <see cref="ColorFromSpectralType"/>; ohne Spektraltyp
     /// Fallback-Konstante 0,8.
