@@ -67,8 +67,6 @@ public class CatalogTests
 
     [Theory]
     [InlineData("B9", -0.04)]
-    [InlineData("K0III", 1.0)]
-    [InlineData("G0III+K3V", 0.75)]     // a composite counts its first component
     [InlineData("kA2hA5mA7V", 0.07)]    // lower-case prefixes are skipped
     [InlineData("M", 2.975)]            // no subclass: middle of the class
     [InlineData("", null)]

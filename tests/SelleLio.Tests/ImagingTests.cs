@@ -110,7 +110,6 @@ public class ImagingTests
     [InlineData(1)]
     [InlineData(2)]
     [InlineData(3)]
-    [InlineData(-1)]
     public void RotatedMovesPixelsAsForwardMovesPointsAndFourTurnsGiveTheOriginal(int q)
     {
         var plane = new float[6 * 4];

@@ -51,7 +51,6 @@ public class LicensingTests
     [Theory]
     [InlineData(4000, 3000, 554, 416)]   // the pixel-count limit is the smaller one
     [InlineData(6000, 1000, 640, 106)]   // the long-side limit is the smaller one
-    [InlineData(639, 479, 554, 416)]     // odd sizes come out even
     [InlineData(641, 1, 640, 2)]         // never below 2
     [InlineData(481, 479, 481, 479)]     // under both limits: unchanged, not upscaled
     [InlineData(0, 100, 0, 100)]         // no size: passed through

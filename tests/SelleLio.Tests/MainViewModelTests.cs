@@ -150,8 +150,8 @@ public class MainViewModelTests
         await using var s = await Session.Start(Stage.Measured);
         await s.Ui(async vm =>
         {
-            // Waits for a scene frame, at the default render scale of 1/4, that differs from the previous one: a
-            // frame started before the change may still arrive after it. A change that alters nothing times out.
+            // A scene frame (render scale 1/4) unlike the previous one, since one started before the change may
+            // still arrive; a change that alters nothing times out.
             async Task<byte[]> Frame(byte[] previous, Action change)
             {
                 change();

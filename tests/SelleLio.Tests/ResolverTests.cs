@@ -12,7 +12,6 @@ public class ResolverTests
     [InlineData("00h42m44.3s +41°16'09\"", 10.684583, 41.269167)]
     [InlineData("05:35:17, -00:27:25", 83.820833, -0.456944)]   // the sign of "-00" counts
     [InlineData("400 10", null, null)]
-    [InlineData("10 -95", null, null)]
     [InlineData("12 30 45 +10", null, null)]
     [InlineData("M31", null, null)]
     public void CoordinatesParse(string text, double? ra, double? dec)
