@@ -144,10 +144,10 @@ public sealed partial class MainViewModel : ObservableObject
                     var tone = CurrentBackgroundTone();
                     byte[] array = await Task.Run(() => StarlessBgra(starless, stretch, tone));
                     // If the image or the starless layer changed during the await, the result is
-                    // stale and is dropped.
+                    // stale and is dropped; a request made meanwhile still gets its pass.
                     if (Image != image || Starless != starless)
                     {
-                        return;
+                        continue;
                     }
                     SKBitmap sKBitmap2 = CreateBitmap(starless.Width, starless.Height, array);
                     SKBitmap startValue = _previewStarless;
@@ -204,9 +204,11 @@ public sealed partial class MainViewModel : ObservableObject
                     _renderPending = false;
                     var image = Image;
                     StarScene scene = await EnsureSceneAsync();
+                    // Without a scene, or for a replaced image, nothing is drawn; a request made
+                    // meanwhile still gets its pass.
                     if (scene == null || _stretch == null || Image != image)
                     {
-                        return;
+                        continue;
                     }
                     var cam = _path.WithMotion(CurrentCameraState, TimelineTime).ToCamera(scene);
                     // Clamping keeps an out-of-range index from throwing. An index of -1, for
@@ -230,7 +232,7 @@ public sealed partial class MainViewModel : ObservableObject
                     if (Image != image || ViewLayer != ViewLayer.Scene)
                     {
                         item3?.Item1.Dispose();
-                        return;
+                        continue;
                     }
                     SKBitmap sKBitmap = CreateBitmap(item.Width, item.Height, item2);
                     if (item3.HasValue)

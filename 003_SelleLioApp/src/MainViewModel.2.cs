@@ -186,7 +186,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // The slider works in log10 units, so gamma 1.0 sits at 0 and gamma 3.0 at about 0.477.
         get => Math.Log10(Math.Clamp(BackgroundGamma, MinBackgroundGamma, 3.0));
-        set => BackgroundGamma = Math.Round(Math.Pow(GapRatioLimit, value), 2);
+        set => BackgroundGamma = Math.Round(Math.Pow(10, value), 2);
     }
 
     /// <summary>Aktive Gamma-Transferfunktion (eingefrorene Stretch-Parameter + Gamma) oder null,

@@ -39,7 +39,7 @@ public sealed partial class MainViewModel : ObservableObject
     public DistanceColorMap ColorMap => new()
     {
         NearPc = Math.Max(0.1, NearPc),
-        FarPc = Math.Max(NearPc * 1.01, FarPc),
+        FarPc = Math.Max(Math.Max(0.1, NearPc) * 1.01, FarPc),
     };
 
     private bool CanRun() => !IsBusy;

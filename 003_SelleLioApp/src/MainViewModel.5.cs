@@ -374,7 +374,10 @@ public sealed partial class MainViewModel : ObservableObject
     private void SetStarless(AstroImage starless, string source)
     {
         // The cached starless and stars-only bitmaps were derived from the previous starless
-        // image. They must be dropped, or the preview would mix the old and new removal.
+        // image. They must be dropped, or the preview would mix the old and new removal. The
+        // preview shows the original meanwhile, so it is never left on a disposed bitmap.
+        if (Preview is not null && (Preview == _previewStarless || Preview == _previewStars))
+            Preview = _previewOriginal;
         _previewStarless?.Dispose();
         _previewStars?.Dispose();
         _previewStarless = _previewStars = null;

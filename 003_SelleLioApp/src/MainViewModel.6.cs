@@ -369,7 +369,7 @@ public sealed partial class MainViewModel : ObservableObject
         s += $"  SNR {m.Snr:F0}";
         // Predicted entries have no measured profile, so their FWHM is not shown.
         if (!m.Predicted && m.Fwhm > 0) s += $"  FWHM {m.Fwhm:F1}";
-        if (m.Shift > MinBackgroundGamma) s += $"  Δ {m.Shift:F1} px";
+        if (m.Shift > 0.3) s += $"  Δ {m.Shift:F1} px";
         return s;
     }
 }

@@ -226,6 +226,8 @@ public sealed partial class MainViewModel
             // on the image seen here even if the property changes while it runs.
             _pyramid = await Task.Run(() => new BackgroundPyramid(sl));
             _scene = null;
+            // A reset while the pyramid was built (a new image, say) has dropped the stars.
+            if (_sceneStars is null) return null;
         }
 
         if (_scene is null)

@@ -20,7 +20,7 @@ public sealed class UrlLauncher : IUrlLauncher
         try
         {
             // UseShellExecute abre la URL con la aplicación asociada del sistema.
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {

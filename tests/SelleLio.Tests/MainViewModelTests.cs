@@ -116,6 +116,35 @@ public class MainViewModelTests
     }
 
     [Fact]
+    public async Task ReplacingTheShownStarlessLayerFreesNoShownBitmapAndItsPreviewTakesTheLatestGamma()
+    {
+        await using var s = await Session.Start(Stage.Starless);
+        string starless = Path.Combine(s.Dir, "field_starless.tif");
+        byte[] atHalf = [];
+        bool shownAlive = false;
+        await s.Ui(async vm =>
+        {
+            vm.ViewLayer = ViewLayer.Original;
+            var original = vm.Preview;
+            vm.BackgroundGamma = 0.5;
+            s.Files.Enqueue(starless);
+            await vm.LoadStarlessCommand.ExecuteAsync(null);
+            await Session.Until(() => vm.Preview != original);
+            atHalf = vm.Preview!.Bytes;
+            // The same layer loaded again: its result waits first in the UI queue, then a move back to
+            // gamma 0.5, then the result of the refresh for gamma 0.7 that runs meanwhile.
+            s.Files.Enqueue(starless);
+            _ = vm.LoadStarlessCommand.ExecuteAsync(null);
+            Thread.Sleep(500);
+            s.Post(() => { shownAlive = vm.Preview!.Handle != IntPtr.Zero; vm.BackgroundGamma = 0.5; });
+            vm.BackgroundGamma = 0.7;
+            Thread.Sleep(500);
+        });
+        await s.Ui(vm => Session.Until(() => vm.Preview is { } p && p.Handle != IntPtr.Zero && p.Bytes.SequenceEqual(atHalf)));
+        Assert.True(shownAlive);
+    }
+
+    [Fact]
     public async Task DecliningTheStarNetLicenceRunsNothing()
     {
         await using var s = await Session.Start(Stage.Loaded);
@@ -170,6 +199,25 @@ public class MainViewModelTests
             await Frame(gamma, () => { vm.BackgroundDistancePc = 200; vm.BackgroundModeIndex = 2; });
             Assert.NotEqual(scene, vm.SceneInfo);
         });
+    }
+
+    [Fact]
+    public async Task OpeningAnotherImageWhileTheSceneIsBuiltLeavesTheSceneViewToTheNewImage()
+    {
+        await using var s = await Session.Start(Stage.Measured);
+        string other = Path.Combine(s.Dir, "other.fits");
+        File.Copy(s.Fits, other);
+        await s.Ui(vm =>
+        {
+            // The new image's result waits first in the UI queue, then the switch to its scene view,
+            // then the background of the old image's scene, built meanwhile.
+            _ = vm.LoadImageAsync(other);
+            Thread.Sleep(500);
+            s.Post(() => vm.ViewLayer = ViewLayer.Scene);
+            vm.ViewLayer = ViewLayer.Scene;
+            Thread.Sleep(500);
+        });
+        await s.Ui(vm => Session.Until(() => vm.SceneInfo == Loc.Get("strSceneNeedsStarless")));
     }
 
     [Fact]
