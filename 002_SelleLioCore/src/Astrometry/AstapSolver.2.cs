@@ -48,7 +48,7 @@ public static class AstapSolver
 
     /// <summary>Solve a built star-field helper image: render the star map as FITS,
     /// send it to ASTAP, and report the WCS against the stacked image. The helper
-    /// file is deleted afterwards.</summary>
+    /// file and its folder are deleted afterwards.</summary>
     public static async Task<AstapResult> SolveStarFieldAsync(
         Imaging.AstroImage image, AstapOptions options,
         IProgress<string>? log = null, CancellationToken ct = default)
@@ -72,7 +72,7 @@ public static class AstapSolver
             // The solution is copied next to the stacked image, so pass its real path.
             return await RunAsync(helper, image.SourcePath, options, log, ct);
         }
-        finally { try { File.Delete(helper); } catch { } }
+        finally { try { Directory.Delete(dir, true); } catch { } }
     }
 
     private static async Task<AstapResult> RunAsync(string solvePath, string imagePath,
@@ -83,106 +83,111 @@ public static class AstapSolver
 
         var outDir = Path.Combine(Path.GetTempPath(), "DeepFlight", "astap", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(outDir);
-        // ASTAP writes its result files using this base name plus its own extensions.
-        var output = Path.Combine(outDir, Path.GetFileNameWithoutExtension(solvePath));
-
-        var psi = new ProcessStartInfo(options.AstapPath)
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        // Invariant culture keeps the decimal point a dot whatever the user's locale.
-        var inv = System.Globalization.CultureInfo.InvariantCulture;
-        psi.ArgumentList.Add("-f"); psi.ArgumentList.Add(solvePath);
-        psi.ArgumentList.Add("-o"); psi.ArgumentList.Add(output);
-        psi.ArgumentList.Add("-r"); psi.ArgumentList.Add(options.SearchRadiusDeg.ToString(inv));
-        psi.ArgumentList.Add("-fov"); psi.ArgumentList.Add(options.FieldHeightDeg.ToString(inv));
-        psi.ArgumentList.Add("-z"); psi.ArgumentList.Add(options.Downsample.ToString(inv));
-        // Hints are passed only as a pair; with either missing the solve stays blind over the
-        // search radius.
-        if (options.RaHintDeg is { } ra && options.DecHintDeg is { } dec)
-        {
-            // ASTAP takes RA in hours, so degrees are divided by 15; e.g. 150° becomes 10 h.
-            psi.ArgumentList.Add("-ra"); psi.ArgumentList.Add((ra / 15.0).ToString(inv));
-            // ASTAP takes south polar distance, not declination: -90..+90 maps to 0..180, e.g. Dec
-            // +20° becomes 110.
-            psi.ArgumentList.Add("-spd"); psi.ArgumentList.Add((dec + 90.0).ToString(inv));
-        }
-        psi.ArgumentList.Add("-wcs");
-        // Also has ASTAP write a .log, shown when the solve fails.
-        psi.ArgumentList.Add("-log");
-
-        log?.Report("ASTAP: " + options.AstapPath + " " + string.Join(' ', psi.ArgumentList.Select(Quote)));
-
-        using var proc = new Process { StartInfo = psi };
-        proc.OutputDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log?.Report(e.Data); };
-        proc.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log?.Report(e.Data); };
-        proc.Start();
-        // Both streams are read asynchronously once the process starts, so a full pipe cannot
-        // block the solver while we wait.
-        proc.BeginOutputReadLine();
-        proc.BeginErrorReadLine();
-        // Linked source, so the timeout and the caller's token cancel the same wait.
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(options.Timeout);
+        // The folder and the result files in it are removed once the run ends, so none pile up.
         try
         {
-            await proc.WaitForExitAsync(timeout.Token);
+            // ASTAP writes its result files using this base name plus its own extensions.
+            var output = Path.Combine(outDir, Path.GetFileNameWithoutExtension(solvePath));
+
+            var psi = new ProcessStartInfo(options.AstapPath)
+            {
+                UseShellExecute = false, CreateNoWindow = true,
+                RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            // Invariant culture keeps the decimal point a dot whatever the user's locale.
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            psi.ArgumentList.Add("-f"); psi.ArgumentList.Add(solvePath);
+            psi.ArgumentList.Add("-o"); psi.ArgumentList.Add(output);
+            psi.ArgumentList.Add("-r"); psi.ArgumentList.Add(options.SearchRadiusDeg.ToString(inv));
+            psi.ArgumentList.Add("-fov"); psi.ArgumentList.Add(options.FieldHeightDeg.ToString(inv));
+            psi.ArgumentList.Add("-z"); psi.ArgumentList.Add(options.Downsample.ToString(inv));
+            // Hints are passed only as a pair; with either missing the solve stays blind over the
+            // search radius.
+            if (options.RaHintDeg is { } ra && options.DecHintDeg is { } dec)
+            {
+                // ASTAP takes RA in hours, so degrees are divided by 15; e.g. 150° becomes 10 h.
+                psi.ArgumentList.Add("-ra"); psi.ArgumentList.Add((ra / 15.0).ToString(inv));
+                // ASTAP takes south polar distance, not declination: -90..+90 maps to 0..180, e.g. Dec
+                // +20° becomes 110.
+                psi.ArgumentList.Add("-spd"); psi.ArgumentList.Add((dec + 90.0).ToString(inv));
+            }
+            psi.ArgumentList.Add("-wcs");
+            // Also has ASTAP write a .log, shown when the solve fails.
+            psi.ArgumentList.Add("-log");
+
+            log?.Report("ASTAP: " + options.AstapPath + " " + string.Join(' ', psi.ArgumentList.Select(Quote)));
+
+            using var proc = new Process { StartInfo = psi };
+            proc.OutputDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log?.Report(e.Data); };
+            proc.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log?.Report(e.Data); };
+            proc.Start();
+            // Both streams are read asynchronously once the process starts, so a full pipe cannot
+            // block the solver while we wait.
+            proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
+            // Linked source, so the timeout and the caller's token cancel the same wait.
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(options.Timeout);
+            try
+            {
+                await proc.WaitForExitAsync(timeout.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                // Kill the whole process tree so no solver child keeps running or holds the temp
+                // files.
+                try { proc.Kill(true); } catch { }
+                // Both the caller's token and the timeout land here; only the caller's cancellation is
+                // rethrown, a timeout becomes a failed result.
+                if (ct.IsCancellationRequested) throw;
+                return new AstapResult(false, null, null, Loc.Get("strAstapTimeout"), -1);
+            }
+
+            int exit = proc.ExitCode;
+            // Look in the output folder first, then next to the solved file.
+            string? FindOutput(string ext)
+                => Directory.EnumerateFiles(outDir, "*" + ext).FirstOrDefault()
+                   ?? FirstExisting(Path.ChangeExtension(solvePath, ext));
+
+            var keys = ReadIni(FindOutput(".ini"));
+            var wcsPath = FindOutput(".wcs");
+            // A missing .ini yields an empty key set, and PLTSOLVD then defaults to "T"; the exit code
+            // and the .wcs file decide alone.
+            if (exit != 0 || keys.GetValueOrDefault("PLTSOLVD", "T") != "T" || wcsPath is null)
+            {
+                // ASTAP explains failures in a log file; surface it so the user is not
+                // left guessing whether a crash, a timeout or a bad solve happened.
+                var astapLog = FindOutput(".log");
+                if (astapLog is not null)
+                    foreach (var l in File.ReadAllLines(astapLog))
+                        if (!string.IsNullOrWhiteSpace(l)) log?.Report("ASTAP-Log: " + l);
+
+                // ASTAP's own ERROR text wins over the generic exit-code text.
+                var message = keys.GetValueOrDefault("ERROR") ?? ExitCodeText(exit);
+                // The .wcs path is still returned on failure when one was written; one in the temp
+                // folder is removed with it when the run ends.
+                return new AstapResult(false, null, wcsPath, Loc.Format("strAstapNoSolution", message, exit), exit);
+            }
+
+            var wcs = Wcs.FromFile(wcsPath);
+            // Copy the solution next to the image so the next run reuses it.
+            var sidecar = Path.ChangeExtension(imagePath, ".wcs");
+            // Paths are compared case-insensitively, so a file already next to the image is not copied
+            // onto itself.
+            if (!string.Equals(wcsPath, sidecar, StringComparison.OrdinalIgnoreCase))
+            {
+                // The copy failing is only logged; the result then points at the temp copy, removed
+                // when the run ends, and still counts as solved with the WCS read above.
+                try { File.Copy(wcsPath, sidecar, overwrite: true); wcsPath = sidecar; }
+                catch (System.Exception ex) { log?.Report(Loc.Format("strLogWcsCopyFailed", ex.Message)); }
+            }
+
+            var warning = keys.GetValueOrDefault("WARNING");
+            var summary = Loc.Format("strAstapSolved", wcs.CrVal1, wcs.CrVal2, wcs.PixelScaleArcsec,
+                wcs.HasSip ? Loc.Get("strAstapWithSip") : "", string.IsNullOrEmpty(warning) ? "" : Loc.Format("strAstapWarning", warning));
+            return new AstapResult(true, wcs, wcsPath, summary, exit);
         }
-        catch (OperationCanceledException)
-        {
-            // Kill the whole process tree so no solver child keeps running or holds the temp
-            // files.
-            try { proc.Kill(true); } catch { }
-            // Both the caller's token and the timeout land here; only the caller's cancellation is
-            // rethrown, a timeout becomes a failed result.
-            if (ct.IsCancellationRequested) throw;
-            return new AstapResult(false, null, null, Loc.Get("strAstapTimeout"), -1);
-        }
-
-        int exit = proc.ExitCode;
-        // Look in the output folder first, then next to the solved file.
-        string? FindOutput(string ext)
-            => Directory.EnumerateFiles(outDir, "*" + ext).FirstOrDefault()
-               ?? FirstExisting(Path.ChangeExtension(solvePath, ext));
-
-        var keys = ReadIni(FindOutput(".ini"));
-        var wcsPath = FindOutput(".wcs");
-        // A missing .ini yields an empty key set, and PLTSOLVD then defaults to "T"; the exit code
-        // and the .wcs file decide alone.
-        if (exit != 0 || keys.GetValueOrDefault("PLTSOLVD", "T") != "T" || wcsPath is null)
-        {
-            // ASTAP explains failures in a log file; surface it so the user is not
-            // left guessing whether a crash, a timeout or a bad solve happened.
-            var astapLog = FindOutput(".log");
-            if (astapLog is not null)
-                foreach (var l in File.ReadAllLines(astapLog))
-                    if (!string.IsNullOrWhiteSpace(l)) log?.Report("ASTAP-Log: " + l);
-
-            // ASTAP's own ERROR text wins over the generic exit-code text.
-            var message = keys.GetValueOrDefault("ERROR") ?? ExitCodeText(exit);
-            // The .wcs path is still returned on failure when one was written, so callers can
-            // inspect it.
-            return new AstapResult(false, null, wcsPath, Loc.Format("strAstapNoSolution", message, exit), exit);
-        }
-
-        var wcs = Wcs.FromFile(wcsPath);
-        // Copy the solution next to the image so the next run reuses it.
-        var sidecar = Path.ChangeExtension(imagePath, ".wcs");
-        // Paths are compared case-insensitively, so a file already next to the image is not copied
-        // onto itself.
-        if (!string.Equals(wcsPath, sidecar, StringComparison.OrdinalIgnoreCase))
-        {
-            // The copy failing is only logged; the result then points at the temp copy and still
-            // counts as solved.
-            try { File.Copy(wcsPath, sidecar, overwrite: true); wcsPath = sidecar; }
-            catch (System.Exception ex) { log?.Report(Loc.Format("strLogWcsCopyFailed", ex.Message)); }
-        }
-
-        var warning = keys.GetValueOrDefault("WARNING");
-        var summary = Loc.Format("strAstapSolved", wcs.CrVal1, wcs.CrVal2, wcs.PixelScaleArcsec,
-            wcs.HasSip ? Loc.Get("strAstapWithSip") : "", string.IsNullOrEmpty(warning) ? "" : Loc.Format("strAstapWarning", warning));
-        return new AstapResult(true, wcs, wcsPath, summary, exit);
+        finally { try { Directory.Delete(outDir, true); } catch { } }
     }
 
     /// <summary>ASTAP process convention of the main CLI (astap_cli.exe).</summary>

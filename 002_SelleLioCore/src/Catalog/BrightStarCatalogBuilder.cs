@@ -239,9 +239,12 @@ public sealed class BrightStarCatalogBuilder
             foreach (var p in parts)
             {
                 // Components inherit parallax and spectral type from the system only where they
-                // have none of their own.
-                p.Parallax ??= sys.Parallax;
-                p.ParallaxErr ??= sys.ParallaxErr;
+                // have none of their own; the parallax error comes only with the parallax.
+                if (p.Parallax is null)
+                {
+                    p.Parallax = sys.Parallax;
+                    p.ParallaxErr = sys.ParallaxErr;
+                }
                 p.Sp ??= sys.Sp;
             }
             // Removed from byId only; the system stays in entries and total still counts it.

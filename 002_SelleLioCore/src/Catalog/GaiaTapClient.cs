@@ -72,11 +72,13 @@ public sealed class GaiaTapClient
             throw new TapException($"Gaia: HTTP {(int)resp.StatusCode}: {Truncate(csv.Trim(), 300)}");
 
         var result = ParseCsv(csv);
-        // Only a parsed answer is cached, so a malformed one is fetched again next time.
+        // Only a parsed answer is cached, so a malformed one is fetched again next time; like
+        // Hipparcos's, it is moved in place from a temporary file, so no partial file is served.
         if (CacheFile(adql) is { } cacheFile)
         {
             Directory.CreateDirectory(CacheDirectory!);
-            await File.WriteAllTextAsync(cacheFile, csv, ct);
+            await File.WriteAllTextAsync(cacheFile + ".tmp", csv, ct);
+            File.Move(cacheFile + ".tmp", cacheFile, overwrite: true);
         }
         SetLastQuery(result, maxStars);
         log?.Report(Localization.Loc.Format("strLogGaiaReceived", result.Count));

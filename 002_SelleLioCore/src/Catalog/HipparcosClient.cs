@@ -99,11 +99,13 @@ public sealed class HipparcosClient
 
         var result = ParseCsv(csv);
         // The raw CSV is written only after parsing succeeds, so a malformed answer throws before
-        // it can be cached.
+        // it can be cached; it goes to a temporary file first, so a write that fails or is
+        // cancelled leaves no partial cache file.
         if (cacheFile is not null)
         {
             Directory.CreateDirectory(CacheDirectory!);
-            await File.WriteAllTextAsync(cacheFile, csv, ct);
+            await File.WriteAllTextAsync(cacheFile + ".tmp", csv, ct);
+            File.Move(cacheFile + ".tmp", cacheFile, overwrite: true);
         }
         log?.Report(Localization.Loc.Format("strLogHipReceived", result.Count));
         return result;

@@ -133,7 +133,8 @@ public sealed class FlightTelemetry
         double index = Math.Clamp(t, 0, Duration) / _step;
         // Capping at Length - 2 keeps i + 1 valid when t equals Duration exactly.
         int i = Math.Min((int)index, _arc.Length - 2);
-        double f = Math.Clamp(index - i, 0, 1);
+        // The last entry lies at Duration, so the last segment may be shorter than one step.
+        double f = Math.Clamp((index - i) * _step / (Math.Min((i + 1) * _step, Duration) - i * _step), 0, 1);
         return _arc[i] + (_arc[i + 1] - _arc[i]) * f;
     }
 
