@@ -72,7 +72,7 @@ public static class AstapSolver
             // The solution is copied next to the stacked image, so pass its real path.
             return await RunAsync(helper, image.SourcePath, options, log, ct);
         }
-        finally { try { Directory.Delete(dir, true); } catch { } }
+        finally { try { Directory.Delete(dir, recursive: true); } catch { } }
     }
 
     private static async Task<AstapResult> RunAsync(string solvePath, string imagePath,
@@ -187,7 +187,7 @@ public static class AstapSolver
                 wcs.HasSip ? Loc.Get("strAstapWithSip") : "", string.IsNullOrEmpty(warning) ? "" : Loc.Format("strAstapWarning", warning));
             return new AstapResult(true, wcs, wcsPath, summary, exit);
         }
-        finally { try { Directory.Delete(outDir, true); } catch { } }
+        finally { try { Directory.Delete(outDir, recursive: true); } catch { } }
     }
 
     /// <summary>ASTAP process convention of the main CLI (astap_cli.exe).</summary>
