@@ -135,10 +135,10 @@ public class MainViewModelTests
             // gamma 0.5, then the result of the refresh for gamma 0.7 that runs meanwhile.
             s.Files.Enqueue(starless);
             _ = vm.LoadStarlessCommand.ExecuteAsync(null);
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
             s.Post(() => { shownAlive = vm.Preview!.Handle != IntPtr.Zero; vm.BackgroundGamma = 0.5; });
             vm.BackgroundGamma = 0.7;
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
         });
         await s.Ui(vm => Session.Until(() => vm.Preview is { } p && p.Handle != IntPtr.Zero && p.Bytes.SequenceEqual(atHalf)));
         Assert.True(shownAlive);
@@ -212,10 +212,10 @@ public class MainViewModelTests
             // The new image's result waits first in the UI queue, then the switch to its scene view,
             // then the background of the old image's scene, built meanwhile.
             _ = vm.LoadImageAsync(other);
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
             s.Post(() => vm.ViewLayer = ViewLayer.Scene);
             vm.ViewLayer = ViewLayer.Scene;
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
         });
         await s.Ui(vm => Session.Until(() => vm.SceneInfo == Loc.Get("strSceneNeedsStarless")));
     }
