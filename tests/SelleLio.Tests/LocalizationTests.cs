@@ -14,7 +14,7 @@ public class LocalizationTests
     {
         string root = TestPaths.RepoRoot;
         var used = new SortedSet<string>(StringComparer.Ordinal);
-        foreach (var dir in new[] { "001_SelleLioApp", "002_SelleLioCore", "003_SelleLioApp" })
+        foreach (var dir in new[] { "SelleLio.App", "002_SelleLioCore", "003_SelleLioApp" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*.*", SearchOption.AllDirectories)
                          .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml"))
                          .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")))
