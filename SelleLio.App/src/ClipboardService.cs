@@ -21,7 +21,7 @@ public sealed class ClipboardService : IClipboardService
             try
             {
                 // copy: true keeps the text on the clipboard after this process exits.
-                System.Windows.Clipboard.SetDataObject(text, copy: true);
+                Clipboard.SetDataObject(text, copy: true);
                 return true;
             }
             catch (ExternalException)

@@ -21,7 +21,7 @@ public sealed class DialogService : IDialogService
         {
             var owner = MainWindowOrNull;
             return owner is { IsActive: true } &&
-                   System.Linq.Enumerable.All(System.Linq.Enumerable.Cast<Window>(owner.OwnedWindows), w => !w.IsVisible);
+                   owner.OwnedWindows.Cast<Window>().All(w => !w.IsVisible);
         }
     }
 

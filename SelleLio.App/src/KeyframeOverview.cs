@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using SelleLio.Core.Scene;
 
 namespace SelleLio.App;
 
@@ -165,7 +166,7 @@ public sealed class KeyframeOverview : FrameworkElement
         return -1;
     }
 
-    private static double Travel(KeyframeItem k) => Math.Clamp(k.TravelPercent / 100, 0, 0.99);
+    private static double Travel(KeyframeItem k) => Math.Clamp(k.TravelPercent / 100, 0, CameraPath.MaxTravel);
     private static double Zoom(KeyframeItem k) => k.Zoom > 0 ? k.Zoom : 1;
 
     /// <summary>The part of the image a keyframe shows: the base frame shrunk by the background's

@@ -5,10 +5,10 @@ namespace SelleLio.App;
 
 public sealed class ThemeService : IThemeService
 {
-    // Resource key, light colour, dark colour. The windows use the own keys through
+    // Resource key, light colour, dark colour. The windows use the app's own keys through
     // DynamicResource; the system keys are replaced too so the standard controls follow. The menu keys
     // stay the system's: context menus keep their own light ground (App.xaml styles the menu bar).
-    private static readonly (object Key, Color Light, Color Dark)[] Brushes =
+    private static readonly (object Key, Color Light, Color Dark)[] ThemeBrushes =
     [
         ("BackgroundBrush", Color.FromRgb(0xF3, 0xF3, 0xF3), Color.FromRgb(0x20, 0x20, 0x24)),
         ("PanelBrush", Color.FromRgb(0xFF, 0xFF, 0xFF), Color.FromRgb(0x2C, 0x2C, 0x32)),
@@ -28,7 +28,7 @@ public sealed class ThemeService : IThemeService
     public void Apply(bool light)
     {
         var resources = System.Windows.Application.Current.Resources;
-        foreach (var (key, lightColor, darkColor) in Brushes)
+        foreach (var (key, lightColor, darkColor) in ThemeBrushes)
         {
             var brush = new SolidColorBrush(light ? lightColor : darkColor);
             brush.Freeze();
