@@ -14,7 +14,7 @@ public class LocalizationTests
     {
         string root = TestPaths.RepoRoot;
         var used = new SortedSet<string>(StringComparer.Ordinal);
-        foreach (var dir in new[] { "SelleLio.App", "002_SelleLioCore", "003_SelleLioApp" })
+        foreach (var dir in new[] { "SelleLio.App", "SelleLio.Core", "003_SelleLioApp" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*.*", SearchOption.AllDirectories)
                          .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml"))
                          .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")))
@@ -26,7 +26,7 @@ public class LocalizationTests
             }
         Assert.True(used.Count > 300);
 
-        string resx = Path.Combine(root, "002_SelleLioCore", "src", "Localization");
+        string resx = Path.Combine(root, "SelleLio.Core", "src", "Localization");
         foreach (var name in new[] { "Strings.resx", "Strings.de.resx" })
         {
             var keys = XDocument.Load(Path.Combine(resx, name)).Root!.Elements("data")

@@ -1,4 +1,4 @@
-// Builds the bright-star catalogue (002_SelleLioCore/src/Catalog/Data/bright-stars.csv) from
+// Builds the bright-star catalogue (SelleLio.Core/src/Catalog/Data/bright-stars.csv) from
 // Wikidata with BrightStarCatalogBuilder.
 // Usage: SelleLio.CatalogBuilder OUTPUT.csv [ENDPOINT] [VMAG-LIMIT]
 using System.Globalization;
