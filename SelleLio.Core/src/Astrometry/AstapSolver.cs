@@ -179,7 +179,7 @@ public static class AstapSolver
                 // The copy failing is only logged; the result then points at the temp copy, removed
                 // when the run ends, and still counts as solved with the WCS read above.
                 try { File.Copy(wcsPath, sidecar, overwrite: true); wcsPath = sidecar; }
-                catch (System.Exception ex) { log?.Report(Loc.Format("strLogWcsCopyFailed", ex.Message)); }
+                catch (Exception ex) { log?.Report(Loc.Format("strLogWcsCopyFailed", ex.Message)); }
             }
 
             var warning = keys.GetValueOrDefault("WARNING");

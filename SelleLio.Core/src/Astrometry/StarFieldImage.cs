@@ -194,13 +194,13 @@ public static class StarFieldImage
         var bright = measured.Where(s => s.HasValue).Select(s => s!.Value).OrderByDescending(s => s.Flux);
         var kept = new List<DetectedStar>();
         var grid = new Dictionary<long, List<int>>();
-        double g = MinSeparation;
-        double minSep2 = g * g;
+        double cellSize = MinSeparation;
+        double minSep2 = cellSize * cellSize;
         foreach (var star in bright)
         {
             // Cells are MinSeparation wide, so any star closer than 3 px lies in the same or one
             // of the eight neighbouring cells.
-            long gx = (long)Math.Floor(star.X / g), gy = (long)Math.Floor(star.Y / g);
+            long gx = (long)Math.Floor(star.X / cellSize), gy = (long)Math.Floor(star.Y / cellSize);
             bool tooClose = false;
             for (long yy = gy - 1; yy <= gy + 1 && !tooClose; yy++)
             for (long xx = gx - 1; xx <= gx + 1 && !tooClose; xx++)
@@ -245,13 +245,13 @@ public static class StarFieldImage
         }
 
         // Brightness scaling relative to the 600th-brightest star (or the faintest one if there are fewer).
-        double maxFlux = stars.Count > 0 ? stars[Math.Min(599, stars.Count - 1)].Flux : 1;
-        if (!(maxFlux > 0)) maxFlux = 1;
+        double referenceFlux = stars.Count > 0 ? stars[Math.Min(599, stars.Count - 1)].Flux : 1;
+        if (!(referenceFlux > 0)) referenceFlux = 1;
 
         double gaussDenom = 2 * DrawSigma * DrawSigma;
         foreach (var s in stars)
         {
-            double amplitude = Math.Clamp(3000 * s.Flux / maxFlux, 300, 60000);
+            double amplitude = Math.Clamp(3000 * s.Flux / referenceFlux, 300, 60000);
             // The Gaussian is centred on the sub-pixel position by offsetting from the rounded
             // pixel.
             int cx = (int)Math.Round(s.X), cy = (int)Math.Round(s.Y);

@@ -77,7 +77,7 @@ public sealed class Wcs
     /// <summary>Field rotation in degrees, from the CD matrix.</summary>
     public double RotationDeg => Math.Atan2(Cd12, Cd22) / Deg;
 
-    // ---- construction from a FITS/XISF header ----
+    // ---- construction from a FITS header ----
 
     public static Wcs FromHeader(FitsHeader h)
     {
@@ -125,7 +125,7 @@ public sealed class Wcs
         // A_ORDER alone is enough to enable SIP. SipPolynomial.FromHeader returns null for an
         // absent or non-positive order, so HasSip also needs both A and B to load.
         bool hasSip = ctype.Contains("-SIP", StringComparison.OrdinalIgnoreCase) || h.Contains("A_ORDER");
-        var wcs = new Wcs(crval1, crval2, crpix1, crpix2, cd11, cd12, cd21, cd22)
+        return new Wcs(crval1, crval2, crpix1, crpix2, cd11, cd12, cd21, cd22)
         {
             ImageWidth = h.GetInt("IMAGEW") ?? h.GetInt("NAXIS1"),
             ImageHeight = h.GetInt("IMAGEH") ?? h.GetInt("NAXIS2"),
@@ -134,7 +134,6 @@ public sealed class Wcs
             SipAp = hasSip ? SipPolynomial.FromHeader(h, "AP") : null,
             SipBp = hasSip ? SipPolynomial.FromHeader(h, "BP") : null,
         };
-        return wcs;
     }
 
     /// <summary>Non-throwing header read: false when the header carries no
@@ -211,11 +210,11 @@ public sealed class Wcs
             // Fixed point: detector = ideal - f(detector); iterate until stable.
             for (int i = 0; i < 10; i++)
             {
-                double du = u0 - SipA!.Evaluate(u, v);
-                double dv = v0 - SipB!.Evaluate(u, v);
+                double nextU = u0 - SipA!.Evaluate(u, v);
+                double nextV = v0 - SipB!.Evaluate(u, v);
                 // Residual is the total absolute change in u and v since the previous pass.
-                double res = Math.Abs(du - u) + Math.Abs(dv - v);
-                u = du; v = dv;
+                double res = Math.Abs(nextU - u) + Math.Abs(nextV - v);
+                u = nextU; v = nextV;
                 if (res < 1e-6) break;
             }
         }

@@ -89,7 +89,7 @@ public sealed class BrightStarCatalogBuilder
     public async Task<BuildResult> BuildAsync(IProgress<string>? log = null, CancellationToken ct = default)
     {
         var map = new Dictionary<string, Entry>();
-        Entry E(string id) => map.TryGetValue(id, out var e) ? e : map[id] = new Entry { Id = id };
+        Entry EntryFor(string id) => map.TryGetValue(id, out var e) ? e : map[id] = new Entry { Id = id };
 
         var candidates =
             $"?s p:P1215 ?ms0 . ?ms0 ps:P1215 ?v0 ; pq:P1227 wd:{VBand} . " +
@@ -106,7 +106,7 @@ public sealed class BrightStarCatalogBuilder
         {
             if (r.Rank == "Deprecated") continue;
             if (r.Num("v") is not { } v) continue;
-            var e = E(r.Id!);
+            var e = EntryFor(r.Id!);
             e.V.Add((v, r.Rank == "Preferred"));
         }
 
@@ -116,7 +116,7 @@ public sealed class BrightStarCatalogBuilder
             "Positionen", log, ct);
         foreach (var r in pos)
         {
-            var e = E(r.Id!);
+            var e = EntryFor(r.Id!);
             // The first row per object wins; later rows with other coordinates are ignored. The
             // same first-wins rule holds for motion, spectral type and name below.
             if (e.Ra is null) { e.Ra = r.Num("ra"); e.Dec = r.Num("dec"); }
@@ -131,7 +131,7 @@ public sealed class BrightStarCatalogBuilder
         foreach (var r in parallax)
         {
             if (r.Rank == "Deprecated") continue;
-            if (r.Num("plx") is not { } a) continue;
+            if (r.Num("plx") is not { } plx) continue;
             // Only milliarcsecond and arcsecond units are recognised; parallaxes in any other unit
             // are skipped rather than guessed.
             var scale = r.Entity("u") switch { Mas => 1.0, Arcsec => 1000.0, _ => double.NaN };
@@ -139,7 +139,7 @@ public sealed class BrightStarCatalogBuilder
             // Error is half the bound width in mas: bounds 10.2 and 9.8 in mas give 0.2. A width
             // of zero or less counts as no error, so it sorts last when choosing the parallax.
             double? err = r.Num("up") is { } up && r.Num("lo") is { } lo ? (up - lo) / 2 * scale : null;
-            E(r.Id!).Plx.Add((a * scale, err is > 0 ? err : null, r.Rank == "Preferred"));
+            EntryFor(r.Id!).Plx.Add((plx * scale, err is > 0 ? err : null, r.Rank == "Preferred"));
         }
 
         var motion = await RunAsync(
@@ -148,7 +148,7 @@ public sealed class BrightStarCatalogBuilder
             "Eigenbewegungen", log, ct);
         foreach (var r in motion)
         {
-            var e = E(r.Id!);
+            var e = EntryFor(r.Id!);
             if (e.PmRa is null) e.PmRa = r.Num("pmra");
             if (e.PmDec is null) e.PmDec = r.Num("pmde");
         }
@@ -158,7 +158,7 @@ public sealed class BrightStarCatalogBuilder
             "Spektralklassen", log, ct);
         foreach (var r in sp)
         {
-            var e = E(r.Id!);
+            var e = EntryFor(r.Id!);
             if (e.Sp is null) e.Sp = r.Str("sp");
         }
 
@@ -168,7 +168,7 @@ public sealed class BrightStarCatalogBuilder
             "Objektklassen", log, ct);
         foreach (var r in classes)
         {
-            var e = E(r.Id!);
+            var e = EntryFor(r.Id!);
             // Without an English label the bare entity id is stored, which the NonStellar pattern
             // does not match, so such a class never excludes a star.
             e.Classes.Add(r.Str("cl") ?? r.Entity("c") ?? "");
@@ -178,14 +178,14 @@ public sealed class BrightStarCatalogBuilder
             "?s rdfs:label ?l FILTER(LANG(?l)=\"en\") }",
             "Namen", log, ct))
         {
-            var e = E(r.Id!);
+            var e = EntryFor(r.Id!);
             if (e.Name is null) e.Name = r.Str("l");
         }
         foreach (var r in await RunAsync(
             $"SELECT DISTINCT ?s ?part WHERE {{ {candidates} ?s wdt:P527 ?part . }}",
             "Komponenten", log, ct))
         {
-            if (r.Entity("part") is { } part) E(r.Id!).Parts.Add(part);
+            if (r.Entity("part") is { } part) EntryFor(r.Id!).Parts.Add(part);
         }
 
         var entries = new List<Entry>();
@@ -209,10 +209,10 @@ public sealed class BrightStarCatalogBuilder
             {
                 // If any parallax is Preferred, only Preferred values compete, matching the rule
                 // used for magnitudes.
-                var best = e.Plx.Any(x => x.Preferred) ? e.Plx.Where(x => x.Preferred).ToList() : e.Plx;
+                var competing = e.Plx.Any(x => x.Preferred) ? e.Plx.Where(x => x.Preferred).ToList() : e.Plx;
                 // The value with the smallest error wins; values without an error only win when
                 // none has one.
-                var pick = best.OrderBy(x => x.Err ?? double.MaxValue).First();
+                var pick = competing.OrderBy(x => x.Err ?? double.MaxValue).First();
                 e.Parallax = pick.Val;
                 e.ParallaxErr = pick.Err;
             }
@@ -315,13 +315,13 @@ public sealed class BrightStarCatalogBuilder
             // columns.
             csv.Append(e.Id).Append(',')
                .Append(DisplayName(e.Name)?.Replace(',', ' ') ?? "").Append(',')
-               .Append(LL(e.Ra, "F6")).Append(',')
-               .Append(LL(e.Dec, "F6")).Append(',')
-               .Append(LL(e.PmRa, "0.###")).Append(',')
-               .Append(LL(e.PmDec, "0.###")).Append(',')
-               .Append(LL(e.VMag, "0.###")).Append(',')
-               .Append(LL(e.Parallax, "0.####")).Append(',')
-               .Append(LL(e.ParallaxErr, "0.####")).Append(',')
+               .Append(FormatInvariant(e.Ra, "F6")).Append(',')
+               .Append(FormatInvariant(e.Dec, "F6")).Append(',')
+               .Append(FormatInvariant(e.PmRa, "0.###")).Append(',')
+               .Append(FormatInvariant(e.PmDec, "0.###")).Append(',')
+               .Append(FormatInvariant(e.VMag, "0.###")).Append(',')
+               .Append(FormatInvariant(e.Parallax, "0.####")).Append(',')
+               .Append(FormatInvariant(e.ParallaxErr, "0.####")).Append(',')
                .Append(e.Sp?.Replace(",", "").Replace(" ", "") ?? "")
                .Append('\n');
         }
@@ -333,7 +333,7 @@ public sealed class BrightStarCatalogBuilder
         return new(csv.ToString(), total, nonStellar, systems, dupes, written.Count);
     }
 
-    static string LL(double? x, string fmt) =>
+    static string FormatInvariant(double? x, string fmt) =>
         x is { } v && double.IsFinite(v) ? v.ToString(fmt, CultureInfo.InvariantCulture) : "";
 
     static string? DisplayName(string? name) =>
@@ -363,10 +363,10 @@ public sealed class BrightStarCatalogBuilder
 
             using var doc = JsonDocument.Parse(text);
             var rows = new List<Row>();
-            foreach (var b in doc.RootElement.GetProperty("results").GetProperty("bindings").EnumerateArray())
+            foreach (var binding in doc.RootElement.GetProperty("results").GetProperty("bindings").EnumerateArray())
             {
                 var values = new Dictionary<string, string>();
-                foreach (var p in b.EnumerateObject())
+                foreach (var p in binding.EnumerateObject())
                     if (p.Value.GetProperty("value").GetString() is { } s) values[p.Name] = s;
                 rows.Add(new Row(values));
             }

@@ -72,7 +72,7 @@ public sealed record GaiaStar(
         _ => StarName ??
              (WikidataId is { } w
                  ? "Wikidata " + w
-                 : (Catalog == "Helle Sterne"
+                 : (Catalog == BrightStarCatalog.CatalogName
                      ? SelleLio.Core.Localization.Loc.Get("strBrightStarCatalog")
                      : Catalog))
     };

@@ -9,8 +9,7 @@ namespace SelleLio.Core.Catalog;
 /// <summary>
 /// Hipparcos-Client für photometrisches Alignment (ESA, 1991,25). Abfrage per
 /// TAP; gebündelt als <c>parallax;e_parallax;pmRA;pmDE;hpmag</c> (→
-/// <see cref="GaiaStar"/>, Epoch=1991,25) für
-/// <see cref="SkyImageSolver.SolvePhotometric"/>. Hipparcos hat keine BP/RP-
+/// <see cref="GaiaStar"/>, Epoch=1991,25). Hipparcos hat keine BP/RP-
 /// Banden; Farbe kommt aus dem Spektraltyp (<c>sptype</c>) bzw. einer
 /// geschätzten Konstante.
 /// </summary>
@@ -20,7 +19,7 @@ public sealed class HipparcosClient
     public const string DefaultEndpoint = "https://dc.g-vo.org/tap/sync";
 
     /// <summary>TAP-Synchron-Endpunkt (Hipparcos, Tabelle hipparcos.main).</summary>
-    public string Endpoint { get; init; } = "https://dc.g-vo.org/tap/sync";
+    public string Endpoint { get; init; } = DefaultEndpoint;
 
     /// <summary>Lokales Cache-Verzeichnis für Hipparcos-Abfragen: gleiche Geometrie →
     /// Datei LESEN statt TAP. Null schaltet den Cache aus (in user-data –
@@ -129,7 +128,7 @@ public sealed class HipparcosClient
         // Column lookup is case-insensitive and returns −1 when a name is missing.
         int Col(string name) => cols.FindIndex(c => c.Equals(name, StringComparison.OrdinalIgnoreCase));
         int iHip = Col("hipno"), iRa = Col("ra"), iDec = Col("dec");
-        int iPar = Col("parallax"), iPar_ = Col("e_parallax");
+        int iPar = Col("parallax"), iParErr = Col("e_parallax");
         int iPmra = Col("pmra"), iPmde = Col("pmde");
         int iMag = Col("hpmag"), iVmag = Col("vmag");
         int iSp = Col("sptype");
@@ -149,26 +148,26 @@ public sealed class HipparcosClient
             if (f.Count < cols.Count) continue;
             // Falls back to vmag when hpmag is empty or unparsable; a row without ra, dec or any
             // magnitude is dropped.
-            var ra = D(iRa); var de = D(iDec); var mag = D(iMag) ?? D(iVmag);
-            if (ra is null || de is null || mag is null) continue;
+            var ra = D(iRa); var dec = D(iDec); var mag = D(iMag) ?? D(iVmag);
+            if (ra is null || dec is null || mag is null) continue;
             // Parallax is multiplied by DegToMas, so the catalogue value is read as degrees and
             // becomes mas; 1000/mas then gives parsecs, e.g. 10 mas → 100 pc.
             var par = D(iPar) is { } pv ? pv * DegToMas : (double?)null;
-            var epar = D(iPar_) is { } pe ? pe * DegToMas : (double?)null;
+            var epar = D(iParErr) is { } pe ? pe * DegToMas : (double?)null;
             // Parallaxe nur bei verlässlicher Messung übernehmen (π > 0 und
             // π/σ_π ≥ 3 bzw. ohne Fehlerangabe), dann als 1000/π.
             double? dist = par is { } pp && pp > 0 && (epar is not { } ep || pp / ep >= 3)
                 ? 1000.0 / pp : null;
             // Hipparcos kennt keine Radialgeschwindigkeit.
-            var w = ColorFromSpectralType(iSp >= 0 ? f[iSp] : null);
-            // Stored magnitude is hpmag shifted by a colour term: with no colour, w falls back to
+            var bpRp = ColorFromSpectralType(iSp >= 0 ? f[iSp] : null);
+            // Stored magnitude is hpmag shifted by a colour term: with no colour, bpRp falls back to
             // 0.8, so hpmag 5.00 becomes 5.00 − 0.05 − 0.16 = 4.79.
-            var chi = mag.Value - 0.05 - 0.2 * (w ?? 0.8);
+            var gMag = mag.Value - 0.05 - 0.2 * (bpRp ?? 0.8);
             list.Add(new GaiaStar(
-                SourceId: 0, Ra: ra.Value, Dec: de.Value,
-                PmRa: D(iPmra) is { } a ? a * DegToMas : (double?)null,
-                PmDec: D(iPmde) is { } b ? b * DegToMas : (double?)null,
-                GMag: chi, BpRp: w, DistGeo: dist,
+                SourceId: 0, Ra: ra.Value, Dec: dec.Value,
+                PmRa: D(iPmra) is { } pmRa ? pmRa * DegToMas : (double?)null,
+                PmDec: D(iPmde) is { } pmDec ? pmDec * DegToMas : (double?)null,
+                GMag: gMag, BpRp: bpRp, DistGeo: dist,
                 DistGeoLo: null, DistGeoHi: null, DistPhotoGeo: null)
             { Epoch = HipparcosEpoch, Catalog = "Hipparcos", HipId = iHip >= 0
                     && int.TryParse(f[iHip], out var hip) ? hip : null });

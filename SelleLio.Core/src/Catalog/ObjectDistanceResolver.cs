@@ -170,20 +170,20 @@ public static class ObjectDistanceResolver
             if (toPc == 0)
                 continue;
             string bibcode = bibCol >= 0 && bibCol < f.Count ? f[bibCol] : "";
-            if (!objects.TryGetValue(f[oidCol], out var measure))
-                objects[f[oidCol]] = measure = [];
+            if (!objects.TryGetValue(f[oidCol], out var measurements))
+                objects[f[oidCol]] = measurements = [];
             // The key is built from the raw value, unit and bibcode, so a paper listed twice (for
             // instance via two matching identifiers) adds one measurement, while equal values from
             // different papers still count separately.
-            measure[$"{dist.ToString(CultureInfo.InvariantCulture)}|{f[unitCol].Trim()}|{bibcode}"] = dist * toPc;
+            measurements[$"{dist.ToString(CultureInfo.InvariantCulture)}|{f[unitCol].Trim()}|{bibcode}"] = dist * toPc;
         }
         if (objects.Count == 0)
             return null;
 
         // The object with the most measurements wins; its distance is the median of those values
         // (geometric mean of the two middle values for an even count).
-        var byMeasurements = objects.Values.MaxBy(m => m.Count)!;
-        var ordered = byMeasurements.Values.OrderBy(v => v).ToList();
+        var mostMeasured = objects.Values.MaxBy(m => m.Count)!;
+        var ordered = mostMeasured.Values.OrderBy(v => v).ToList();
         int n = ordered.Count;
         // Even count takes the geometric mean of the two middle values, which suits estimates that
         // scatter by a factor: 800 and 1250 pc give 1000 pc, where the arithmetic mean would give

@@ -114,7 +114,7 @@ public static partial class ObjectResolver
         return raDeg is >= 0 and < 360 && decDeg is >= -90 and <= 90;
     }
 
-    /// <summary>RA/Dec from FITS/MAXIM XISF header (sexagesimal h / °).</summary>
+    /// <summary>RA/Dec from the FITS header (sexagesimal h / °).</summary>
     public static bool TryParseHeaderCoordinates(string ra, string dec, out double raDeg, out double decDeg)
     {
         raDeg = decDeg = 0;

@@ -95,9 +95,9 @@ public static class VideoExporter
 
     private static void Put16(byte[] frame, int o, double v)
     {
-        int w = (int)Math.Round(Math.Clamp(v, 0, 1) * 65535);
-        frame[o] = (byte)w;
-        frame[o + 1] = (byte)(w >> 8);
+        int sample = (int)Math.Round(Math.Clamp(v, 0, 1) * 65535);
+        frame[o] = (byte)sample;
+        frame[o + 1] = (byte)(sample >> 8);
     }
 
     private static byte To8(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);

@@ -1,24 +1,24 @@
 namespace SelleLio.Core.Overlay;
 
-/// <summary>별의 거리(pc)를 로그 눈금의 색으로 매핑한다. 가까울수록 빨강, 멀수록 보라.</summary>
+/// <summary>Maps a star's distance (pc) to a colour on a log scale: red for near, violet for far.</summary>
 public sealed class DistanceColorMap
 {
-    /// <summary>t=0에 해당하는 거리(pc).</summary>
+    /// <summary>Distance (pc) at t=0.</summary>
     public double NearPc { get; init; } = 30;
 
-    /// <summary>t=1에 해당하는 거리(pc).</summary>
+    /// <summary>Distance (pc) at t=1.</summary>
     public double FarPc { get; init; } = 10_000;
 
-    /// <summary>거리를 로그 눈금의 t∈[0,1]로 정규화.</summary>
+    /// <summary>Normalises a distance to t∈[0,1] on the log scale.</summary>
     public double Normalize(double distancePc) =>
         Math.Clamp((Math.Log10(Math.Max(distancePc, 0.001)) - Math.Log10(NearPc)) /
                    (Math.Log10(FarPc) - Math.Log10(NearPc)), 0, 1);
 
-    /// <summary>거리의 색. <c>null</c>이면 회색.</summary>
+    /// <summary>Colour of a distance; grey for <c>null</c>.</summary>
     public (byte r, byte g, byte b) ColorFor(double? distancePc) =>
         distancePc is null ? ((byte)160, (byte)160, (byte)160) : ColorAt(Normalize(distancePc.Value));
 
-    /// <summary>정규화 값의 색(0=빨강, 1=보라), 구간별 선형 보간.</summary>
+    /// <summary>Colour of a normalised value (0=red, 1=violet), linear between the stops.</summary>
     public static (byte r, byte g, byte b) ColorAt(double t)
     {
         // The loop finds the first stop whose t is at or above the input and interpolates from the
@@ -37,7 +37,7 @@ public sealed class DistanceColorMap
         return (last.r, last.g, last.b);
     }
 
-    /// <summary>정규화 t에 해당하는 거리(pc) — <see cref="Normalize"/>의 역.</summary>
+    /// <summary>Distance (pc) at a normalised t, the inverse of <see cref="Normalize"/>.</summary>
     public double DistanceAt(double t) =>
         Math.Pow(10, Math.Log10(NearPc) + t * (Math.Log10(FarPc) - Math.Log10(NearPc)));
 

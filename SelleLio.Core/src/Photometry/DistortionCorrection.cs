@@ -122,8 +122,6 @@ public sealed class DistortionCorrection
         return s;
     }
 
-    private static double Sq(double v) => v * v;
-
     /// <summary>Least squares via normal equations with partial pivoting.</summary>
     private static double[]? Solve(List<(double[] T, double Y)> rows)
     {

@@ -41,8 +41,8 @@ public static class PhotometryCache
         var stem = Path.GetFileNameWithoutExtension(imagePath);
         // Unrotated images keep the plain name; a rotation of 1 yields ".rot90", so each rotation
         // gets its own file.
-        var name = rotationQuarterTurns == 0 ? "" : $".rot{rotationQuarterTurns * 90}";
-        return Path.Combine(Path.GetDirectoryName(imagePath)!, stem + name + ".photometry.json.gz");
+        var rotationSuffix = rotationQuarterTurns == 0 ? "" : $".rot{rotationQuarterTurns * 90}";
+        return Path.Combine(Path.GetDirectoryName(imagePath)!, stem + rotationSuffix + ".photometry.json.gz");
     }
 
     public static PhotometryCacheKey KeyFor(AstroImage original, AstroImage? starless,

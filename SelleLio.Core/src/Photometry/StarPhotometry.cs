@@ -5,13 +5,14 @@ using SelleLio.Core.Overlay;
 namespace SelleLio.Core.Photometry;
 
 /// <summary>
-/// 항성 측광. <c>original − starless</c>를 <b>항성 레이어</b>로 두고, 투영된 카탈로그 별마다
-/// 중심을 정련한 뒤 배경차감 개구측광을 한다. 왜곡을 보정해 재측정하고, Gaia G 등급으로
-/// 등급 보정식과(컬러일 때) BP−RP 색 보정식을 적합해 포화·저SNR 별의 광도를 예측값으로 채운다.
+/// Star photometry. <c>original − starless</c> is the <b>star layer</b>; for each projected catalogue star the
+/// centroid is refined, then background-subtracted aperture photometry is done. Distortion is corrected and the
+/// stars re-measured; from Gaia G a magnitude calibration and (in colour) a BP−RP colour calibration are fitted,
+/// and saturated or low-SNR stars get their predicted brightness.
 /// </summary>
 public static class StarPhotometry
 {
-    /// <param name="starless">null이면 원본 자체를 항성 레이어로 쓴다.</param>
+    /// <param name="starless">When null, the original itself is the star layer.</param>
     public static PhotometryResult Measure(
         AstroImage original, AstroImage? starless, IReadOnlyList<OverlayStar> stars,
         PhotometryOptions? options = null, IProgress<string>? log = null)
@@ -23,7 +24,7 @@ public static class StarPhotometry
         var ctx = new Context(original, starless);
         var satLevel = options.SaturationFraction * ctx.MaxOriginal;
 
-        // 1) 밝은 별들로 예비 FWHM을 구해 개구 반경을 정한다.
+        // 1) A preliminary FWHM from the bright stars sets the aperture radius.
         var fwhm = EstimateFwhm(ctx, stars, satLevel);
         // For example, FWHM 3 gives rAp 4.5. The lower bound of 2 keeps very sharp stars from
         // getting a tiny aperture.
@@ -31,22 +32,22 @@ public static class StarPhotometry
         log?.Report(Loc.FormatInvariant("strLogPhotFwhm",
             fwhm, rAp, satLevel, starless is not null ? Loc.Get("strLogPhotOnStarLayer") : Loc.Get("strLogPhotOnOriginal")));
 
-        // 2) 별마다 중심 정련 + 개구측광
+        // 2) Per star: centroid refinement + aperture photometry
         var raw = new StarMeasurement[stars.Count];
         // Each iteration writes only its own slot of `raw` and only reads the images, so the loop
         // needs no locking.
         Parallel.For(0, stars.Count, i => raw[i] = MeasureOne(ctx, stars[i], rAp, fwhm, satLevel));
 
-        // 3) 왜곡 보정 — 측정 중심과 투영 위치의 차이로 왜곡을 적합해 위치를 고치고 재측정(상한 3회).
-        var stars2 = stars.ToList();
+        // 3) Distortion correction: fit the offsets of measured centroids from projected positions, move the stars and re-measure (at most 3 passes).
+        var correctedStars = stars.ToList();
         List<StarMeasurement> good;
         MagnitudeCalibration? calMag;
         ColorCalibration? calCol;
         for (var pass = 0; pass < 3; pass++)
         {
-            // The lambda on line 54 runs lazily inside ToList, and `stars2` is reassigned there.
+            // The Fit input's lambda below runs lazily inside ToList, and `correctedStars` is reassigned there.
             // Copying the list into a local keeps the lambda reading this pass's positions.
-            var snapshot = stars2;
+            var snapshot = correctedStars;
             // Only unsaturated stars with SNR ≥ 30 whose centroid actually moved feed the
             // distortion fit. Each sample is the catalogue position plus its measured offset.
             var correction = DistortionCorrection.Fit(raw.Zip(snapshot)
@@ -55,23 +56,23 @@ public static class StarPhotometry
                 .ToList(), original.Width, original.Height);
             if (correction is null) break;
             log?.Report(Loc.FormatInvariant("strLogPhotDistortion", pass + 1, correction.Count, correction.RmsBefore, correction.RmsAfter));
-            stars2 = snapshot.Select(s =>
+            correctedStars = snapshot.Select(s =>
             {
                 var (dx, dy) = correction.Offset(s.X, s.Y);
                 return s with { X = s.X + dx, Y = s.Y + dy };
             }).ToList();
             // The same capture rule applies to the parallel lambda. `next` is fixed for this pass,
-            // while `stars2` keeps changing between passes.
-            var next = stars2;
+            // while `correctedStars` keeps changing between passes.
+            var next = correctedStars;
             // `next` has the same count as `stars` because Select maps one star to one star, so
             // indexing by `stars.Count` stays in range.
             Parallel.For(0, stars.Count, i => raw[i] = MeasureOne(ctx, next[i], rAp, fwhm, satLevel));
             // The exit is tested after remeasuring, so the corrected positions are always used
             // even on the last pass.
-            if (correction.RmsBefore < 0.5) break;   // 보정 전 RMS가 0.5픽셀 미만이면 수렴
+            if (correction.RmsBefore < 0.5) break;   // converged when the RMS before correction is below 0.5 px
         }
 
-        // 4) 등급 보정식 적합
+        // 4) Magnitude calibration fit
         good = raw.Where(m => !m.Saturated && m.Snr >= options.CalibrationSnr && m.MeasuredLum > 0
                               && m.Shift < 1.5 && !m.Star.IsSupplement).ToList();
         calMag = FitMagnitude(good);
@@ -84,10 +85,10 @@ public static class StarPhotometry
         else
             log?.Report(Loc.Get("strLogPhotNoCalibration"));
 
-        // 5) 색 보정식 적합(컬러일 때만)
+        // 5) Colour calibration fit (colour images only)
         calCol = original.Channels == 3 ? FitColors(good) : null;
 
-        // 6) 최종 채움 — 측정 성공/포화·저SNR 대체 모두.
+        // 6) Final fill: measured values, and replacements for saturated or low-SNR stars.
         var measurements = new StarMeasurement[raw.Length];
         for (var n = 0; n < raw.Length; n++)
         {
@@ -96,10 +97,10 @@ public static class StarPhotometry
             // Without a magnitude calibration there is nothing to predict from. Every star then
             // keeps its measured flux, saturated or not.
             var measured = calMag is null || (!m.Saturated && m.Snr >= options.UseMeasuredSnr && m.MeasuredLum > 0);
-            // 예측보다 6배 넘게 밝으면서 1픽셀 넘게 이동한 측정은 이웃 별 혼입으로 보고 예측값을 쓴다.
-            var good2 = measured && calMag is not null && m.MeasuredLum > predictedLum * 6 && m.Shift > 1.0;
+            // A measurement over 6× brighter than predicted that moved over 1 px is taken as blended with a neighbour; the prediction is used.
+            var blended = measured && calMag is not null && m.MeasuredLum > predictedLum * 6 && m.Shift > 1.0;
             double[] flux;
-            if (measured && !good2)
+            if (measured && !blended)
                 flux = m.MeasuredFlux.Select(v => Math.Max(0d, v)).ToArray();
             else
             {
@@ -110,13 +111,13 @@ public static class StarPhotometry
             }
             // `Predicted` marks every star whose flux came from the calibration rather than the
             // aperture.
-            measurements[n] = m with { PredictedLum = predictedLum, Flux = flux, Predicted = !measured || good2 };
+            measurements[n] = m with { PredictedLum = predictedLum, Flux = flux, Predicted = !measured || blended };
         }
 
         return new PhotometryResult(measurements, fwhm, rAp, calMag, calCol, starless is not null);
     }
 
-    /// <summary>관측색 비율(SNR ≥ 10, 각 채널 &gt;0)을 먼저 쓰고, 없으면 BP−RP로 비율을 예측.</summary>
+    /// <summary>The observed colour ratios (SNR ≥ 10, every channel &gt;0) first, else the ratios predicted from BP−RP.</summary>
     private static double[] ColorRatios(StarMeasurement m, ColorCalibration? colors, int channels)
     {
         if (channels == 1) return [1];
@@ -130,7 +131,7 @@ public static class StarPhotometry
         return colors?.Ratios(m.Star.BpRp, channels) ?? [1, 1, 1];
     }
 
-    /// <summary>별 하나의 중심 정련 + 배경차감 개구측광.</summary>
+    /// <summary>Centroid refinement + background-subtracted aperture photometry of one star.</summary>
     private static StarMeasurement MeasureOne(Context ctx, OverlayStar os, double rAp, double fwhm, double satLevel)
     {
         const double annGap = 2.0, annWidth = 4.0;
@@ -148,20 +149,20 @@ public static class StarPhotometry
             if (!Centroid(ctx, cx, cy, rCen, thr, out var nx, out var ny)) break;
             // The shift limit is checked against the catalogue position, not the previous iterate,
             // so small steps cannot drift far in total.
-            if (Hypot(nx - os.X, ny - os.Y) > maxShift) break;   // 다른 별로 끌려감
+            if (Hypot(nx - os.X, ny - os.Y) > maxShift) break;   // pulled towards another star
             var moved = Hypot(nx - cx, ny - cy);
             cx = nx; cy = ny;
             if (moved < 0.05) break;
         }
 
-        // 채널별 배경차감 후의 개구 픽셀합
+        // per-channel aperture pixel sum after background subtraction
         var ch = ctx.Channels;
         var bgMed = new double[ch];
         var varSum = 0d;
         for (var c = 0; c < ch; c++)
         {
             bgMed[c] = BackgroundChannel(ctx, c, cx, cy, rIn, rOut, out var s);
-            varSum += s * s;   // 채널별 분산 합
+            varSum += s * s;   // per-channel variance sum
         }
         // The channel variances are averaged and then square-rooted, giving the RMS background
         // sigma per channel.
@@ -175,7 +176,7 @@ public static class StarPhotometry
         ForPixels(ctx, cx, cy, rAp, (i, px, py, r2) =>
         {
             npix++;
-            var w = 0d;   // 채널 평균 광도(가중치)
+            var w = 0d;   // channel-mean brightness (weight)
             for (var c = 0; c < ch; c++)
             {
                 var v = ctx.Star(c, i) - bgMed[c];
@@ -186,11 +187,11 @@ public static class StarPhotometry
             w /= ch;
             // Only positive pixels are weighted, so negative background residue cannot shrink or
             // invert the moment.
-            if (w > 0) { sumW += w; sumR2 += w * r2; }   // 광도 가중 반경² 합
+            if (w > 0) { sumW += w; sumR2 += w * r2; }   // brightness-weighted sum of radius²
         });
         var totalFlux = flux.Average();
         // Averaging ch channels with independent noise shrinks sigma by √ch.
-        var noise = bgSigma / Math.Sqrt(ch);                 // 채널 평균의 잡음
+        var noise = bgSigma / Math.Sqrt(ch);                 // noise of the channel mean
         // Summed noise grows with √npix. Using max(1, …) keeps sigma nonzero when the aperture
         // falls entirely off the image.
         var sigmaN = noise * Math.Sqrt(Math.Max(1, npix));
@@ -202,13 +203,13 @@ public static class StarPhotometry
             MeasuredFlux = flux,
             Noise = noise,
             Snr = sigmaN > 0 ? totalFlux / sigmaN : 0,
-            Fwhm = sumW > 0 ? 2.3548 * Math.Sqrt(sumR2 / (2 * sumW)) : 0,   // 2차 광도모멘트 → 등가 FWHM
+            Fwhm = sumW > 0 ? 2.3548 * Math.Sqrt(sumR2 / (2 * sumW)) : 0,   // second brightness moment → equivalent FWHM
             Peak = peak,
             Saturated = peak >= satLevel,
         };
     }
 
-    /// <summary><paramref name="thr"/>를 넘는 항성 레이어 광도로 가중한 중심. 넘는 픽셀이 없으면 false.</summary>
+    /// <summary>Centroid weighted by the star-layer brightness above <paramref name="thr"/>; false when no pixel is above it.</summary>
     private static bool Centroid(Context ctx, double cx, double cy, double r, double thr, out double x, out double y)
     {
         var sw = 0d; var sx = 0d; var sy = 0d;
@@ -228,7 +229,7 @@ public static class StarPhotometry
         return true;
     }
 
-    /// <summary>개구 바깥 고리의 항성 레이어 광도 중앙값과 MAD 시그마(강건).</summary>
+    /// <summary>Median and MAD sigma (robust) of the star-layer brightness in the ring outside the aperture.</summary>
     private static double Background(Context ctx, double cx, double cy, double rIn, double rOut, out double sigma)
     {
         var vals = new List<float>();
@@ -254,7 +255,7 @@ public static class StarPhotometry
         var devs = vals.Select(v => Math.Abs(v - med)).OrderBy(v => v).ToList();
         // The factor 1.4826 turns a MAD into a Gaussian sigma. For example, MAD 2 gives sigma ≈
         // 2.97.
-        sigma = devs[devs.Count / 2] * 1.4826;   // MAD → 표준편차 환산
+        sigma = devs[devs.Count / 2] * 1.4826;   // MAD → standard deviation
         return med;
     }
 
@@ -287,37 +288,37 @@ public static class StarPhotometry
         ForPixels(ctx, cx, cy, rOut, (i, _, _, d2) => { if (d2 >= ri2) action(i); });
     }
 
-    /// <summary>밝은 별(등급순 상위 3000개 중 조건을 통과한 최대 150개)의 FWHM 중앙값.</summary>
+    /// <summary>Median FWHM of bright stars (at most 150 that pass, from the 3000 brightest by magnitude).</summary>
     private static double EstimateFwhm(Context ctx, IReadOnlyList<OverlayStar> stars, double satLevel)
     {
         // Stars are tried from brightest to faintest, and at most 3000 preliminary measurements
         // are made.
         var bright = stars.OrderBy(s => s.Star.GMag).Take(3000).ToList();
-        var fs = new List<double>();
+        var fwhms = new List<double>();
         foreach (var os in bright)
         {
-            if (fs.Count >= 150) break;
-            var m = MeasureOne(ctx, os, 6, 3, satLevel);   // 고정 개구(반경 6, 가정 FWHM 3)로 예비 측정
+            if (fwhms.Count >= 150) break;
+            var m = MeasureOne(ctx, os, 6, 3, satLevel);   // preliminary measurement with a fixed aperture (radius 6, assumed FWHM 3)
             if (m.Saturated || m.Snr < 30 || m.Shift > 2 || m.Fwhm <= 0.8) continue;
-            fs.Add(m.Fwhm);
+            fwhms.Add(m.Fwhm);
         }
         // Fewer than five usable stars fall back to FWHM 3. Otherwise the median is clamped to
         // 1.2–15 pixels.
-        if (fs.Count < 5) return 3.0;   // 표본이 모자라면 기본값
-        fs.Sort();
-        return Math.Clamp(fs[fs.Count / 2], 1.2, 15);
+        if (fwhms.Count < 5) return 3.0;   // default when the sample is too small
+        fwhms.Sort();
+        return Math.Clamp(fwhms[fwhms.Count / 2], 1.2, 15);
     }
 
-    /// <summary>−2.5·log(광도) = a·G + b 를 시그마 클리핑(최대 5회)으로 적합. 기울기가 비정상이면 직전 값을 유지.</summary>
+    /// <summary>Fits −2.5·log(brightness) = a·G + b with sigma clipping (at most 5 passes); an implausible slope keeps the previous values.</summary>
     private static MagnitudeCalibration? FitMagnitude(List<StarMeasurement> good)
     {
-        // At least eight stars are required both before the fit and during clipping (line 285).
+        // At least eight stars are required both before the fit and during clipping.
         if (good.Count < 8) return null;
         var pts = good.Select(m => (x: m.Star.GMag, y: -2.5 * Math.Log10(m.MeasuredLum))).ToList();
         var slope = 1.0;
         // The starting zero point is the median of y − G under an assumed slope of 1. It stays in
         // use if every fit slope is rejected.
-        var b = pts.Select(p => p.y - p.x).OrderBy(v => v).ElementAt(pts.Count / 2);   // 기울기 1 가정의 초기 영점
+        var b = pts.Select(p => p.y - p.x).OrderBy(v => v).ElementAt(pts.Count / 2);   // starting zero point under an assumed slope of 1
 
         var kept = pts;
         var scatter = 0d;
@@ -340,18 +341,18 @@ public static class StarPhotometry
         return new MagnitudeCalibration(slope, b, scatter, kept.Count);
     }
 
-    /// <summary>색 보정: log(F_0/F_1), log(F_2/F_1)를 BP−RP에 대해 1차 적합.</summary>
+    /// <summary>Colour calibration: linear fits of log(F_0/F_1) and log(F_2/F_1) against BP−RP.</summary>
     private static ColorCalibration? FitColors(List<StarMeasurement> good)
     {
         var cand = good.Where(m => m.Star.BpRp is not null && m.MeasuredFlux.Length == 3
                                    && m.MeasuredFlux.All(v => v > 0)).ToList();
         if (cand.Count < 8) return null;
         // Channel 1 is the reference, so the ratios are log(F0/F1) and log(F2/F1).
-        var bb = cand.Select(m => (x: m.Star.BpRp!.Value, y: Math.Log10(m.MeasuredFlux[0] / m.MeasuredFlux[1]))).ToList();
-        var rr = cand.Select(m => (x: m.Star.BpRp!.Value, y: Math.Log10(m.MeasuredFlux[2] / m.MeasuredFlux[1]))).ToList();
-        LinearFit(bb, out var slopeB, out var interceptB);
-        LinearFit(rr, out var slopeR, out var interceptR);
-        return new ColorCalibration(interceptB, slopeB, interceptR, slopeR, cand.Count);
+        var rg = cand.Select(m => (x: m.Star.BpRp!.Value, y: Math.Log10(m.MeasuredFlux[0] / m.MeasuredFlux[1]))).ToList();
+        var bg = cand.Select(m => (x: m.Star.BpRp!.Value, y: Math.Log10(m.MeasuredFlux[2] / m.MeasuredFlux[1]))).ToList();
+        LinearFit(rg, out var slopeRg, out var interceptRg);
+        LinearFit(bg, out var slopeBg, out var interceptBg);
+        return new ColorCalibration(interceptRg, slopeRg, interceptBg, slopeBg, cand.Count);
     }
 
     private static void LinearFit(IReadOnlyList<(double x, double y)> pts, out double slope, out double intercept)
@@ -362,14 +363,14 @@ public static class StarPhotometry
         var den = n * sxx - sx * sx;
         // den/n² is the variance of x. Below 1e-4 (sd 0.01) the slope is set to 0 and y is taken
         // as its mean.
-        if (den / (n * n) < 1e-4) { slope = 0; intercept = sy / n; return; }   // x 분산이 너무 작으면 평균값
+        if (den / (n * n) < 1e-4) { slope = 0; intercept = sy / n; return; }   // the mean when the x variance is too small
         slope = (n * sxy - sx * sy) / den;
         intercept = (sy - slope * sx) / n;
     }
 
     private static double Hypot(double x, double y) => Math.Sqrt(x * x + y * y);
 
-    /// <summary>원본과 별 없는 영상에서 항성 레이어 픽셀을 읽는다.</summary>
+    /// <summary>Reads star-layer pixels from the original and the starless image.</summary>
     private sealed class Context
     {
         private readonly AstroImage _orig;

@@ -12,7 +12,7 @@ public readonly record struct CameraState(
         double depth = scene.BackgroundDepth;
         // Travel is clamped below 1 so the remaining depth below is never zero before it is
         // divided by.
-        double eye = Math.Clamp(Travel, 0, 0.99) * depth;
+        double eye = Math.Clamp(Travel, 0, CameraPath.MaxTravel) * depth;
         double seX = TargetX - scene.CenterX, seY = TargetY - scene.CenterY;
         // Offsets are fractions of the image width, scaled here to scene units at background
         // depth.

@@ -18,13 +18,13 @@ public static class FlightOverlayText
     public static List<OverlayLine> Lines(FlightSample s, FlightOverlayOptions o, string? targetName)
     {
         List<OverlayLine> lines = [];
-        string u = o.Unit == OverlayDistanceUnit.Parsec ? "pc" : LightYear;
+        string unitLabel = o.Unit == OverlayDistanceUnit.Parsec ? "pc" : LightYear;
         // Width templates use wide digits so label columns do not jitter as values change.
-        string speedTemplate = "88.888 " + u + "/s";
+        string speedTemplate = "88.888 " + unitLabel + "/s";
         if (o.ShowSpeedC) lines.Add(new(Loc.Get(S.strOvlSpeed), SpeedC(s.SpeedPcPerSecond), "8,8 · 10⁸⁸ c"));
         // When the c readout is also shown, this line drops its label and reads as a continuation
         // of the speed line.
-        if (o.ShowSpeedPerSecond) lines.Add(new(o.ShowSpeedC ? "" : Loc.Get(S.strOvlSpeed), Number(ToUnit(s.SpeedPcPerSecond, o.Unit)) + " " + u + "/s", speedTemplate));
+        if (o.ShowSpeedPerSecond) lines.Add(new(o.ShowSpeedC ? "" : Loc.Get(S.strOvlSpeed), Number(ToUnit(s.SpeedPcPerSecond, o.Unit)) + " " + unitLabel + "/s", speedTemplate));
         if (o.ShowTraveled) lines.Add(new(Loc.Get(S.strOvlTraveled), Distance(s.TraveledPc, o.Unit), speedTemplate.Replace("/s", "", StringComparison.Ordinal)));
         if (o.ShowToTarget) lines.Add(new(string.IsNullOrWhiteSpace(targetName) ? Loc.Get(S.strOvlToTarget) : Loc.Format(S.strOvlToNamed, targetName.Trim()), Distance(s.ToTargetPc, o.Unit), speedTemplate.Replace("/s", "", StringComparison.Ordinal)));
         if (o.ShowFromEarth) lines.Add(new(Loc.Get(S.strOvlFromEarth), Distance(s.FromEarthPc, o.Unit), speedTemplate.Replace("/s", "", StringComparison.Ordinal)));

@@ -1,7 +1,7 @@
 namespace SelleLio.Core.Scene;
 
 /// <summary>
-/// 视图到图像的仿射映射。<c>屏 = 图 * Scale + Offset</c>。
+/// Affine mapping from the image to the view: <c>screen = image * Scale + Offset</c>.
 /// </summary>
 public readonly record struct Viewport(
     int Width,
@@ -11,7 +11,7 @@ public readonly record struct Viewport(
     double OffsetX,
     double OffsetY)
 {
-    /// <summary>按缩放倍数（均匀缩放）构造视口。</summary>
+    /// <summary>Viewport for a scale factor (uniform scaling).</summary>
     public static Viewport ForScale(int imageWidth, int imageHeight, double scale)
     {
         int w = Math.Max(1, (int)Math.Round(imageWidth * scale));
@@ -22,7 +22,7 @@ public readonly record struct Viewport(
         return new Viewport(w, h, (double)w / imageWidth, (double)h / imageHeight, 0, 0);
     }
 
-    /// <summary>按充满（Fill，以大者为准）或完整显示（以小者为准）铺开指定视口。</summary>
+    /// <summary>Lays the image into the given viewport, filling it (Fill, the larger ratio) or shown whole (the smaller).</summary>
     public static Viewport ForFrame(int imageWidth, int imageHeight, int width, int height, FrameFit fit)
     {
         double sx = (double)width / imageWidth;
@@ -37,5 +37,5 @@ public readonly record struct Viewport(
     }
 }
 
-/// <summary>一帧渲染结果：若干颜色平面。</summary>
+/// <summary>One rendered frame: its colour planes.</summary>
 public sealed record RenderResult(int Width, int Height, float[][] Planes, int VisibleStars);

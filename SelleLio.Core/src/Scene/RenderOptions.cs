@@ -2,54 +2,54 @@ using SelleLio.Core.Imaging;
 
 namespace SelleLio.Core.Scene;
 
-/// <summary>渲染参数。</summary>
+/// <summary>Render parameters.</summary>
 public sealed record RenderOptions
 {
-    /// <summary>点扩散函数类型。</summary>
+    /// <summary>Point spread function of a star.</summary>
     public PsfKind Psf { get; init; } = PsfKind.Moffat;
 
-    /// <summary>Moffat 幂律指数。</summary>
+    /// <summary>Moffat power-law exponent.</summary>
     public double MoffatBeta { get; init; } = 2.5;
 
-    /// <summary>星点 FWHM（图像像素）。</summary>
+    /// <summary>Star FWHM (image pixels).</summary>
     public double FwhmPx { get; init; } = MathConstants.DefaultStarFwhmPx;
 
-    /// <summary>输出像素尺度。</summary>
+    /// <summary>FWHM of an output pixel, added to the star's in quadrature.</summary>
     public double PixelFwhmOut { get; init; } = 1.0;
 
-    /// <summary>星晕（halo）的衰减指数。</summary>
+    /// <summary>Exponent by which stars brighter than the reference flux widen (halo).</summary>
     public double HaloExponent { get; init; } = 0.2;
 
-    /// <summary>星点亮度阈值。</summary>
+    /// <summary>Brightness level at which a star's splat is cut off.</summary>
     public double Threshold { get; init; } = MathConstants.DefaultThreshold;
 
-    /// <summary>最大逼近值。</summary>
+    /// <summary>Largest magnification at which a star is still drawn.</summary>
     public double MaxApproach { get; init; } = MathConstants.DefaultMaxApproach;
 
-    /// <summary>呈现背景。</summary>
+    /// <summary>Draw the background.</summary>
     public bool DrawBackground { get; init; } = true;
 
-    /// <summary>呈现恒星。</summary>
+    /// <summary>Draw the stars.</summary>
     public bool DrawStars { get; init; } = true;
 
-    /// <summary>是否启用三线性插值。</summary>
+    /// <summary>Trilinear interpolation of the background pyramid.</summary>
     public bool Trilinear { get; init; } = true;
 
-    /// <summary>是否覆盖滚转。</summary>
+    /// <summary>Zoom in so a rolled frame stays covered by the image.</summary>
     public bool CoverRoll { get; init; } = true;
 
-    /// <summary>背景色调。</summary>
+    /// <summary>Background tone.</summary>
     public BackgroundTone BackgroundTone { get; init; } = BackgroundTone.White;
 
-    /// <summary>星点颜色来源。</summary>
+    /// <summary>Source of the star colours.</summary>
     public StarColorSource StarColorSource { get; init; } = StarColorSource.Gaia;
 
-    /// <summary>星点颜色饱和度系数。</summary>
+    /// <summary>Star colour saturation factor.</summary>
     public double StarSaturation { get; init; } = MathConstants.DefaultStarSaturation;
 
-    /// <summary>星点大小缩放系数。</summary>
+    /// <summary>Star size factor.</summary>
     public double StarSizeScale { get; init; } = MathConstants.DefaultStarSizeScale;
 
-    /// <summary>星点亮度缩放系数。</summary>
+    /// <summary>Star brightness factor.</summary>
     public double StarBrightness { get; init; } = MathConstants.DefaultStarBrightness;
 }

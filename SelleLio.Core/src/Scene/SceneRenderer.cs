@@ -49,16 +49,16 @@ public static class SceneRenderer
         double amp = scene.BackgroundMagnification(cam);
         double cx = vp.Width / 2.0, cy = vp.Height / 2.0;
         // frame half-extents at Zoom = 1
-        double width = scene.Width * vp.ScaleX / 2.0 * amp;
-        double height = scene.Height * vp.ScaleY / 2.0 * amp;
+        double halfWidth = scene.Width * vp.ScaleX / 2.0 * amp;
+        double halfHeight = scene.Height * vp.ScaleY / 2.0 * amp;
         double c = Math.Abs(Math.Cos(cam.Roll)), s = Math.Abs(Math.Sin(cam.Roll));
         // Each term is a half-extent of the rotated frame projected onto a scene axis, divided by
-        // the half-extent the data gives at zoom 1. For a square frame with cx = cy = width =
-        // height at a 45° roll, c = s ≈ 0.707, so kFrame ≈ 1.414.
-        double kFrame = Math.Max((cx * c + cy * s) / width, (cx * s + cy * c) / height);
+        // the half-extent the data gives at zoom 1. For a square frame with cx = cy = halfWidth =
+        // halfHeight at a 45° roll, c = s ≈ 0.707, so kFrame ≈ 1.414.
+        double kFrame = Math.Max((cx * c + cy * s) / halfWidth, (cx * s + cy * c) / halfHeight);
         // The coverage the unrolled frame already needs, never below 1, so the roll only adds the
         // extra ratio. In the 45° square example this is 1, giving a zoom factor of about 1.414.
-        double kTexture = Math.Max(1.0, Math.Max(cx / width, cy / height));
+        double kTexture = Math.Max(1.0, Math.Max(cx / halfWidth, cy / halfHeight));
         double factor = kFrame / kTexture;
         // A factor at or below 1 would zoom out, so the camera is returned unchanged.
         if (factor <= 1) return cam;
@@ -107,7 +107,7 @@ public static class SceneRenderer
         });
     }
 
-    private readonly record struct Splat(double X, double Y, float R, float G, float B, double Width,
+    private readonly record struct Splat(double X, double Y, float R, float G, float B, double Fwhm,
         int X0, int X1, int Y0, int Y1);
 
     private static List<Splat> PrepareStars(StarScene scene, Camera cam, RenderOptions o,
@@ -211,7 +211,7 @@ public static class SceneRenderer
 
     private static void DrawGauss(Splat sp, int y0, int y1, float[][] planes, int outW, int channels)
     {
-        double sigma = sp.Width / 2.3548;
+        double sigma = sp.Fwhm / 2.3548;
         double k = 1.0 / (Math.Sqrt(2.0) * sigma);
         int width = sp.X1 - sp.X0 + 1;
         // Up to 1024 floats (4 KB) go on the stack; wider splats use the heap.
@@ -236,12 +236,12 @@ public static class SceneRenderer
     private static void DrawMoffat(Splat sp, double beta, int y0, int y1, float[][] planes,
         int outW, int channels)
     {
-        double alpha = MoffatAlpha(sp.Width, beta);
+        double alpha = MoffatAlpha(sp.Fwhm, beta);
         double a2 = 1.0 / (alpha * alpha);
         double norm = (beta - 1.0) / (Math.PI * alpha * alpha);
         // stars narrower than 3 output px use 4x4 sub-sampling so the integrated flux stays
         // constant across sub-pixel positions
-        int sub = sp.Width < 3.0 ? 4 : 1;
+        int sub = sp.Fwhm < 3.0 ? 4 : 1;
         double subStep = 1.0 / sub, subOffset = subStep / 2.0;
         int width = sp.X1 - sp.X0 + 1;
         var wx = width <= 1024 ? stackalloc float[width] : new float[width];
@@ -268,7 +268,7 @@ public static class SceneRenderer
         }
     }
 
-    private static void AddRow(float[][] planes, int channels, int row, ReadOnlySpan<float> wx,
+    private static void AddRow(float[][] planes, int channels, int start, ReadOnlySpan<float> wx,
         float wy, Splat sp)
     {
         // Single-plane output takes the mean of the three colour fluxes. Otherwise at least three
@@ -277,7 +277,7 @@ public static class SceneRenderer
         {
             float f = (sp.R + sp.G + sp.B) / 3f * wy;
             var lum = planes[0];
-            for (int u = 0; u < wx.Length; u++) lum[row + u] += f * wx[u];
+            for (int u = 0; u < wx.Length; u++) lum[start + u] += f * wx[u];
             return;
         }
         float r = sp.R * wy, g = sp.G * wy, b = sp.B * wy;
@@ -285,9 +285,9 @@ public static class SceneRenderer
         for (int u = 0; u < wx.Length; u++)
         {
             float wu = wx[u];
-            rr[row + u] += r * wu;
-            gg[row + u] += g * wu;
-            bb[row + u] += b * wu;
+            rr[start + u] += r * wu;
+            gg[start + u] += g * wu;
+            bb[start + u] += b * wu;
         }
     }
 

@@ -18,8 +18,8 @@ public static class StarColors
     public static double TeffFromBpRp(double bpRp)
     {
         double c = Math.Clamp(bpRp, MinBpRp, MaxBpRp);
-        double ib_v = 0.4929 + 0.5092 * c - 0.0353 * c * c;
-        return 5040.0 / ib_v;
+        double theta = 0.4929 + 0.5092 * c - 0.0353 * c * c;
+        return 5040.0 / theta;
     }
 
     /// <summary>Blackbody chromaticity (unit-mean) at the temperature of the given
@@ -92,9 +92,9 @@ public static class StarColors
 
     private static (double R, double G, double B)[] BuildLut()
     {
-        const double kMax = 450.0;
+        const int steps = 450;
         // 450 steps of 0.01 span -0.5 to 4.0, and the +1 includes both ends, giving 451 entries.
-        int n = (int)Math.Round(kMax) + 1;
+        int n = steps + 1;
         var lut = new (double R, double G, double B)[n];
         for (int k = 0; k < n; k++)
             lut[k] = Blackbody(TeffFromBpRp(MinBpRp + k * Step));
@@ -106,24 +106,24 @@ public static class StarColors
     /// then XYZ→sRGB, normalised to unit mean (cf. chromaticity_from_teff in spectrum.cpp).</summary>
     public static (double R, double G, double B) Blackbody(double teff)
     {
-        double r = 0, g = 0, b = 0;
+        double x = 0, y = 0, z = 0;
         for (double nm = 380; nm <= 780; nm += 2)
         {
             double l = nm * 1e-9;
             // This is Planck's law without constant factors, with 0.014387769 m·K as the second
             // radiation constant; the later unit-mean normalisation cancels the scale.
             double j = 1.0 / (Math.Pow(l, 5) * (Math.Exp(0.014387769 / (l * teff)) - 1.0));
-            r += j * (1.056 * G(nm, 599.8, 37.9, 31.0) + 0.362 * G(nm, 442.0, 16.0, 26.7)
+            x += j * (1.056 * G(nm, 599.8, 37.9, 31.0) + 0.362 * G(nm, 442.0, 16.0, 26.7)
                       - 0.065 * G(nm, 501.1, 20.4, 26.2));
-            g += j * (0.821 * G(nm, 568.8, 46.9, 40.5) + 0.286 * G(nm, 530.9, 16.3, 31.1));
-            b += j * (1.217 * G(nm, 437.0, 11.8, 36.0) + 0.681 * G(nm, 459.0, 26.0, 13.8));
+            y += j * (0.821 * G(nm, 568.8, 46.9, 40.5) + 0.286 * G(nm, 530.9, 16.3, 31.1));
+            z += j * (1.217 * G(nm, 437.0, 11.8, 36.0) + 0.681 * G(nm, 459.0, 26.0, 13.8));
         }
         // XYZ→sRGB (CIE 1931, the reference curves above)
-        double rs = Math.Max(0, 3.2406 * r - 1.5372 * g - 0.4986 * b);
-        double gs = Math.Max(0, -0.9689 * r + 1.8758 * g + 0.0415 * b);
-        double bs = Math.Max(0, 0.0557 * r - 0.204 * g + 1.0570 * b);
-        double mean = (rs + gs + bs) / 3.0;
-        return mean > 0 ? (rs / mean, gs / mean, bs / mean) : (1, 1, 1);
+        double r = Math.Max(0, 3.2406 * x - 1.5372 * y - 0.4986 * z);
+        double g = Math.Max(0, -0.9689 * x + 1.8758 * y + 0.0415 * z);
+        double b = Math.Max(0, 0.0557 * x - 0.204 * y + 1.0570 * z);
+        double mean = (r + g + b) / 3.0;
+        return mean > 0 ? (r / mean, g / mean, b / mean) : (1, 1, 1);
     }
 
     private static double G(double nm, double mu, double s1, double s2)

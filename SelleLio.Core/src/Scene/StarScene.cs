@@ -81,15 +81,15 @@ public sealed class StarScene
     {
         if (options.Gamma <= 0)
             throw new ArgumentException(Loc.Get("strErrGamma"));
-        var dist = stars.Where(s => s.DistancePc is > 0).Select(s => s.DistancePc!.Value)
+        var distances = stars.Where(s => s.DistancePc is > 0).Select(s => s.DistancePc!.Value)
                         .OrderBy(d => d).ToList();
         // The 95th percentile index is rounded and capped. For example, 21 distances give index
         // round(19)=19.
-        double p = dist.Count > 0
-            ? dist[(int)Math.Min(dist.Count - 1, Math.Round(0.95 * (dist.Count - 1)))]
+        double p95Pc = distances.Count > 0
+            ? distances[(int)Math.Min(distances.Count - 1, Math.Round(0.95 * (distances.Count - 1)))]
             : 1000.0; // assumed 1 kpc when no star has a parallax
-        double bgPc = options.BackgroundDistancePc > 0 ? options.BackgroundDistancePc : 2.0 * p;
-        double unknownPc = options.UnknownDistancePc > 0 ? options.UnknownDistancePc : p;
+        double bgPc = options.BackgroundDistancePc > 0 ? options.BackgroundDistancePc : 2.0 * p95Pc;
+        double unknownPc = options.UnknownDistancePc > 0 ? options.UnknownDistancePc : p95Pc;
         var depth = new double[stars.Count];
         for (int i = 0; i < stars.Count; i++)
         {
