@@ -282,8 +282,8 @@ public static class StarFieldImage
         var header = new StringBuilder();
         // FITS header cards are exactly 80 ASCII characters, and the header is padded to a
         // multiple of 2880 bytes.
-        foreach (string card in cards) header.Append(card.PadRight(80));
-        while (header.Length % 2880 != 0) header.Append(' ');
+        foreach (string card in cards) header.Append(card.PadRight(FitsHeader.CardLength));
+        while (header.Length % FitsHeader.BlockLength != 0) header.Append(' ');
         fs.Write(Encoding.ASCII.GetBytes(header.ToString()));
 
         var rowBytes = new byte[width * 2];
@@ -303,7 +303,7 @@ public static class StarFieldImage
         long dataBytes = (long)width * height * 2;
         // The data block is zero-padded to a 2880-byte multiple; the outer modulo makes the pad
         // zero when already aligned.
-        int pad = (int)((2880 - dataBytes % 2880) % 2880);
+        int pad = (int)((FitsHeader.BlockLength - dataBytes % FitsHeader.BlockLength) % FitsHeader.BlockLength);
         if (pad > 0) fs.Write(new byte[pad]);
     }
 
@@ -390,7 +390,7 @@ public static class StarFieldImage
         for (; c < img.Length; c += 7) sample[j++] = img[c];
         float med = Median(sample, sample.Length);
         for (int k = 0; k < sample.Length; k++) sample[k] = Math.Abs(sample[k] - med);
-        return 1.4826 * Median(sample, sample.Length);
+        return AutoStretch.MadToSigma * Median(sample, sample.Length);
     }
 
     static float[] GaussianBlur(float[] src, int w, int h)

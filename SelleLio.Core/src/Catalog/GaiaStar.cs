@@ -112,10 +112,9 @@ public sealed record GaiaStar(
     /// <summary>Zeitpunkt (UTC) als Dezimaljahr (Tagesbruchteil durch Jahreslaenge 365/366).</summary>
     public static double ToEpoch(DateTime utc)
     {
-        double year = utc.Year;
         // DayOfYear starts at 1, so 1 January 00:00 gives a fraction of 0. Noon on 2 July 2024
         // (day 184) gives 183.5/366, about 2024.501.
         double doy = utc.DayOfYear - 1 + utc.TimeOfDay.TotalDays;
-        return year + doy / (DateTime.IsLeapYear(utc.Year) ? 366.0 : 365.0);
+        return utc.Year + doy / (DateTime.IsLeapYear(utc.Year) ? 366.0 : 365.0);
     }
 }

@@ -9,7 +9,7 @@ public static class AutoStretch
     private const double TargetBackground = 0.25;
     private const double ShadowSigmas = 2.8;
     // MAD × 1.4826 estimates a Gaussian sigma.
-    private const double MadToSigma = 1.4826;
+    internal const double MadToSigma = 1.4826;
 
     /// <summary>The stretch of an image, from the median and spread of its channel mean.</summary>
     public static StretchParams Compute(AstroImage image)

@@ -10,8 +10,8 @@ namespace SelleLio.Core.Imaging;
 /// </summary>
 public sealed class FitsHeader
 {
-    private const int CardLength = 80;
-    private const int BlockLength = 2880;
+    internal const int CardLength = 80;
+    internal const int BlockLength = 2880;
 
     private readonly Dictionary<string, string> _values = new(StringComparer.OrdinalIgnoreCase);
 

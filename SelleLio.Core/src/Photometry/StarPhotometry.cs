@@ -255,7 +255,7 @@ public static class StarPhotometry
         var devs = vals.Select(v => Math.Abs(v - med)).OrderBy(v => v).ToList();
         // The factor 1.4826 turns a MAD into a Gaussian sigma. For example, MAD 2 gives sigma ≈
         // 2.97.
-        sigma = devs[devs.Count / 2] * 1.4826;   // MAD → standard deviation
+        sigma = devs[devs.Count / 2] * AutoStretch.MadToSigma;   // MAD → standard deviation
         return med;
     }
 
@@ -330,7 +330,7 @@ public static class StarPhotometry
             if (double.IsFinite(a) && a is > 0.3 and < 2.0) { slope = a; b = fb; }
             var res = kept.Select(p => p.y - (slope * p.x + b)).ToList();
             var devs = res.Select(v => Math.Abs(v)).OrderBy(v => v).ToList();
-            scatter = devs[devs.Count / 2] * 1.4826;
+            scatter = devs[devs.Count / 2] * AutoStretch.MadToSigma;
             // The 0.05 mag floor stops near-zero scatter from clipping almost every point.
             var lim = Math.Max(3 * scatter, 0.05);
             var next = kept.Where((_, k) => Math.Abs(res[k]) <= lim).ToList();

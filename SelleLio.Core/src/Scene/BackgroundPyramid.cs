@@ -32,7 +32,7 @@ public sealed class BackgroundPyramid
         {
             var src = l.Planes[c];
             var dst = planes[c] = new float[w * h];
-            System.Threading.Tasks.Parallel.For(0, h, y =>
+            Parallel.For(0, h, y =>
             {
                 // Rows 2y and 2y+1 of the source feed output row y, and each parallel iteration
                 // writes only its own row of dst.

@@ -13,14 +13,14 @@ public readonly record struct CameraState(
         // Travel is clamped below 1 so the remaining depth below is never zero before it is
         // divided by.
         double eye = Math.Clamp(Travel, 0, CameraPath.MaxTravel) * depth;
-        double seX = TargetX - scene.CenterX, seY = TargetY - scene.CenterY;
+        double targetDx = TargetX - scene.CenterX, targetDy = TargetY - scene.CenterY;
         // Offsets are fractions of the image width, scaled here to scene units at background
         // depth.
         double stereoX = OffsetX * scene.Width * depth, stereoY = OffsetY * scene.Width * depth;
         double remaining = depth - eye;
         return new(eye, Math.Max(Zoom, 0.001),
-            seX * eye + stereoX, seY * eye + stereoY,
-            seX - stereoX / remaining, seY - stereoY / remaining,
+            targetDx * eye + stereoX, targetDy * eye + stereoY,
+            targetDx - stereoX / remaining, targetDy - stereoY / remaining,
             Roll * Math.PI / 180.0);
     }
 
@@ -309,7 +309,7 @@ public sealed class CameraPath
     static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
-        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() },
+        Converters = { new JsonStringEnumConverter() },
     };
 
     public void Save(string file) =>
