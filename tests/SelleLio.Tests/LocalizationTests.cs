@@ -14,7 +14,7 @@ public class LocalizationTests
     {
         string root = TestPaths.RepoRoot;
         var used = new SortedSet<string>(StringComparer.Ordinal);
-        foreach (var dir in new[] { "SelleLio.App", "SelleLio.Core", "003_SelleLioApp" })
+        foreach (var dir in new[] { "SelleLio.App", "SelleLio.Core", "SelleLio.App.Model" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*.*", SearchOption.AllDirectories)
                          .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml"))
                          .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")))
