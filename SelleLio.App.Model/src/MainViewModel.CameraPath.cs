@@ -11,7 +11,7 @@ namespace SelleLio.App;
 // Kamera út — kulcsképpontok, út-előnézet, mentés/betöltés
 public sealed partial class MainViewModel
 {
-    private void InitPhase4()
+    private void InitCameraPath()
     {
         // Listaváltozás: a kulcspontok változásfigyelésének fel- és leiratkozása.
         Keyframes.CollectionChanged += (_, e) =>
@@ -25,7 +25,7 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>A kép megnézésekor: a képhez tartozó kameraút betöltése (ha van mentett).</summary>
-    private void LoadPhase4(string imagePath)
+    private void LoadCameraPath(string imagePath)
     {
         IsPlaying = false;
         _pathFile = CameraPath.PathFor(imagePath);
@@ -106,7 +106,7 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>A kameraút és a hozzá tartozó beállítások mentése (ha van mit menteni).</summary>
-    private void SavePhase4()
+    private void SaveCameraPath()
     {
         // Nothing is saved for an image with no keyframes and no existing file; an existing file
         // is still overwritten, so deleting every keyframe empties the saved path instead of
@@ -128,7 +128,7 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>
-    /// async void is used because callers do not wait for the save; SavePhase4 catches its own
+    /// async void is used because callers do not wait for the save; SaveCameraPath catches its own
     /// failures, so nothing escapes to the caller.
     /// </summary>
     private async void ScheduleSavePath()
@@ -138,7 +138,7 @@ public sealed partial class MainViewModel
         int version = ++_saveVersion;
         await Task.Delay(800);                     // a gyors egymás utáni változásokat egy mentésbe vonja össze
         if (version != _saveVersion) return;     // közben újabb változás történt
-        SavePhase4();
+        SaveCameraPath();
     }
 
     /// <summary>A mozgásbeállítások (Orbit/Roll) átvétele az útba és a leíró szöveg frissítése.</summary>

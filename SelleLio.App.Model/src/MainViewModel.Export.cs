@@ -125,7 +125,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(TrialExportHint));
     }
 
-    private void InitPhase5()
+    private void InitExport()
     {
         // Restore by matching saved dimensions rather than a stored index, so a reordered preset
         // list still finds the same resolution. If there is no match, Full HD is used.
@@ -144,7 +144,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Uloží nastavení exportního panelu (preset, rozměry, ořez, kodek, bitrate, kvalita) do settings.</summary>
-    private void SavePhase5Settings()
+    private void SaveExportSettings()
     {
         _settings.ExportPresetIndex = ExportPresetIndex;
         _settings.ExportWidth = ExportWidth;
@@ -157,7 +157,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task InitEncodersAsync()
     {
-        // This runs fire-and-forget from InitPhase5; on failure VideoEncoders.None replaces null,
+        // This runs fire-and-forget from InitExport; on failure VideoEncoders.None replaces null,
         // so IsAvailable and UpdateEncoderInfo stop reporting "querying" and show no encoder
         // instead.
         try { _videoEncoders = await _videoEncoderService.QueryAsync(); }
@@ -252,7 +252,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Zaokrouhlí na sudý počet pixelů (alespoň 2), jak vyžadují video kodeky.</summary>
     private static int Even(double v) => Math.Max(2, (int)Math.Round(v / 2) * 2);
 
-    private void LoadPhase5(string imagePath)
+    private void LoadExport(string imagePath)
     {
         // Výchozí výstup vedle snímku s příponou podle kodeku.
         ExportOutput = Path.Combine(Path.GetDirectoryName(imagePath)!,

@@ -56,10 +56,10 @@ public sealed partial class MainViewModel : ObservableObject
         MaxStars = settings.MaxStars;
         NearPc = settings.NearPc;
         FarPc = settings.FarPc;
-        InitPhase2();
-        InitPhase3();
-        InitPhase4();
-        InitPhase5();
+        InitStarRemoval();
+        InitScene();
+        InitCameraPath();
+        InitExport();
         InitLicense();
         Log(Loc.Get("strLogReady"));
         // The trial notice shows the output size limit for the default format at 1080 lines.

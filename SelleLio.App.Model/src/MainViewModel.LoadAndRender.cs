@@ -33,10 +33,10 @@ public sealed partial class MainViewModel : ObservableObject
                 // which then applies it.
                 var rotation = SavedRotation(path);
                 var (image, stretch, pixels) = await Task.Run(() => LoadAndStretch(path, rotation));
-                // Earlier phase results are reset only after a successful load, so a failed load
+                // Earlier star-removal and scene results are reset only after a successful load, so a failed load
                 // leaves the previous image and its data in place.
-                ResetPhase2();
-                ResetPhase3();
+                ResetStarRemoval();
+                ResetScene();
                 _stretch = stretch;
                 _previewOriginal = CreateBitmap(image.Width, image.Height, pixels);
                 Image = image;
@@ -83,8 +83,8 @@ public sealed partial class MainViewModel : ObservableObject
                 {
                     await TryLoadExistingStarTableAsync(path);
                 }
-                LoadPhase4(path);
-                LoadPhase5(path);
+                LoadCameraPath(path);
+                LoadExport(path);
             }
             catch (Exception ex)
             {

@@ -225,7 +225,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Whether the Hipparcos supplement can be used; always off.</summary>
     public bool HipparcosAvailable => false;
 
-    private void InitPhase2()
+    private void InitStarRemoval()
     {
         StarNetPath = !string.IsNullOrEmpty(_settings.StarNetPath)
             ? _settings.StarNetPath
@@ -246,7 +246,7 @@ public sealed partial class MainViewModel : ObservableObject
             Log(Loc.Get("strLogStarNetMissingStart"));
     }
 
-    private void SavePhase2Settings()
+    private void SaveStarRemovalSettings()
     {
         _settings.StarNetPath = StarNetPath;
         _settings.StarNetStride = StarNetStride;
@@ -292,7 +292,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Draw a triangle under predicted (catalog-only) stars.</summary>
     [ObservableProperty] public partial bool MarkPredicted { get; set; }
 
-    private void ResetPhase2()
+    private void ResetStarRemoval()
     {
         Starless = null;
         StarlessInfo = Loc.Get("strNoStarless");

@@ -46,12 +46,12 @@ public sealed partial class MainViewModel
     [ObservableProperty] public partial string StarColorInfo { get; private set; }
     [ObservableProperty] public partial string TravelInfo { get; private set; }
 
-    // --- 计划三状态 ------------------------------------------------------
+    // --- Scene state ------------------------------------------------------
 
-    private void InitPhase3()
+    private void InitScene()
     {
         // Any stored PSF name other than "Gauss", including an empty one, selects Moffat, matching
-        // what SavePhase3Settings writes back.
+        // what SaveSceneSettings writes back.
         PsfIndex = _settings.ScenePsf == "Gauss" ? 0 : 1;
         // A Moffat beta of 1 or below is replaced by 2.5; CurrentRenderOptions also clamps the
         // beta to the range 1.1 to 20.
@@ -72,7 +72,7 @@ public sealed partial class MainViewModel
         UpdateStarColorInfo();
     }
 
-    private void SavePhase3Settings()
+    private void SaveSceneSettings()
     {
         _settings.ScenePsf = PsfIndex == 0 ? "Gauss" : "Moffat";
         _settings.MoffatBeta = MoffatBeta;
@@ -115,7 +115,7 @@ public sealed partial class MainViewModel
             resolved < stars.Count ? Localization.Loc.Get("strStarColorInfoRest") : "");
     }
 
-    private void ResetPhase3()
+    private void ResetScene()
     {
         // Clearing the source together with the stars keeps the scene info from naming a star
         // table that is no longer loaded.

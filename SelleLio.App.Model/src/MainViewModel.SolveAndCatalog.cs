@@ -382,9 +382,9 @@ public sealed partial class MainViewModel : ObservableObject
         _settings.MaxStars = MaxStars;
         _settings.NearPc = NearPc;
         _settings.FarPc = FarPc;
-        SavePhase2Settings();
-        SavePhase3Settings();
-        SavePhase5Settings();
+        SaveStarRemovalSettings();
+        SaveSceneSettings();
+        SaveExportSettings();
         _settings.Save();
     }
 
@@ -393,7 +393,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Playback and export are stopped before the settings are written.
         IsPlaying = false;
         _exportCts?.Cancel();
-        SavePhase4();
+        SaveCameraPath();
         SaveSettings();
     }
 
