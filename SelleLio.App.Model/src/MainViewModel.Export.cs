@@ -35,9 +35,9 @@ public sealed partial class MainViewModel : ObservableObject
     {
         get
         {
-            var (ew, eh) = EffectiveExportSize;
+            var (width, height) = EffectiveExportSize;
             return Loc.Format("strBitrateHint",
-                VideoCodecs.AutoBitrateMbps(ExportCodec, ew, eh, ValidFps), ew, eh, ValidFps);
+                VideoCodecs.AutoBitrateMbps(ExportCodec, width, height, ValidFps), width, height, ValidFps);
         }
     }
 
@@ -85,10 +85,10 @@ public sealed partial class MainViewModel : ObservableObject
             if (ExportCodec == VideoCodec.Png16)
             {
                 var (w, h) = EffectiveExportSize;
-                const double flightRawPerPixel = 6.0;
-                // The PNG estimate uses a fixed 6 bytes per pixel scaled by DefaultFlightTravel.
+                const double png16BytesPerPixel = 6.0, pngCompression = 0.6;
+                // The PNG estimate uses a fixed 6 bytes per pixel scaled by the compression factor.
                 // For example, 1920×1080×6 is about 12.4 MB per frame before that factor.
-                double perFrame = (double)w * h * flightRawPerPixel * DefaultFlightTravel;
+                double perFrame = (double)w * h * png16BytesPerPixel * pngCompression;
                 if (seconds <= 0) return Loc.Format("strSizePngPerFrame", FormatBytes(perFrame));
                 // The frame count is rounded, so 2.5 s at 25 fps gives 63 frames, not 62.5.
                 double frames = Math.Round(seconds * ValidFps);
@@ -403,7 +403,7 @@ public sealed partial class MainViewModel : ObservableObject
             // its callbacks update the bound properties there.
             var result = await Task.Run(() =>
             {
-                var overlay = overlayCapture is not null ? BuildOverlayPainter(scene, overlayCapture, 20000).Item1 : null;
+                var overlay = overlayCapture is not null ? BuildOverlayPainter(scene, overlayCapture, 20000).Painter : null;
                 return VideoExporter.ExportAsync(scene, path, stretchSnapshot, opts, settings, sink, progress, token, overlay);
             });
             string summary = Loc.Format("strExportResult", result.Frames, FormatSpan(result.Duration),
@@ -466,7 +466,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     private static string ImageInfoText(AstroImage img)
     {
-        string text = $"{Path.GetFileName(img.SourcePath)}: {img.Width} × {img.Height}, {(img.Channels == 3 ? "RGB" : "mono")}{(img.DateObs is { } d ? $", {d:yyyy-MM-dd HH:mm} UTC" : "")}{(img.Rotation != 0 ? Loc.Format("strImageInfoRotated", img.Rotation * 90) : "")}";
-        return text;
+        return $"{Path.GetFileName(img.SourcePath)}: {img.Width} × {img.Height}, {(img.Channels == 3 ? "RGB" : "mono")}{(img.DateObs is { } d ? $", {d:yyyy-MM-dd HH:mm} UTC" : "")}{(img.Rotation != 0 ? Loc.Format("strImageInfoRotated", img.Rotation * 90) : "")}";
     }
 }

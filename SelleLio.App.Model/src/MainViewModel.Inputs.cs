@@ -129,19 +129,19 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void UpdateFieldFromOptics()
     {
-        var s = Optics.PixelScaleArcsec(FocalLengthMm, PixelSizeUm);
+        var scale = Optics.PixelScaleArcsec(FocalLengthMm, PixelSizeUm);
         // A non-positive scale means focal length or pixel size is missing, and the field height
         // is then left unchanged.
-        if (s <= 0) { ScaleInfo = Loc.Get("strScaleInfoMissing"); return; }
+        if (scale <= 0) { ScaleInfo = Loc.Get("strScaleInfoMissing"); return; }
         if (Image is not null)
         {
             // The field height is derived only when an image is loaded, and is rounded to 4
             // decimals for display and storage.
             FieldHeightDeg = Math.Round(Optics.FieldDeg(FocalLengthMm, PixelSizeUm, Image.Height), 4);
-            var fw = Optics.FieldDeg(FocalLengthMm, PixelSizeUm, Image.Width);
-            ScaleInfo = Loc.Format("strScaleInfoField", s, fw, FieldHeightDeg);
+            var fieldWidthDeg = Optics.FieldDeg(FocalLengthMm, PixelSizeUm, Image.Width);
+            ScaleInfo = Loc.Format("strScaleInfoField", scale, fieldWidthDeg, FieldHeightDeg);
         }
-        else ScaleInfo = $"{s:F2}\"/px";
+        else ScaleInfo = $"{scale:F2}\"/px";
     }
 
     /// <summary>Zielname/Optik aus FITS-Header übernehmen.</summary>
@@ -185,41 +185,41 @@ public sealed partial class MainViewModel : ObservableObject
     public double BackgroundGammaSlider
     {
         // The slider works in log10 units, so gamma 1.0 sits at 0 and gamma 3.0 at about 0.477.
-        get => Math.Log10(Math.Clamp(BackgroundGamma, MinBackgroundGamma, 3.0));
+        get => Math.Log10(Math.Clamp(BackgroundGamma, MinBackgroundGamma, MaxBackgroundGamma));
         set => BackgroundGamma = Math.Round(Math.Pow(10, value), 2);
     }
 
     /// <summary>Aktive Gamma-Transferfunktion (eingefrorene Stretch-Parameter + Gamma) oder null,
     /// wenn kein Stretch vorliegt oder Gamma 1 ist.</summary>
-    private SelleLio.Core.Imaging.BackgroundTone? CurrentBackgroundTone()
+    private BackgroundTone? CurrentBackgroundTone()
     {
-        var st = _stretch;
-        double g = ValidGamma(BackgroundGamma);
+        var stretch = _stretch;
+        double gamma = ValidGamma(BackgroundGamma);
         // Without a stretch, or with gamma within 0.001 of 1, null is returned, so StarlessBgra
         // takes the plain stretch path.
-        if (st is null || Math.Abs(g - 1.0) < 0.001) return null;
+        if (stretch is null || Math.Abs(gamma - 1.0) < 0.001) return null;
         // The cached tone is rebuilt only when the stretch or the gamma differs from the cached
         // one. Otherwise the same instance is reused for every render.
-        if (_bgTone is null || _bgTone.Stretch != st || _bgTone.Gamma != g)
-            _bgTone = SelleLio.Core.Imaging.BackgroundTone.Create(st, g);
+        if (_bgTone is null || _bgTone.Stretch != stretch || _bgTone.Gamma != gamma)
+            _bgTone = BackgroundTone.Create(stretch, gamma);
         return _bgTone;
     }
 
     /// <summary>Stretch + (bei Gamma ≠ 1) Hintergrund-Tonfunktion.</summary>
-    private static byte[] StarlessBgra(SelleLio.Core.Imaging.AstroImage sl,
-                                       SelleLio.Core.Imaging.StretchParams p,
-                                       SelleLio.Core.Imaging.BackgroundTone? tone)
+    private static byte[] StarlessBgra(AstroImage starless,
+                                       StretchParams stretch,
+                                       BackgroundTone? tone)
         => tone is null
-           ? SelleLio.Core.Imaging.AutoStretch.ToBgra(sl, p)
-           : SelleLio.Core.Imaging.AutoStretch.ToBgra(sl.Width, sl.Height, sl.Channels,
-                                                      (c, i) => tone.Apply(sl.Planes[c][i]), p);
+           ? AutoStretch.ToBgra(starless, stretch)
+           : AutoStretch.ToBgra(starless.Width, starless.Height, starless.Channels,
+                                (c, i) => tone.Apply(starless.Planes[c][i]), stretch);
 
     /// <summary>
     /// The slider bounds use the same limits as ValidGamma, so the slider cannot reach a gamma that
     /// would be clamped.
     /// </summary>
     public double BackgroundGammaSliderMin => Math.Log10(MinBackgroundGamma);
-    public double BackgroundGammaSliderMax => Math.Log10(3.0);
+    public double BackgroundGammaSliderMax => Math.Log10(MaxBackgroundGamma);
 
     public bool HasStarless => Starless is not null;
 
@@ -242,10 +242,10 @@ public sealed partial class MainViewModel : ObservableObject
     }
     /// <summary>
     /// Zero, negative, NaN or infinite values become 1.0 (linear). Any other value is clamped to
-    /// MinBackgroundGamma..3.0, so 5.0 becomes 3.0.
+    /// MinBackgroundGamma..MaxBackgroundGamma, so 5.0 becomes 3.0.
     /// </summary>
     private static double ValidGamma(double g)
-        => g > 0 && double.IsFinite(g) ? Math.Clamp(g, MinBackgroundGamma, 3.0) : 1.0;
+        => g > 0 && double.IsFinite(g) ? Math.Clamp(g, MinBackgroundGamma, MaxBackgroundGamma) : 1.0;
 
     public void ResetBackgroundGamma() => BackgroundGamma = 1.0;
 }

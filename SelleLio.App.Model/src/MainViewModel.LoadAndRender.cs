@@ -4,6 +4,7 @@ using SkiaSharp;
 using SelleLio.Core.Astrometry;
 using SelleLio.Core.Catalog;
 using SelleLio.Core.Imaging;
+using SelleLio.Core.Localization;
 using SelleLio.Core.Overlay;
 using SelleLio.Core.Scene;
 
@@ -28,13 +29,13 @@ public sealed partial class MainViewModel : ObservableObject
         {
             try
             {
-                Log(SelleLio.Core.Localization.Loc.Format("strLogLoading", path));
+                Log(Loc.Format("strLogLoading", path));
                 // The saved rotation is read on the UI thread and handed to the background load,
                 // which then applies it.
                 var rotation = SavedRotation(path);
                 var (image, stretch, pixels) = await Task.Run(() => LoadAndStretch(path, rotation));
-                // Earlier star-removal and scene results are reset only after a successful load, so a failed load
-                // leaves the previous image and its data in place.
+                // Earlier star-removal and scene results are reset only after a successful load, so a
+                // failed load leaves the previous image and its data in place.
                 ResetStarRemoval();
                 ResetScene();
                 _stretch = stretch;
@@ -46,34 +47,34 @@ public sealed partial class MainViewModel : ObservableObject
                 Wcs = null;
                 _catalog = Array.Empty<GaiaStar>();
                 OverlayStars = Array.Empty<OverlayStar>();
-                CatalogInfo = SelleLio.Core.Localization.Loc.Get("strNoCatalog");
+                CatalogInfo = Loc.Get("strNoCatalog");
                 ImageInfo = ImageInfoText(image);
-                OnPropertyChanged("ImageRotationDegrees");
+                OnPropertyChanged(nameof(ImageRotationDegrees));
                 Log(ImageInfo);
                 PrefillFromHeader(image.Header);
                 UpdateFieldFromOptics();
 
                 // A WCS file next to the image takes priority over the FITS header. If that file
                 // cannot be read, the header is not tried and the image stays without coordinates.
-                string text = AstapSolver.FindExistingWcs(path);
-                if (text != null)
+                string wcsFile = AstapSolver.FindExistingWcs(path);
+                if (wcsFile != null)
                 {
                     try
                     {
-                        SetWcs(Wcs.FromFile(text), SelleLio.Core.Localization.Loc.Format("strSourceFrom", Path.GetFileName(text)));
+                        SetWcs(Wcs.FromFile(wcsFile), Loc.Format("strSourceFrom", Path.GetFileName(wcsFile)));
                     }
                     catch (Exception ex)
                     {
-                        Log(SelleLio.Core.Localization.Loc.Format("strLogWcsUnusable", ex.Message));
+                        Log(Loc.Format("strLogWcsUnusable", ex.Message));
                     }
                 }
                 else if (Wcs.TryFromHeader(image.Header, out var wcs))
                 {
-                    SetWcs(wcs, SelleLio.Core.Localization.Loc.Get("strSourceFitsHeader"));
+                    SetWcs(wcs, Loc.Get("strSourceFitsHeader"));
                 }
                 else
                 {
-                    WcsInfo = SelleLio.Core.Localization.Loc.Get("strNoWcs");
+                    WcsInfo = Loc.Get("strNoWcs");
                 }
 
                 await TryLoadExistingStarlessAsync(path);
@@ -90,7 +91,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // Load errors are logged and not rethrown, so callers never see an exception from
                 // here.
-                Log(SelleLio.Core.Localization.Loc.Format("strLogLoadError", ex.Message));
+                Log(Loc.Format("strLogLoadError", ex.Message));
             }
         }
         finally
@@ -109,11 +110,11 @@ public sealed partial class MainViewModel : ObservableObject
         // on screen.
         if (ViewLayer != ViewLayer.Starless)
         {
-            SKBitmap sKBitmap = _previewStarless;
+            SKBitmap staleStarless = _previewStarless;
             _previewStarless = null;
-            if (sKBitmap != null && Preview != sKBitmap)
+            if (staleStarless != null && Preview != staleStarless)
             {
-                sKBitmap.Dispose();
+                staleStarless.Dispose();
             }
             return;
         }
@@ -142,31 +143,31 @@ public sealed partial class MainViewModel : ObservableObject
                         return;
                     }
                     var tone = CurrentBackgroundTone();
-                    byte[] array = await Task.Run(() => StarlessBgra(starless, stretch, tone));
+                    byte[] bgra = await Task.Run(() => StarlessBgra(starless, stretch, tone));
                     // If the image or the starless layer changed during the await, the result is
                     // stale and is dropped; a request made meanwhile still gets its pass.
                     if (Image != image || Starless != starless)
                     {
                         continue;
                     }
-                    SKBitmap sKBitmap2 = CreateBitmap(starless.Width, starless.Height, array);
-                    SKBitmap startValue = _previewStarless;
-                    _previewStarless = sKBitmap2;
+                    SKBitmap bitmap = CreateBitmap(starless.Width, starless.Height, bgra);
+                    SKBitmap previous = _previewStarless;
+                    _previewStarless = bitmap;
                     // The new bitmap is cached even when the view has changed, but it is shown
                     // only in the starless view.
                     if (ViewLayer == ViewLayer.Starless)
                     {
-                        Preview = sKBitmap2;
+                        Preview = bitmap;
                     }
                     // The old bitmap is disposed only after the new one has replaced it, so the
                     // preview never points to a freed bitmap.
-                    startValue?.Dispose();
+                    previous?.Dispose();
                 }
                 while (_starlessRefreshPending);
             }
             catch (Exception ex)
             {
-                Log(SelleLio.Core.Localization.Loc.Format("strLogPreviewError", ex.Message));
+                Log(Loc.Format("strLogPreviewError", ex.Message));
             }
         }
         finally
@@ -225,47 +226,47 @@ public sealed partial class MainViewModel : ObservableObject
                     var videoH = ExportHeight;
                     var videoFit = (ExportFitIndex == 1) ? FrameFit.Fill : FrameFit.Fit;
                     Stopwatch stopwatch = Stopwatch.StartNew();
-                    (RenderResult item, byte[] item2, (SKBitmap, int, int)? item3, FlightTelemetry item4) =
+                    (RenderResult result, byte[] pixels, (SKBitmap Panel, int X, int Y)? overlay, FlightTelemetry telemetry) =
                         await Task.Run(() => RenderFrame(scene, cam, scale, opts, stretch, overlayJob, overlayAll, overlayTime, videoW, videoH, videoFit));
                     // A stale frame is dropped, and its overlay bitmap is disposed because nothing
                     // else owns it.
                     if (Image != image || ViewLayer != ViewLayer.Scene)
                     {
-                        item3?.Item1.Dispose();
+                        overlay?.Panel.Dispose();
                         continue;
                     }
-                    SKBitmap sKBitmap = CreateBitmap(item.Width, item.Height, item2);
-                    if (item3.HasValue)
+                    SKBitmap bitmap = CreateBitmap(result.Width, result.Height, pixels);
+                    if (overlay.HasValue)
                     {
-                        (SKBitmap, int, int) value = item3.Value;
+                        var (panel, x, y) = overlay.Value;
                         // The overlay bitmap is drawn at its offset and disposed right after.
-                        using (value.Item1)
-                        using (SKCanvas sKCanvas = new SKCanvas(sKBitmap))
+                        using (panel)
+                        using (SKCanvas canvas = new SKCanvas(bitmap))
                         {
-                            sKCanvas.DrawBitmap(value.Item1, value.Item2, value.Item3);
+                            canvas.DrawBitmap(panel, x, y);
                         }
                     }
-                    UpdateOverlayInfo(item4, overlayAll?.Options ?? CurrentOverlayOptions());
-                    SKBitmap startValue = _previewScene;
-                    _previewScene = sKBitmap;
-                    Preview = sKBitmap;
-                    startValue?.Dispose();
+                    UpdateOverlayInfo(telemetry, overlayAll?.Options ?? CurrentOverlayOptions());
+                    SKBitmap previous = _previewScene;
+                    _previewScene = bitmap;
+                    Preview = bitmap;
+                    previous?.Dispose();
                     _renderCount++;
                     // Roll is converted from radians to degrees, so π/2 shows as 90. At T of zero
                     // or less, the distance shows as "0 pc".
-                    TravelInfo = SelleLio.Core.Localization.Loc.Format("strTravelInfo", cam.T,
+                    TravelInfo = Loc.Format("strTravelInfo", cam.T,
                         scene.BackgroundDepth,
                         cam.T > 0 ? FormatDistance(scene.DistanceOf(cam.T)) : "0 pc",
                         scene.BackgroundMagnification(cam),
-                        cam.Zoom, item.VisibleStars,
-                        scene.PassedCount(cam.T), item.Width, item.Height,
-                        stopwatch.ElapsedMilliseconds, cam.Roll != 0 ? SelleLio.Core.Localization.Loc.Format("strTravelInfoRoll", cam.Roll * 180 / Math.PI) : "");
+                        cam.Zoom, result.VisibleStars,
+                        scene.PassedCount(cam.T), result.Width, result.Height,
+                        stopwatch.ElapsedMilliseconds, cam.Roll != 0 ? Loc.Format("strTravelInfoRoll", cam.Roll * 180 / Math.PI) : "");
                 }
                 while (_renderPending);
             }
             catch (Exception ex)
             {
-                Log(SelleLio.Core.Localization.Loc.Format("strLogRenderError", ex.Message));
+                Log(Loc.Format("strLogRenderError", ex.Message));
             }
         }
         finally
@@ -289,14 +290,14 @@ public sealed partial class MainViewModel : ObservableObject
     /// Renders one scene frame and its stretched BGRA pixels; with overlayJob the overlay panel
     /// and its offset inside the framed area, with overlayAll the telemetry for the overlay info.
     /// </summary>
-    private static (RenderResult Result, byte[] Pixels, (SKBitmap, int, int)? Overlay, FlightTelemetry? Telemetry) RenderFrame(
+    private static (RenderResult Result, byte[] Pixels, (SKBitmap Panel, int X, int Y)? Overlay, FlightTelemetry? Telemetry) RenderFrame(
         StarScene scene, Camera cam, double scale, RenderOptions opts, StretchParams stretch,
         OverlayJob? overlayJob, OverlayJob? overlayAll, double time, int videoW, int videoH, FrameFit fit)
     {
         var result = SceneRenderer.Render(scene, cam, scale, opts);
         byte[] pixels = AutoStretch.ToBgra(result.Width, result.Height, result.Planes.Length,
             (c, i) => result.Planes[c][i], stretch);
-        (SKBitmap, int, int)? overlay = null;
+        (SKBitmap Panel, int X, int Y)? overlay = null;
         if (overlayJob is not null)
         {
             var (area, height) = PreviewFrameArea(scene.Width, scene.Height, result.Width, result.Height, videoW, videoH, fit);

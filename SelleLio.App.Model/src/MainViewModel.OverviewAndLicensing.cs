@@ -153,10 +153,10 @@ namespace SelleLio.App
             {
                 TargetX = Math.Round(Math.Clamp(targetX, 0, Image.Width), 1);
                 TargetY = Math.Round(Math.Clamp(targetY, 0, Image.Height), 1);
-                // Travel stops at 0.99 and never reaches 1, and zoom is kept between 0.5 and
-                // OverviewMaxZoom.
-                TravelFraction = Math.Round(Math.Clamp(travel, 0, 0.99), 5);
-                ZoomFactor = Math.Round(Math.Clamp(zoom, 0.5, OverviewMaxZoom), 4);
+                // Travel stops at CameraPath.MaxTravel and never reaches 1, and zoom is kept between
+                // OverviewMinZoom and OverviewMaxZoom.
+                TravelFraction = Math.Round(Math.Clamp(travel, 0, CameraPath.MaxTravel), 5);
+                ZoomFactor = Math.Round(Math.Clamp(zoom, OverviewMinZoom, OverviewMaxZoom), 4);
             }
             finally { _applyingCamera = false; }
             CameraControlsChanged();

@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SelleLio.Core.Imaging;
 using SelleLio.Core.Scene;
-using Localization = SelleLio.Core.Localization;
+using SelleLio.Core.Localization;
 
 namespace SelleLio.App;
 
@@ -88,31 +88,31 @@ public sealed partial class MainViewModel
         _settings.StarBrightness = StarBrightness;
     }
 
-    public void ResetStarSaturation() => StarSaturation = 1.0;
+    public void ResetStarSaturation() => StarSaturation = MathConstants.DefaultStarSaturation;
 
-    public void ResetStarSize() => StarSize = 1.0;
+    public void ResetStarSize() => StarSize = MathConstants.DefaultStarSizeScale;
 
-    public void ResetStarBrightness() => StarBrightness = 1.0;
+    public void ResetStarBrightness() => StarBrightness = MathConstants.DefaultStarBrightness;
 
     private void UpdateStarColorInfo()
     {
         if (StarColorIndex != 1)
         {
-            StarColorInfo = Localization.Loc.Get("strStarColorInfoImage");
+            StarColorInfo = Loc.Get("strStarColorInfoImage");
             return;
         }
 
         if (_sceneStars is not { } stars)
         {
-            StarColorInfo = Localization.Loc.Get("strStarColorInfoGaiaPending");
+            StarColorInfo = Loc.Get("strStarColorInfoGaiaPending");
             return;
         }
 
         // Only stars with a finite BP-RP value count as colour-resolved; the extra remainder note
         // is added only when some stars lack one.
         var resolved = stars.Count(s => double.IsFinite(s.BpRp));
-        StarColorInfo = Localization.Loc.Format("strStarColorInfoGaia", resolved, stars.Count,
-            resolved < stars.Count ? Localization.Loc.Get("strStarColorInfoRest") : "");
+        StarColorInfo = Loc.Format("strStarColorInfoGaia", resolved, stars.Count,
+            resolved < stars.Count ? Loc.Get("strStarColorInfoRest") : "");
     }
 
     private void ResetScene()
@@ -128,7 +128,7 @@ public sealed partial class MainViewModel
         // here that owns a disposable resource.
         _previewScene?.Dispose();
         _previewScene = null;
-        SceneInfo = Localization.Loc.Get("strSceneNotBuilt");
+        SceneInfo = Loc.Get("strSceneNotBuilt");
         TravelInfo = "";
         UpdateBackgroundGapWarning();
     }
@@ -160,8 +160,8 @@ public sealed partial class MainViewModel
             return;
         }
 
-        var target = StarTablePathFor(Image);
-        if (!File.Exists(target))
+        var starTablePath = StarTablePathFor(Image);
+        if (!File.Exists(starTablePath))
         {
             return;
         }
@@ -170,13 +170,13 @@ public sealed partial class MainViewModel
         {
             // The CSV is parsed off the UI thread; a missing file just returns without a message,
             // while a read or parse failure is only logged and leaves any existing stars in place.
-            var (stars, fwhm) = await Task.Run(() => StarTable.ReadCsv(target));
-            SetSceneStars(stars, fwhm, Localization.Loc.Format("strSourceFrom", Path.GetFileName(target)));
-            Log(Localization.Loc.Format("strLogStarTable", Path.GetFileName(target), stars.Count, fwhm));
+            var (stars, fwhm) = await Task.Run(() => StarTable.ReadCsv(starTablePath));
+            SetSceneStars(stars, fwhm, Loc.Format("strSourceFrom", Path.GetFileName(starTablePath)));
+            Log(Loc.Format("strLogStarTable", Path.GetFileName(starTablePath), stars.Count, fwhm));
         }
         catch (Exception ex)
         {
-            Log(Localization.Loc.Format("strLogStarTableUnusable", ex.Message));
+            Log(Loc.Format("strLogStarTableUnusable", ex.Message));
         }
     }
 
@@ -206,13 +206,13 @@ public sealed partial class MainViewModel
 
         if (Starless is null)
         {
-            SceneHint(Localization.Loc.Get("strSceneNeedsStarless"));
+            SceneHint(Loc.Get("strSceneNeedsStarless"));
             return null;
         }
 
         if (_sceneStars is null)
         {
-            SceneHint(Localization.Loc.Get("strSceneNeedsPhotometry"));
+            SceneHint(Loc.Get("strSceneNeedsPhotometry"));
             return null;
         }
 
@@ -221,7 +221,7 @@ public sealed partial class MainViewModel
         if (_pyramid is null || _pyramid.Source != Starless)
         {
             var sl = Starless;
-            SceneInfo = Localization.Loc.Get("strScenePreparing");
+            SceneInfo = Loc.Get("strScenePreparing");
             // The starless image is copied to a local first so the background task keeps working
             // on the image seen here even if the property changes while it runs.
             _pyramid = await Task.Run(() => new BackgroundPyramid(sl));
@@ -239,7 +239,7 @@ public sealed partial class MainViewModel
             });
 
             var withDistance = _sceneStars.Count(s => s.DistancePc.HasValue);
-            SceneInfo = Localization.Loc.Format("strSceneInfo",
+            SceneInfo = Loc.Format("strSceneInfo",
                 _sceneStars.Count, _sceneStarsSource, withDistance,
                 _scene.Fwhm, FormatDistance(_scene.BackgroundDistancePc), BackgroundOriginText,
                 FormatDistance(_scene.UnknownDistancePc),
@@ -287,11 +287,11 @@ public sealed partial class MainViewModel
         set => ZoomFactor = Math.Round(Math.Pow(2, value), 3);
     }
 
-    public string PlayButtonText => IsPlaying ? Localization.Loc.Get("strPause") : Localization.Loc.Get("strPlay");
+    public string PlayButtonText => IsPlaying ? Loc.Get("strPause") : Loc.Get("strPlay");
 
     /// <summary>当前窗口参数下的视场状态。</summary>
     public CameraState CurrentCameraState => new(
-        Math.Clamp(TravelFraction, 0, 0.99), TargetX, TargetY,
+        Math.Clamp(TravelFraction, 0, CameraPath.MaxTravel), TargetX, TargetY,
         OffsetXPercent / 100.0, OffsetYPercent / 100.0,
         ZoomFactor > 0 ? ZoomFactor : 1.0, 0);
 

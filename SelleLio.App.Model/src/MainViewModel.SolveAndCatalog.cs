@@ -231,9 +231,9 @@ public sealed partial class MainViewModel : ObservableObject
         // Callers set Image before calling this method.
         var image = Image!;
         // WCS が想定する画像寸法と FITS 寸法が食い違えばログに残す
-        if (wcs.ImageWidth is { } wW && wcs.ImageHeight is { } wH
-            && (wW != image.FitsWidth || wH != image.FitsHeight))
-            Log(Loc.Format("strLogWcsSizeMismatch", wW, wH, image.FitsWidth, image.FitsHeight));
+        if (wcs.ImageWidth is { } wcsWidth && wcs.ImageHeight is { } wcsHeight
+            && (wcsWidth != image.FitsWidth || wcsHeight != image.FitsHeight))
+            Log(Loc.Format("strLogWcsSizeMismatch", wcsWidth, wcsHeight, image.FitsWidth, image.FitsHeight));
         var (ra, dec, radius) = wcs.FieldCircle(image.FitsWidth, image.FitsHeight);
         WcsInfo = Loc.Format("strWcsInfo", source,
             FormatRa(ra), FormatDec(dec), wcs.PixelScaleArcsec, wcs.RotationDeg, radius,
@@ -323,7 +323,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>視差の出所の表示名。</summary>
     public static string CatalogDisplayName(string catalog) => catalog switch
     {
-        "Helle Sterne" => Loc.Get("strBrightStarCatalog"),
+        BrightStarCatalog.CatalogName => Loc.Get("strBrightStarCatalog"),
         _ => catalog,
     };
 
@@ -424,7 +424,7 @@ public sealed partial class MainViewModel : ObservableObject
         var bmp = new SKBitmap(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Opaque));
         // This copies bgra.Length bytes into the bitmap. The buffer must hold exactly w × h × 4
         // bytes, or the copy would under-fill or overrun the pixel memory.
-        System.Runtime.InteropServices.Marshal.Copy(bgra, 0, bmp.GetPixels(), bgra.Length);
+        Marshal.Copy(bgra, 0, bmp.GetPixels(), bgra.Length);
         return bmp;
     }
 

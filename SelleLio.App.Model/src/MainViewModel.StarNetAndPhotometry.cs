@@ -37,9 +37,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     public double StarFactorSliderMin => Math.Log10(MinStarFactor);
     /// <summary>
-    /// The upper bound matches the 4.0 clamp in ValidStarFactor.
+    /// The upper bound matches the MaxStarFactor clamp in ValidStarFactor.
     /// </summary>
-    public double StarFactorSliderMax => Math.Log10(4.0);
+    public double StarFactorSliderMax => Math.Log10(MaxStarFactor);
 
     public string StarSizeText => Loc.Format("strStarSizeFormat", StarSize);
     public string StarBrightnessText
@@ -48,19 +48,19 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Brightness factor as a magnitude change, e.g. factor 2 gives -2.5·log10 2 ≈ -0.75
             // mag.
-            double mm = -2.5 * Math.Log10(ValidStarFactor(StarBrightness));
+            double deltaMag = -2.5 * Math.Log10(ValidStarFactor(StarBrightness));
             // Below 0.005 mag the value would show as 0.00 at two decimals, so the magnitude part
             // is left out.
-            return Math.Abs(mm) < 0.005
+            return Math.Abs(deltaMag) < 0.005
                 ? Loc.Format("strStarBrightnessFormat", StarBrightness)
-                : Loc.Format("strStarBrightnessMagFormat", StarBrightness, mm);
+                : Loc.Format("strStarBrightnessMagFormat", StarBrightness, deltaMag);
         }
     }
 
     /// <summary>Defensive clamp for log-scale factors — non-positive, infinite or NaN
     /// values fall back to 1.</summary>
     private static double ValidStarFactor(double f) =>
-        f > 0 && double.IsFinite(f) ? Math.Clamp(f, MinStarFactor, 4.0) : 1.0;
+        f > 0 && double.IsFinite(f) ? Math.Clamp(f, MinStarFactor, MaxStarFactor) : 1.0;
 
     [RelayCommand(CanExecute = nameof(CanStarNet))]
     private async Task RunStarNetAsync()
@@ -225,7 +225,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Catalogue positions are moved to the observation epoch with proper motion.
             double epoch = Image?.DateObs is { } date ?
                 GaiaStar.ToEpoch(date) :
-                2016.0;    // image undated — Gaia's own reference epoch
+                GaiaStar.GaiaEpoch;    // image undated — Gaia's own reference epoch
             var result = CatalogMerge.AddSupplement(_catalog, cone, epoch, 5.0, 1.5);
             _catalog = result.Stars;
             Log(Loc.Format("strLogBrightMerged",
