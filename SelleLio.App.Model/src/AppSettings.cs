@@ -31,21 +31,21 @@ public sealed class AppSettings
     /// key is the image file path. Persisted so fixed images open already correct.</summary>
     public Dictionary<string, int> ImageRotations { get; set; } = new();
 
-    /// <summary>User-selected interface language ("en"/"ko"/"de"/"es"/"fr"/"zh");
+    /// <summary>User-selected interface language ("en"/"de");
     /// empty = follow the Windows culture from Setup onward.</summary>
     public string? Language { get; set; } = "";
 
-    /// <summary>Check GitHub for a newer version at startup.</summary>
+    /// <summary>Check the update feed for a newer version at startup.</summary>
     public bool AutoCheckUpdates { get; set; } = true;
 
     // --- StarNet++: external star removal --------------------------------
-    /// <summary>Folder holding the StarNet++ executable and weights.</summary>
+    /// <summary>Path of the StarNet++ executable.</summary>
     public string? StarNetPath { get; set; } = "";
     /// <summary>256 (sharpest, slowest) / 128 (faster) / 64 (quick preview).</summary>
     public int StarNetStride { get; set; } = 256;
     /// <summary>Linear input export reduces stars best (the non-linear one is for color).</summary>
     public bool StarNetLinear { get; set; } = true;
-    /// <summary>Auto / PixInsight (-nonneg) / PROCOL v1 (--stride --mask).</summary>
+    /// <summary>Auto / Named (-i -o -s) / Positional (input output stride).</summary>
     public string StarNetArgStyle { get; set; } = "Auto";
     public string StarNetExtraArgs { get; set; } = "";
     /// <summary>Hash of the StarNet++ EULA text the user accepted; re-ask on change.</summary>
@@ -75,7 +75,7 @@ public sealed class AppSettings
     /// <summary>Exponent (0-1) of the distance fade.</summary>
     public double DepthGamma { get; set; } = 0.5;
     public double BackgroundGamma { get; set; } = 1.0;
-    /// <summary>Value of the resolution combo in DeepFlightApp: 0 Full, 1 Half, 2 Third.</summary>
+    /// <summary>Index into RenderScales: 0 = 1/8, 1 = 1/4, 2 = 1/2, 3 = 1/1.</summary>
     public int RenderScaleIndex { get; set; } = 1;
 
     // --- Stars & Rendering (catalog star appearance) -----------------------
@@ -85,13 +85,13 @@ public sealed class AppSettings
     public double StarBrightness { get; set; } = 1.0;
 
     // --- Export ------------------------------------------------------------
-    /// <summary>User-picked frame options; 0 = keep the source resolution
-    /// (rounded to even, like the native field export).</summary>
+    /// <summary>Index of the user-picked resolution preset in ExportPresets; the
+    /// preset is restored by its width and height.</summary>
     public int ExportPresetIndex { get; set; } = 3; // 1080p
     public int ExportWidth { get; set; } = 1920;
     public int ExportHeight { get; set; } = 1080;
     public string ExportFormat { get; set; } = "H264";
-    /// <summary>Preset name ("", HIGH, DEFAULT, LOW) or an exact Mbps number.</summary>
+    /// <summary>VideoQuality name; empty or unknown falls back to Custom with a bitrate, else High.</summary>
     public string ExportQuality { get; set; } = "";
 
     /// <summary>

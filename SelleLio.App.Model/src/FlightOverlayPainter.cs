@@ -7,14 +7,14 @@ namespace SelleLio.App;
 /// <summary>
 /// Stamps the flight HUD onto a frame: label/value lines at one corner and a
 /// journey progress bar, shared by the preview (over the render target) and the
-/// offline encoder (over its frame buffer — BGRA for MP4, split RGB48 for DPX).
+/// offline encoder (over its frame buffer — BGRA for video, RGB48 for the PNG sequence).
 /// All drawing goes through one Skia bitmap that is alpha-blended in, so the
 /// same text path serves both containers.
 /// </summary>
 public sealed class FlightOverlayPainter : IFrameOverlay
 {
     private static readonly SKTypeface LabelFace = SKTypeface.FromFamilyName("Segoe UI", SKFontStyle.Normal) ?? SKTypeface.Default;
-    private static readonly SKTypeface ValueFace = SKTypeface.FromFamilyName("Segoe UI", new SKFontStyle(600, 5, SKFontStyleSlant.Upright)) ?? SKTypeface.Default;
+    private static readonly SKTypeface ValueFace = SKTypeface.FromFamilyName("Segoe UI", new SKFontStyle(SKFontStyleWeight.SemiBold, SKFontStyleWidth.Normal, SKFontStyleSlant.Upright)) ?? SKTypeface.Default;
 
     private readonly FlightTelemetry _telemetry;
     private readonly FlightOverlayOptions _o;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
+using SelleLio.Core.Localization;
 using SelleLio.Core.Scene;
 
 namespace SelleLio.App;
@@ -19,10 +20,10 @@ public sealed partial class KeyframeItem : ObservableObject
     public static IReadOnlyList<EasingChoice> EasingChoices =>
         _easingChoices ??= new[]
         {
-            new EasingChoice(SelleLio.Core.Scene.Easing.Linear, SelleLio.Core.Localization.Loc.Get("strEasingLinear")),
-            new EasingChoice(SelleLio.Core.Scene.Easing.EaseIn, SelleLio.Core.Localization.Loc.Get("strEasingIn")),
-            new EasingChoice(SelleLio.Core.Scene.Easing.EaseOut, SelleLio.Core.Localization.Loc.Get("strEasingOut")),
-            new EasingChoice(SelleLio.Core.Scene.Easing.EaseInOut, SelleLio.Core.Localization.Loc.Get("strEasingInOut")),
+            new EasingChoice(Easing.Linear, Loc.Get("strEasingLinear")),
+            new EasingChoice(Easing.EaseIn, Loc.Get("strEasingIn")),
+            new EasingChoice(Easing.EaseOut, Loc.Get("strEasingOut")),
+            new EasingChoice(Easing.EaseInOut, Loc.Get("strEasingInOut")),
         };
 
     /// <summary>Anzeige + Tastaturreihenfolge.</summary>
@@ -47,11 +48,11 @@ public sealed partial class KeyframeItem : ObservableObject
     [ObservableProperty]
     public partial double TravelPercent { get; set; }
 
-    /// <summary>Bildschirm-X 0–1 (Klick-Fokus) — geteilt, siehe <see cref="CameraState.TargetX"/>.</summary>
+    /// <summary>Bild-X in Pixeln (Klick-Fokus) — geteilt, siehe <see cref="CameraState.TargetX"/>.</summary>
     [ObservableProperty]
     public partial double TargetX { get; set; }
 
-    /// <summary>Bildschirm-Y 0–1 — geteilt.</summary>
+    /// <summary>Bild-Y in Pixeln — geteilt.</summary>
     [ObservableProperty]
     public partial double TargetY { get; set; }
 
@@ -108,9 +109,9 @@ public sealed partial class KeyframeItem : ObservableObject
     /// </summary>
     public Keyframe ToKeyframe() => new()
     {
-        Duration = System.Math.Max(0, Duration),
+        Duration = Math.Max(0, Duration),
         Easing = Easing,
-        Travel = System.Math.Clamp(TravelPercent / 100.0, 0, 0.99),
+        Travel = Math.Clamp(TravelPercent / 100.0, 0, CameraPath.MaxTravel),
         TargetX = TargetX,
         TargetY = TargetY,
         OffsetX = OffsetXPercent / 100.0,

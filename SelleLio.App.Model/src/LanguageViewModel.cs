@@ -7,7 +7,7 @@ public sealed record LanguageOption(string DisplayName, string Culture);
 
 public sealed partial class LanguageViewModel : ObservableObject
 {
-    public System.Collections.Generic.IReadOnlyList<LanguageOption> Languages { get; }
+    public IReadOnlyList<LanguageOption> Languages { get; }
 
     [ObservableProperty]
     public partial LanguageOption SelectedLanguage { get; set; }
@@ -31,5 +31,5 @@ public sealed partial class LanguageViewModel : ObservableObject
     }
 
     private LanguageOption? Find(string culture) =>
-        System.Linq.Enumerable.FirstOrDefault(Languages, l => l.Culture == culture);
+        Languages.FirstOrDefault(l => l.Culture == culture);
 }

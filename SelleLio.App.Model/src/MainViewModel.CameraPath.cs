@@ -62,8 +62,8 @@ public sealed partial class MainViewModel
             // wrongly when the turn is a quarter.
             if (path.Rotation != loaded.Rotation && path.Keyframes.Count > 0)
             {
-                (int lw, int lh) = SelleLio.Core.Imaging.ImageRotation.RotatedSize(loaded.FitsWidth, loaded.FitsHeight, path.Rotation);
-                path.Rotate(loaded.Rotation - path.Rotation, lw, lh);
+                (int savedWidth, int savedHeight) = ImageRotation.RotatedSize(loaded.FitsWidth, loaded.FitsHeight, path.Rotation);
+                path.Rotate(loaded.Rotation - path.Rotation, savedWidth, savedHeight);
                 Log(Loc.Format("strLogFlightRotated", loaded.Rotation * 90));
             }
             // The rotation is stamped even on an empty path, so a later save records the
@@ -179,7 +179,7 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>Az előnézet kamerája a mozgással együtt (RollCover esetén a forgatást takaró nagyítással).</summary>
-    private Camera PreviewCamera(SelleLio.Core.Scene.StarScene scene)
+    private Camera PreviewCamera(StarScene scene)
     {
         // Motion is applied at TimelineTime on top of the current controls, so the preview shows
         // orbit and roll as the flight would.

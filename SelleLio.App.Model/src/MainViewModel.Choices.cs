@@ -24,8 +24,8 @@ public sealed partial class MainViewModel
     // ───── 状態表示 ─────
     private static readonly HashSet<string> StatusTriggers = new()
     {
-        "AstapPath", "StarNetPath", "Image", "Wcs", "OverlayStars", "Starless",
-        "Photometry", "SceneInfo", "TimelineInfo", "PathInfo",
+        nameof(AstapPath), nameof(StarNetPath), nameof(Image), nameof(Wcs), nameof(OverlayStars),
+        nameof(Starless), nameof(Photometry), nameof(SceneInfo), nameof(TimelineInfo), nameof(PathInfo),
     };
 
     /// <summary>
@@ -34,8 +34,9 @@ public sealed partial class MainViewModel
     /// </summary>
     private static readonly string[] StatusNames =
     [
-        "IsToolsDone", "ToolsWarning", "ToolsSummary", "IsImageDone", "IsSolveDone", "IsCatalogDone",
-        "IsStarlessDone", "IsPhotometryDone", "IsPrepareDone", "IsSceneDone", "IsCameraDone", "IsSceneTabDone",
+        nameof(IsToolsDone), nameof(ToolsWarning), nameof(ToolsSummary), nameof(IsImageDone),
+        nameof(IsSolveDone), nameof(IsCatalogDone), nameof(IsStarlessDone), nameof(IsPhotometryDone),
+        nameof(IsPrepareDone), nameof(IsSceneDone), nameof(IsCameraDone), nameof(IsSceneTabDone),
     ];
 
     // ───── 補助レコード ─────

@@ -39,7 +39,7 @@ public sealed partial class MainViewModel : ObservableObject
         bool hadPhotometry = Photometry != null;
         // Pre-rotation dimensions are captured here because star positions and the camera path
         // must be mapped from the old frame, after Image already reports the new size.
-        int wb = img.Width, hb = img.Height;
+        int widthBefore = img.Width, heightBefore = img.Height;
 
         IsBusy = true;
         try
@@ -90,7 +90,7 @@ public sealed partial class MainViewModel : ObservableObject
                 // the old width and height as the source frame.
                 _sceneStars = _sceneStars.Select(s =>
                 {
-                    var (x, y) = ImageRotation.Forward(s.X, s.Y, wb, hb, q);
+                    var (x, y) = ImageRotation.Forward(s.X, s.Y, widthBefore, heightBefore, q);
                     return s with { X = x, Y = y };
                 }).ToList();
             }
@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : ObservableObject
             RebuildOverlay();
             // The camera path needs both old dimensions and the new width to map targets into the
             // rotated frame.
-            RotateCameraPath(q, wb, hb, rotated.Width);
+            RotateCameraPath(q, widthBefore, heightBefore, rotated.Width);
 
             // Rotation is stored per source file, so reopening the same photo restores its
             // orientation.
@@ -138,11 +138,11 @@ public sealed partial class MainViewModel : ObservableObject
     /// Путь камеры задан в пикселях снимка: повернув снимок, переносим
     /// вместе с ним ключевые кадры и текущее состояние камеры.
     /// </summary>
-    private void RotateCameraPath(int q, int widthBefore, int heightBefore, int widthAfter)
+    private void RotateCameraPath(int quarterTurns, int widthBefore, int heightBefore, int widthAfter)
     {
         // Текущее состояние камеры поворачиваем через временный ключевой кадр.
         var probe = new Keyframe { State = CurrentCameraState };
-        CameraPath.RotateKeyframe(probe, q, widthBefore, heightBefore, widthAfter);
+        CameraPath.RotateKeyframe(probe, quarterTurns, widthBefore, heightBefore, widthAfter);
 
         // Ключевые кадры переносим без обратной синхронизации с путём.
         _syncingKeyframe = true;
@@ -154,7 +154,7 @@ public sealed partial class MainViewModel : ObservableObject
                 // back; offsets are fractions in Keyframe but percent on the item, so 0.25 becomes
                 // 25.
                 var scratch = k.ToKeyframe();
-                CameraPath.RotateKeyframe(scratch, q, widthBefore, heightBefore, widthAfter);
+                CameraPath.RotateKeyframe(scratch, quarterTurns, widthBefore, heightBefore, widthAfter);
                 k.TargetX = scratch.TargetX;
                 k.TargetY = scratch.TargetY;
                 k.OffsetXPercent = scratch.OffsetX * 100;
