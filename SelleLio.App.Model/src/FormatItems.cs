@@ -4,16 +4,16 @@ using SelleLio.Core.Localization;
 namespace SelleLio.App;
 
 /// <summary>
-/// Formato de vídeo que ofrece el desplegable (valor + nombre visible).
-/// El selector muestra <see cref="Display"/>.
+/// A video format offered by the dropdown (value + display name).
+/// The picker shows <see cref="Display"/>.
 /// </summary>
 public sealed record ExportFormatItem(VideoCodec Codec, string Name, bool Available)
 {
-    /// <summary>Texto que muestra el desplegable: marca los no disponibles.</summary>
+    /// <summary>Text the dropdown shows: marks unavailable formats.</summary>
     public string Display => Available ? Name : Loc.Format("strFormatUnavailable", Name);
 }
 
 /// <summary>
-/// Perfil de calidad del desplegable: el valor (<see cref="Quality"/>) y su nombre visible.
+/// A quality profile for the dropdown: the value (<see cref="Quality"/>) and its display name.
 /// </summary>
 public sealed record ExportQualityItem(VideoQuality Quality, string Name);

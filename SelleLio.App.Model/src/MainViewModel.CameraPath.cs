@@ -8,12 +8,12 @@ using Loc = SelleLio.Core.Localization.Loc;
 
 namespace SelleLio.App;
 
-// Kamera út — kulcsképpontok, út-előnézet, mentés/betöltés
+// Camera path — keyframes, path preview, save/load
 public sealed partial class MainViewModel
 {
     private void InitCameraPath()
     {
-        // Listaváltozás: a kulcspontok változásfigyelésének fel- és leiratkozása.
+        // List change: subscribe and unsubscribe the keyframes' change handlers.
         Keyframes.CollectionChanged += (_, e) =>
         {
             if (e.NewItems != null)
@@ -24,7 +24,7 @@ public sealed partial class MainViewModel
         InitKeyframeOverview();
     }
 
-    /// <summary>A kép megnézésekor: a képhez tartozó kameraút betöltése (ha van mentett).</summary>
+    /// <summary>When an image is opened: loads the image's camera path (if one was saved).</summary>
     private void LoadCameraPath(string imagePath)
     {
         IsPlaying = false;
@@ -54,7 +54,7 @@ public sealed partial class MainViewModel
             }
         }
 
-        // Ha a mentett út más elforgatású képhez készült, a kulcspontokat a kép jelenlegi elforgatásához igazítjuk.
+        // If the saved path was made for another rotation, the keyframes are turned to the image's current rotation.
         if (Image is { } loaded)
         {
             // Keyframes are turned by the rotation difference measured in the size the path was
@@ -105,7 +105,7 @@ public sealed partial class MainViewModel
             SetCameraControls(CameraState.Initial(img.Width, img.Height));
     }
 
-    /// <summary>A kameraút és a hozzá tartozó beállítások mentése (ha van mit menteni).</summary>
+    /// <summary>Saves the camera path and its settings (if there is anything to save).</summary>
     private void SaveCameraPath()
     {
         // Nothing is saved for an image with no keyframes and no existing file; an existing file
@@ -136,12 +136,12 @@ public sealed partial class MainViewModel
         // Every call bumps the version; after the 800 ms delay only the latest call still matches
         // and saves, so a drag produces one save at its end.
         int version = ++_saveVersion;
-        await Task.Delay(800);                     // a gyors egymás utáni változásokat egy mentésbe vonja össze
-        if (version != _saveVersion) return;     // közben újabb változás történt
+        await Task.Delay(800);                     // merges rapid successive changes into one save
+        if (version != _saveVersion) return;     // a newer change came in meanwhile
         SaveCameraPath();
     }
 
-    /// <summary>A mozgásbeállítások (Orbit/Roll) átvétele az útba és a leíró szöveg frissítése.</summary>
+    /// <summary>Copies the motion settings (Orbit/Roll) into the path and updates the description text.</summary>
     private void ApplyMotionSettings()
     {
         _path.OrbitEnabled = OrbitEnabled;
@@ -178,7 +178,7 @@ public sealed partial class MainViewModel
                 moveDur < _path.TotalDuration - 1e-6 ? Loc.Get("strMotionInfoStills") : "");
     }
 
-    /// <summary>Az előnézet kamerája a mozgással együtt (RollCover esetén a forgatást takaró nagyítással).</summary>
+    /// <summary>The preview camera including motion (with RollCover, zoomed in to cover the roll).</summary>
     private Camera PreviewCamera(StarScene scene)
     {
         // Motion is applied at TimelineTime on top of the current controls, so the preview shows
@@ -189,7 +189,7 @@ public sealed partial class MainViewModel
             : cam;
     }
 
-    // ---------------- kameravezérlés ----------------
+    // ---------------- camera controls ----------------
 
     private void CameraControlsChanged()
     {
@@ -226,7 +226,7 @@ public sealed partial class MainViewModel
         RenderPreviewAsync();
     }
 
-    // ---------------- kulcsképpontok ----------------
+    // ---------------- keyframes ----------------
 
     private void Keyframe_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
@@ -234,7 +234,7 @@ public sealed partial class MainViewModel
         PathEdited();
     }
 
-    /// <summary>A kulcspontok/útbeállítások megváltozása: az út újraépítése és a kamera igazítása.</summary>
+    /// <summary>Keyframes or path settings changed: rebuilds the path and updates the camera.</summary>
     private void PathEdited()
     {
         if (_syncingKeyframe) return;
@@ -245,7 +245,7 @@ public sealed partial class MainViewModel
             ApplyPathAt(TimelineTime);
     }
 
-    /// <summary>Az út újraépítése a kulcspontokból: sorszámok, időpontok és információs szövegek frissítése, kérésre mentés.</summary>
+    /// <summary>Rebuilds the path from the keyframes: updates numbers, times and info texts; saves on request.</summary>
     private void RebuildPath(bool save)
     {
         // The path is rebuilt from the item list, so the list order sets the keyframe order.
@@ -283,7 +283,7 @@ public sealed partial class MainViewModel
         UpdateTimelineInfo();
     }
 
-    /// <summary>A kamera beállítása az út adott időpontbeli állapotára.</summary>
+    /// <summary>Sets the camera to the path's state at the given time.</summary>
     private void ApplyPathAt(double time)
     {
         // Evaluate is never called on an empty path.
@@ -301,7 +301,7 @@ public sealed partial class MainViewModel
             SelectedKeyframe is { } k ? Loc.Format("strTimelineKeyframe", k.Number) : "");
     }
 
-    /// <summary>Ha a képhez nincs mentett kameraút, egy alapértelmezett, két kulcspontos repülés létrehozása.</summary>
+    /// <summary>Creates a default two-keyframe flight when the image has no saved camera path.</summary>
     private void EnsureDefaultFlight()
     {
         // The default flight is made only once per loaded image, and never over existing keyframes
@@ -333,9 +333,9 @@ public sealed partial class MainViewModel
         Log(Loc.Format("strLogDefaultFlight", DefaultFlightTravel, DefaultFlightDuration));
     }
 
-    // ---------------- kulcsképpont-parancsok ----------------
+    // ---------------- keyframe commands ----------------
 
-    /// <summary>Az aktuális kameraállapot felvétele új kulcspontként a kijelölt után (vagy a végére).</summary>
+    /// <summary>Adds the current camera state as a new keyframe after the selected one (or at the end).</summary>
     [RelayCommand]
     private void AddKeyframe()
     {
@@ -383,7 +383,8 @@ public sealed partial class MainViewModel
 
     public int SelectedKeyframeIndex => SelectedKeyframe is { } k ? Keyframes.IndexOf(k) : -1;
 
-    /// <summary>A (x, y) ponthoz legközelebbi, radius sugáron belüli kulcspont-cél indexe; -1, ha nincs ilyen, lejátszás közben vagy jelenetnézetben.</summary>
+    /// <summary>Index of the keyframe target nearest to (x, y) within radius; -1 if there is none, during
+    /// playback or in scene view.</summary>
     public int KeyframeTargetAt(double x, double y, double radius)
     {
         if (IsPlaying || ViewLayer == ViewLayer.Scene) return -1;
@@ -416,7 +417,8 @@ public sealed partial class MainViewModel
         SetTargetFromView(x, y);
     }
 
-    /// <summary>A kamera célpontjának beállítása a nézet koordinátáiból; jelenetnézetben a háttérkép megfelelő pontjára vetítve.</summary>
+    /// <summary>Sets the camera target from view coordinates; in scene view, projected onto the matching
+    /// point of the background image.</summary>
     public void SetTargetFromView(double x, double y)
     {
         if (Image is null || IsPlaying) return;
@@ -436,7 +438,7 @@ public sealed partial class MainViewModel
         CameraControlsChanged();
     }
 
-    #region Idővonal — lejátszás
+    #region Timeline — playback
 
     [RelayCommand]
     private void TogglePlay()
@@ -453,7 +455,7 @@ public sealed partial class MainViewModel
         double total = _path.TotalDuration;
         if (_path.Keyframes.Count < 2 || total <= 0) { Log(Loc.Get("strLogPlayNeedsKeyframes")); return; }
         if (ViewLayer != ViewLayer.Scene) ViewLayer = ViewLayer.Scene;
-        SelectedKeyframe = null;                 // lejátszáskor nem szerkeszthetünk kulcspontot
+        SelectedKeyframe = null;                 // keyframes cannot be edited during playback
         IsPlaying = true;
         double fps = ValidFps;
         // Restarting at 0 when the playhead is within half a frame of the end lets play resume
@@ -479,7 +481,7 @@ public sealed partial class MainViewModel
                 // just above total.
                 if (t > total + 1e-9)
                 {
-                    if (PlayLoop) { start = 0; sw.Restart(); t = 0; }    // körbe lejátszás: vissza az elejére
+                    if (PlayLoop) { start = 0; sw.Restart(); t = 0; }    // loop playback: back to the start
                     else { TimelineTime = total; break; }
                 }
                 // Snapping to a whole frame keeps the timeline on the same frame grid as the
@@ -504,9 +506,9 @@ public sealed partial class MainViewModel
 
     #endregion
 
-    #region Exportálás
+    #region Export
 
-    /// <summary>Gyakori exportfelbontások.</summary>
+    /// <summary>Common export resolutions.</summary>
     public static IReadOnlyList<ResolutionPreset> ExportPresets => _exportPresets ??=
     [
         new(Loc.Get("strPreset360"), 640, 360),
@@ -527,7 +529,7 @@ public sealed partial class MainViewModel
     /// </summary>
     private static int FullHdPresetIndex => ExportPresets.ToList().FindIndex(p => p.Width == DefaultFormatLongSide && p.Height == 1080);
 
-    /// <summary>A választható videóminőségek.</summary>
+    /// <summary>The selectable video qualities.</summary>
     public static IReadOnlyList<ExportQualityItem> ExportQualities => _exportQualities ??=
     [
         new(VideoQuality.Highest, Loc.Get("strQualityHighest")),
@@ -538,7 +540,7 @@ public sealed partial class MainViewModel
         new(VideoQuality.Custom, Loc.Get("strQualityCustom")),
     ];
 
-    /// <summary>A választható videóformátumok.</summary>
+    /// <summary>The selectable video formats.</summary>
     private static (VideoCodec Codec, string Name)[] FormatNames => [
         (VideoCodec.H264, Loc.Get("strFormatH264")),
         (VideoCodec.Hevc, Loc.Get("strFormatHevc")),
@@ -559,14 +561,14 @@ public sealed partial class MainViewModel
     [ObservableProperty]
     public partial int ExportFitIndex { get; set; }
 
-    /// <summary>Kitöltés (vágással) a keretezés helyett.</summary>
+    /// <summary>Fill (with cropping) instead of fitting with borders.</summary>
     public bool ExportFill
     {
         get => ExportFitIndex == 0;
         set => ExportFitIndex = value ? 0 : 1;
     }
 
-    /// <summary>Figyelmeztetés, ha a kép és az export képaránya eltér: keret vagy vágás.</summary>
+    /// <summary>Warning when the image and export aspect ratios differ: borders or cropping.</summary>
     public string ExportAspectHint
     {
         get

@@ -3,12 +3,12 @@ using SelleLio.Core.StarRemoval;
 
 namespace SelleLio.App;
 
-/// <summary>機能系 MainViewModel の partial class 分割。
-/// 選択肢・定数・補助レコードを集約する。
+/// <summary>Feature part of the MainViewModel partial class.
+/// Gathers choices, constants and helper records.
 /// </summary>
 public sealed partial class MainViewModel
 {
-    // ───── 選択肢 ─────
+    // ───── Choices ─────
     public static IReadOnlyList<StarNetArgStyle> ArgStyles { get; } = Enum.GetValues<StarNetArgStyle>();
 
     /// <summary>
@@ -16,12 +16,12 @@ public sealed partial class MainViewModel
     /// length; "1/4" maps to 0.25.
     /// </summary>
     public static IReadOnlyList<string> RenderScales { get; } = ["1/8", "1/4", "1/2", "1/1"];
-    // RenderScales と同じ並びの倍率
+    // Scale factors in the same order as RenderScales
     private static readonly double[] RenderScaleValues = [0.125, 0.25, 0.5, 1.0];
 
     public static IReadOnlyList<double> FrameRates { get; } = [15, 24, 25, 30, 50, 60];
 
-    // ───── 状態表示 ─────
+    // ───── Status display ─────
     private static readonly HashSet<string> StatusTriggers = new()
     {
         nameof(AstapPath), nameof(StarNetPath), nameof(Image), nameof(Wcs), nameof(OverlayStars),
@@ -39,7 +39,7 @@ public sealed partial class MainViewModel
         nameof(IsPrepareDone), nameof(IsSceneDone), nameof(IsCameraDone), nameof(IsSceneTabDone),
     ];
 
-    // ───── 補助レコード ─────
+    // ───── Helper records ─────
     private sealed record OverlayJob(CameraPath Path, FlightOverlayOptions Options, double PixelScale, string TargetName);
 
     public sealed record ResolutionPreset(string Name, int Width, int Height)

@@ -30,7 +30,7 @@ public sealed partial class MainViewModel : ObservableObject
     public bool IsVideoCodec => VideoCodecs.IsVideo(ExportCodec);
     public bool IsCustomBitrate => IsVideoCodec && ExportQuality == VideoQuality.Custom;
 
-    /// <summary>Pod políčkem Bitrate: „Automaticky: X Mbit/s (kodek, rozlišení)" — ten samý výpočet jako exportér.</summary>
+    /// <summary>Hint under Bitrate: "Automatic: X Mbit/s for W × H at F fps", as the exporter computes it.</summary>
     public string BitrateHint
     {
         get
@@ -42,8 +42,8 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Efektivní bitrate (Mbit/s) pro odhad velikosti: v režimu <see cref="VideoQuality.Custom"/> s nastavenou hodnotou
-    /// <see cref="ExportBitrate"/> (>0) platí ta, jinak pás kvality vybraného kodeku a rozlišení.
+    /// Effective bitrate (Mbit/s) for the size estimate: in <see cref="VideoQuality.Custom"/> mode with a set
+    /// <see cref="ExportBitrate"/> (>0) that value applies, otherwise the quality band for the codec and size.
     /// </summary>
     private double CurrentBitrateMbps
     {
@@ -52,13 +52,13 @@ public sealed partial class MainViewModel : ObservableObject
             // A custom quality with bitrate 0 or less falls through to the Auto estimate below.
             if (ExportQuality == VideoQuality.Custom && ExportBitrate > 0) return ExportBitrate;
             var (w, h) = EffectiveExportSize;
-            // „Vlastní" bez zadaného bitrate se odhaduje jako Auto.
+            // "Custom" without a bitrate is estimated like Auto (the High band).
             var effectiveQuality = ExportQuality == VideoQuality.Custom ? VideoQuality.High : ExportQuality;
             return VideoCodecs.QualityBitrateMbps(effectiveQuality, ExportCodec, w, h, ValidFps);
         }
     }
 
-    /// <summary>Délka exportovaného úseku (s): OD–DO, DO = 0 = až do konce.</summary>
+    /// <summary>Length of the exported range (s): FROM–TO, TO = 0 means to the end.</summary>
     private double ExportSeconds
     {
         get
@@ -73,14 +73,14 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>Odhad velikosti exportu (PNG sekvence nebo video) s případnou nápovědou ke kodeku/kvalitě.</summary>
+    /// <summary>Export size estimate (PNG sequence or video), with a codec/quality hint where it applies.</summary>
     public string ExportSizeHint
     {
         get
         {
             // Reading CurrentCulture here makes the dependency on language explicit, because the
             // formatted numbers in the hint follow it.
-            _ = CultureInfo.CurrentCulture; // formát podle jazyka
+            _ = CultureInfo.CurrentCulture; // format follows the language
             double seconds = ExportSeconds;
             if (ExportCodec == VideoCodec.Png16)
             {
@@ -110,7 +110,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>Velikost v bajtech jako GB/MB/kB podle CurrentCulture.</summary>
+    /// <summary>Size in bytes as GB/MB/kB, formatted with CurrentCulture.</summary>
     private static string FormatBytes(double bytes) => bytes switch
     {
         >= 1e9 => string.Format(CultureInfo.CurrentCulture, "{0:0.0} GB", bytes / 1e9),
@@ -135,7 +135,7 @@ public sealed partial class MainViewModel : ObservableObject
         ExportFitIndex = Math.Clamp(_settings.ExportFit, 0, 1);
         ExportCodec = VideoCodecs.Parse(_settings.ExportFormat);
         ExportBitrate = Math.Max(0, _settings.ExportBitrate);
-        // Neparsovatelná nebo neznámá kvalita: bitrate > 0 → Custom (zachovat explicitní nastavení), jinak Auto.
+        // Unparsable or unknown quality: bitrate > 0 → Custom (keeps the explicit setting), otherwise High (Auto).
         ExportQuality = Enum.TryParse<VideoQuality>(_settings.ExportQuality, out var q) && Enum.IsDefined(q)
             ? q
             : ExportBitrate > 0 ? VideoQuality.Custom : VideoQuality.High;
@@ -143,7 +143,7 @@ public sealed partial class MainViewModel : ObservableObject
         _ = InitEncodersAsync();
     }
 
-    /// <summary>Uloží nastavení exportního panelu (preset, rozměry, ořez, kodek, bitrate, kvalita) do settings.</summary>
+    /// <summary>Saves the export panel settings (preset, size, fit, codec, bitrate, quality) to settings.</summary>
     private void SaveExportSettings()
     {
         _settings.ExportPresetIndex = ExportPresetIndex;
@@ -169,7 +169,7 @@ public sealed partial class MainViewModel : ObservableObject
         RebuildExportFormats();
         // The HEVC hint in ExportSizeHint depends on IsAvailable(Hevc), which only becomes true
         // after the query, so the size text must be raised again here.
-        NotifyExportSize(); // velikost závisí na reálně dostupném kodeku
+        NotifyExportSize(); // the size depends on the codec actually available
     }
 
     private bool IsAvailable(VideoCodec c) => c switch
@@ -189,7 +189,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Assigning an out-of-range value first guarantees the next line really changes
         // ExportCodec, so OnExportCodecChanged runs even when the codec is unchanged. Without it,
         // availability and extension updates would be skipped after the format list is rebuilt.
-        ExportCodec = (VideoCodec)(-1); // vynutit OnExportCodecChanged i když je to stejné
+        ExportCodec = (VideoCodec)(-1); // force OnExportCodecChanged even if it is the same
         ExportCodec = prev;
         UpdateEncoderInfo();
     }
@@ -209,7 +209,7 @@ public sealed partial class MainViewModel : ObservableObject
         };
     }
 
-    /// <summary>Nastaví ExportWidth/Height aktuálně zvolenému resolution presetu.</summary>
+    /// <summary>Sets ExportWidth/Height to the currently selected resolution preset.</summary>
     private void ApplyExportPreset()
     {
         var p = ExportPresets[Math.Clamp(ExportPresetIndex, 0, ExportPresets.Count - 1)];
@@ -218,8 +218,8 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Pokud orientace aktuálního presetu neodpovídá snímku, vybere preset téže orientace jako snímek
-    /// (delší strana ≤ <see cref="DefaultFormatLongSide"/>): největší, který se do snímku vejde, jinak nejmenší.
+    /// If the current preset's orientation does not match the image, picks a preset with the image's orientation
+    /// (longer side ≤ <see cref="DefaultFormatLongSide"/>): the largest that fits in the image, else the smallest.
     /// </summary>
     private void ChooseExportPresetFor(int imageWidth, int imageHeight)
     {
@@ -238,7 +238,7 @@ public sealed partial class MainViewModel : ObservableObject
         ExportPresetIndex = ExportPresets.ToList().IndexOf(chosen);
     }
 
-    /// <summary>1 = na šířku, -1 = na výšku, 0 = skoro čtvercové (<5 % rozdílu).</summary>
+    /// <summary>1 = landscape, -1 = portrait, 0 = nearly square (<5 % difference).</summary>
     private static int Orientation(int width, int height)
     {
         // Non-positive sizes count as landscape. A ratio within 5 % of 1 is square, so 1000×1040
@@ -249,12 +249,12 @@ public sealed partial class MainViewModel : ObservableObject
         return ratio > 1 ? 1 : -1;
     }
 
-    /// <summary>Zaokrouhlí na sudý počet pixelů (alespoň 2), jak vyžadují video kodeky.</summary>
+    /// <summary>Rounds to an even number of pixels (at least 2), as video codecs require.</summary>
     private static int Even(double v) => Math.Max(2, (int)Math.Round(v / 2) * 2);
 
     private void LoadExport(string imagePath)
     {
-        // Výchozí výstup vedle snímku s příponou podle kodeku.
+        // Default output next to the image, with the codec's extension.
         ExportOutput = Path.Combine(Path.GetDirectoryName(imagePath)!,
             Path.GetFileNameWithoutExtension(imagePath) + VideoCodecs.Extension(ExportCodec));
         // Each newly loaded image resets the range to the whole flight.
@@ -264,7 +264,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ExportAspectHint));
     }
 
-    /// <summary>Save-dialog s aktuální výstupní cestou jako výchozí.</summary>
+    /// <summary>Save dialog with the current output path as the default.</summary>
     private async Task<bool> AskExportOutputAsync()
     {
         var codec = ExportCodec;
@@ -320,7 +320,7 @@ public sealed partial class MainViewModel : ObservableObject
             exportH = trialH;
         }
 
-        // Video kodeky vyžadují sudé rozměry.
+        // Video codecs require even dimensions.
         if (codec != VideoCodec.Png16 && (exportW % 2 != 0 || exportH % 2 != 0))
         {
             // Even rounds to the nearest even number and never goes below 2. For example, 1081 →
@@ -361,7 +361,7 @@ public sealed partial class MainViewModel : ObservableObject
             Fps = fps,
             Codec = codec,
             Quality = ExportQuality,
-            // Jen vlastní režim používá ExportBitrate; ostatní předávají 0 = automaticky.
+            // Only Custom mode uses ExportBitrate; the others pass 0 = automatic.
             BitrateMbps = ExportQuality == VideoQuality.Custom ? Math.Max(0, ExportBitrate) : 0,
             Fit = ExportFitIndex == 1 ? FrameFit.Fill : FrameFit.Fit,
             FirstFrame = firstFrame,
@@ -448,7 +448,7 @@ public sealed partial class MainViewModel : ObservableObject
         var full = Path.GetFullPath(imagePath);
         // Upper-casing the key on Windows makes two spellings of the same path share one rotation
         // entry.
-        return OperatingSystem.IsWindows() ? full.ToUpperInvariant() : full; // NTFS je case-insensitive — vyhnout se duplicitám
+        return OperatingSystem.IsWindows() ? full.ToUpperInvariant() : full; // NTFS is case-insensitive — avoid duplicates
     }
 
     private int SavedRotation(string imagePath) =>
@@ -456,7 +456,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private static string StarTablePathFor(AstroImage img)
     {
-        // Otočený snímek má vlastní tabulku hvězd (.rot<úhel>.stars.csv).
+        // A rotated image has its own star table (.rot<angle>.stars.csv).
         string path = StarTable.CsvPathFor(img.SourcePath);
         // An unrotated image keeps the ordinary star table path, so existing tables stay valid.
         if (img.Rotation == 0) return path;

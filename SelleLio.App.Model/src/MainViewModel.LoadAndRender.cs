@@ -11,15 +11,15 @@ using SelleLio.Core.Scene;
 namespace SelleLio.App;
 
 /// <summary>
-/// Estado de la aplicación y lógica de presentación.
-/// El cálculo pesado (parseo FITS, estiramiento, plate solving, consultas)
-/// se ejecuta fuera del hilo de interfaz.
+/// Application state and presentation logic.
+/// Heavy work (FITS parsing, stretching, plate solving, queries)
+/// runs off the UI thread.
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject
 {
     /// <summary>
-    /// Carga una imagen, la estira fuera del hilo de interfaz y recupera lo que ya
-    /// se hubiera calculado para ella (WCS, starless, catálogo, fotometría).
+    /// Loads an image, stretches it off the UI thread and restores whatever was already
+    /// computed for it (WCS, starless, catalog, photometry).
     /// </summary>
     public async Task LoadImageAsync(string path)
     {
@@ -101,8 +101,8 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Vista previa de la capa sin estrellas: se recalcula fuera del hilo de interfaz;
-    /// si llega otra petición mientras corre, se repite al terminar.
+    /// Preview of the starless layer: recomputed off the UI thread;
+    /// if another request arrives while it runs, it runs again when done.
     /// </summary>
     private async void RefreshPreviewAsync()
     {
@@ -179,8 +179,8 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Vista previa de la escena: renderiza el fotograma actual fuera del hilo de interfaz;
-    /// si llega otra petición mientras corre, se repite al terminar.
+    /// Scene preview: renders the current frame off the UI thread;
+    /// if another request arrives while it runs, it runs again when done.
     /// </summary>
     private async void RenderPreviewAsync()
     {

@@ -19,9 +19,9 @@ namespace SelleLio.App;
 public sealed partial class MainViewModel : ObservableObject
 {
     /// <summary>
-    /// Повернуть картинку на четверть оборота и перенести путь камеры
-    /// вместе с изображением. quarterTurns: -1 = налево, +1 = направо.
-    /// На время поворота модель помечает себя занятой.
+    /// Rotates the image by a quarter turn and moves the camera path
+    /// along with it. quarterTurns: -1 = left, +1 = right.
+    /// The model marks itself busy while rotating.
     /// </summary>
     private async Task RotateImageAsync(int quarterTurns)
     {
@@ -59,11 +59,11 @@ public sealed partial class MainViewModel : ObservableObject
             // rotated result belongs to a stale image and is dropped without touching any state.
             if (!ReferenceEquals(Image, img))
             {
-                return; // за это время сменили картинку — результат устарел
+                return; // the image was changed meanwhile, so the result is stale
             }
 
-            // Всё, что зависит от старых размеров, сбрасываем: превью — до смены
-            // картинки, чтобы обработчики не показывали снимки старого размера.
+            // Everything tied to the old size is reset: the previews before the image
+            // changes, so handlers never show bitmaps of the old size.
             var oldPreviews = new[] { _previewOriginal, _previewStarless, _previewStars, _previewScene };
             // The new preview is assigned before Image changes so handlers fired by the Image
             // setter never see a bitmap of the old size.
@@ -135,16 +135,16 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Путь камеры задан в пикселях снимка: повернув снимок, переносим
-    /// вместе с ним ключевые кадры и текущее состояние камеры.
+    /// The camera path is given in image pixels: after rotating the image, the
+    /// keyframes and the current camera state are moved with it.
     /// </summary>
     private void RotateCameraPath(int quarterTurns, int widthBefore, int heightBefore, int widthAfter)
     {
-        // Текущее состояние камеры поворачиваем через временный ключевой кадр.
+        // The current camera state is rotated through a temporary keyframe.
         var probe = new Keyframe { State = CurrentCameraState };
         CameraPath.RotateKeyframe(probe, quarterTurns, widthBefore, heightBefore, widthAfter);
 
-        // Ключевые кадры переносим без обратной синхронизации с путём.
+        // Keyframes are moved without syncing them back to the path.
         _syncingKeyframe = true;
         try
         {
@@ -181,14 +181,14 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    // ---------------------- Готовность блоков ---------------------
+    // ---------------------- Block readiness ---------------------
 
-    /// <summary>Инструменты — без них не работают решение и удаление звёзд.</summary>
+    /// <summary>Tools — plate solving and star removal do not work without them.</summary>
     public bool IsToolsDone => FileOk(AstapPath) && FileOk(StarNetPath);
 
     /// <summary>
-    /// Если какого-то инструмента не хватает, при запуске раскрывается
-    /// блок «Инструменты».
+    /// The Tools block is expanded at startup when a tool is missing
+    /// or on the first run.
     /// </summary>
     public bool ExpandToolsAtStart { get; private set; }
 
@@ -218,7 +218,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public string ToolsSummary => IsToolsDone ? Loc.Get("strStepToolsSummary") : Loc.Get("strStepToolsMissing");
 
-    /// <summary>Картинка открыта.</summary>
+    /// <summary>An image is open.</summary>
     public bool IsImageDone => Image != null;
 
     public bool IsSolveDone => Wcs != null;
@@ -233,7 +233,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool IsPhotometryDone => Photometry != null;
 
-    /// <summary>Картинка, решение, каталог, без звёзд и фотометрия.</summary>
+    /// <summary>Image, solve, catalog, starless and photometry.</summary>
     public bool IsPrepareDone => IsImageDone && IsSolveDone && IsCatalogDone && IsStarlessDone && IsPhotometryDone;
 
     public bool IsSceneDone => _scene != null;
@@ -252,14 +252,14 @@ public sealed partial class MainViewModel : ObservableObject
     private static bool FileOk(string path) =>
         !string.IsNullOrWhiteSpace(path) && File.Exists(path.Trim().Trim('"'));
 
-    // --------------------- Уведомление MVVM -------------------------
+    // --------------------- MVVM notification -------------------------
 
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {
         base.OnPropertyChanged(e);
 
-        // Статусы блоков — вычисляемые свойства: при смене любого
-        // из их источников уведомляем о них сами.
+        // Block statuses are computed properties: when any of their
+        // sources changes, they are notified here.
         if (e.PropertyName != null && StatusTriggers.Contains(e.PropertyName))
         {
             foreach (var name in StatusNames)
@@ -268,7 +268,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
         }
 
-        // Доступность поворота зависит от картинки, занятости и экспорта.
+        // Whether rotation is available depends on the image, busy state and export.
         switch (e.PropertyName)
         {
             case nameof(Image):
@@ -280,7 +280,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    // --------------------- Реакция на изменения свойств -------------------------
+    // --------------------- Reacting to property changes -------------------------
 
     partial void OnBackgroundModeIndexChanged(int value)
     {

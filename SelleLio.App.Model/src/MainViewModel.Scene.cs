@@ -256,7 +256,7 @@ public sealed partial class MainViewModel
         return _scene;
     }
 
-    /// <summary>当前参数下的渲染选项。</summary>
+    /// <summary>Render options for the current settings.</summary>
     private RenderOptions CurrentRenderOptions() => new()
     {
         Psf = PsfIndex == 0 ? PsfKind.Gauss : PsfKind.Moffat,
@@ -276,7 +276,7 @@ public sealed partial class MainViewModel
     public IReadOnlyList<(double TargetX, double TargetY)> KeyframeTargets =>
         Keyframes.Select(k => (k.TargetX, k.TargetY)).ToList();
 
-    /// <summary>窗口里显示的缩放值，按量级映射到滑块。</summary>
+    /// <summary>The zoom shown in the window, mapped to the slider by order of magnitude.</summary>
     public double ZoomSlider
     {
         // The floor of 0.001 keeps Log2 finite for zero or negative zoom; for example, a zoom of 4
@@ -289,12 +289,12 @@ public sealed partial class MainViewModel
 
     public string PlayButtonText => IsPlaying ? Loc.Get("strPause") : Loc.Get("strPlay");
 
-    /// <summary>当前窗口参数下的视场状态。</summary>
+    /// <summary>The camera state for the current window settings.</summary>
     public CameraState CurrentCameraState => new(
         Math.Clamp(TravelFraction, 0, CameraPath.MaxTravel), TargetX, TargetY,
         OffsetXPercent / 100.0, OffsetYPercent / 100.0,
         ZoomFactor > 0 ? ZoomFactor : 1.0, 0);
 
-    /// <summary>运动路径采样率，超出 (0, 240] 时回落到 30。</summary>
+    /// <summary>The path sample rate; falls back to 30 outside (0, 240].</summary>
     private double ValidFps => PathFps is > 0 and <= 240 ? PathFps : 30.0;
 }

@@ -50,7 +50,7 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task OpenImageAsync()
     {
         var path = await _dialogs.OpenFileAsync(ImageLoader.FileDialogFilter, _settings.LastFolder);
-        if (path is null) return;  // キャンセル — 何も上書きしない
+        if (path is null) return;  // cancelled — nothing is overwritten
         // The folder is remembered and saved before loading, so it is kept even if the load fails.
         _settings.LastFolder = Path.GetDirectoryName(path);
         _settings.Save();
@@ -71,7 +71,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Settings are saved before solving, so the parameters persist even if ASTAP fails.
         SaveSettings();
         IsBusy = true;
-        // 目標を先に確定し、距離の照会は解析と並行して走らせる
+        // The target is resolved first; the distance lookup then runs alongside the solve.
         Task? distance = null;
         try
         {
@@ -91,10 +91,10 @@ public sealed partial class MainViewModel : ObservableObject
                 RaHintDeg = _target?.RaDeg,
                 DecHintDeg = _target?.DecDeg,
             };
-            // 第1手: ファイルをそのまま ASTAP に渡す
+            // First attempt: pass the file to ASTAP as it is.
             var result = await AstapSolver.SolveAsync(Image.SourcePath, opts, new Progress<string>(Log));
             Log(result.Message);
-            // 終了コード 1・2 のときだけ、星野画像を渡して再解析する
+            // Only on exit code 1 or 2, solve again with the star-field image.
             if (!result.Solved)
             {
                 int code = result.ExitCode;
@@ -118,7 +118,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             IsBusy = false;
         }
-        // 距離の照会は IsBusy を解除してから待つ
+        // The distance lookup is awaited only after IsBusy is cleared.
         if (distance is not null) await distance;
     }
 
@@ -142,7 +142,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>Gaia: ローカルキャッシュ → 外部データ。<paramref name="cacheOnly"/> はネットワーク禁止。</summary>
+    /// <summary>Gaia: local cache, then online query. <paramref name="cacheOnly"/> forbids the network.</summary>
     private async Task<bool> LoadCatalogAsync(bool cacheOnly)
     {
         if (Image is null || Wcs is null) return false;
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : ObservableObject
         return true;
     }
 
-    /// <summary>ローカルキャッシュからカタログを復元する（ネットワークは使わない）。</summary>
+    /// <summary>Restores the catalogue from the local cache (no network access).</summary>
     private async Task TryRestoreCatalogFromCacheAsync()
     {
         if (Wcs is null) return;
@@ -196,7 +196,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void ClearLog() => LogLines.Clear();
 
-    /// <summary>ログを時刻付きテキストでクリップボードへコピー。選択があれば選択行のみ。</summary>
+    /// <summary>Copies the timestamped log to the clipboard; with a selection, only those lines.</summary>
     [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task CopyLogAsync(IList? selectedLines)
     {
@@ -217,7 +217,7 @@ public sealed partial class MainViewModel : ObservableObject
             Log(Loc.Get("strLogClipboardBusy"));
             return;
         }
-        // 「コピー」ボタンの表示を 1.5 秒間だけ切り替える
+        // The copy button shows its copied state for 1.5 seconds.
         int count = ++_logCopiedCount;
         IsLogCopied = true;
         await Task.Delay(1500);
@@ -230,7 +230,7 @@ public sealed partial class MainViewModel : ObservableObject
         Wcs = wcs;
         // Callers set Image before calling this method.
         var image = Image!;
-        // WCS が想定する画像寸法と FITS 寸法が食い違えばログに残す
+        // A mismatch between the image size the WCS expects and the FITS size is logged.
         if (wcs.ImageWidth is { } wcsWidth && wcs.ImageHeight is { } wcsHeight
             && (wcsWidth != image.FitsWidth || wcsHeight != image.FitsHeight))
             Log(Loc.Format("strLogWcsSizeMismatch", wcsWidth, wcsHeight, image.FitsWidth, image.FitsHeight));
@@ -251,7 +251,7 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
         var overlay = StarOverlay.Build(Image, Wcs, _catalog, ColorMap, FlipOverlayY);
-        // 測光済みなら検出重心の座標を使う
+        // With photometry and no Y flip, stars use their measured centroid positions.
         if (Photometry is not null && !FlipOverlayY)
             overlay = overlay.Select(s => MeasurementFor(s.Star) is { } m ? s with { X = m.X, Y = m.Y } : s).ToList();
         OverlayStars = overlay;
@@ -272,7 +272,7 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
         var info = $"x {x:F1}  y {y:F1}";
-        // 背景レイヤでは座標以外を表示しない
+        // The scene view shows only the coordinates.
         if (ViewLayer == ViewLayer.Scene)
         {
             CursorInfo = info + Loc.Get("strCursorScene");
@@ -320,7 +320,7 @@ public sealed partial class MainViewModel : ObservableObject
         return Loc.Format("strDistPc", pc, pc * 3.2616);
     }
 
-    /// <summary>視差の出所の表示名。</summary>
+    /// <summary>Display name of the parallax source.</summary>
     public static string CatalogDisplayName(string catalog) => catalog switch
     {
         BrightStarCatalog.CatalogName => Loc.Get("strBrightStarCatalog"),
@@ -397,7 +397,7 @@ public sealed partial class MainViewModel : ObservableObject
         SaveSettings();
     }
 
-    // ログは別スレッド（ソルバー進捗・Gaia）からも来る。LogLines は UI スレッドでしか触らない。
+    // Log lines also come from other threads (solver progress, Gaia). LogLines is only touched on the UI thread.
     private void Log(string line)
     {
         // The timestamp is taken before posting, so it records when the line was logged rather

@@ -16,17 +16,17 @@ using SkiaSharp;
 namespace SelleLio.App;
 
 /// <summary>
-/// 메인 화면이 사용하는 상태와 동작을 담는 뷰모델입니다.
+/// View model holding the state and actions used by the main window.
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject
 {
-    /// <summary>배경 깊이의 기준이 되는 모드 – 마지막 별 평면은 대상 천체의 거리에 둡니다.</summary>
+    /// <summary>Background depth mode – the last plane sits at the distance of the target object.</summary>
     private const int BackgroundObject = 0;
 
-    /// <summary>배경 깊이의 기준이 되는 모드 – 마지막 평면을 가장 멀리 있는 별의 거리에 둡니다.</summary>
+    /// <summary>Background depth mode – the last plane sits at twice the 95th-percentile star distance.</summary>
     private const int BackgroundStars = 1;
 
-    /// <summary>배경 깊이의 기준이 되는 모드 – 직접 입력한 거리에 둡니다.</summary>
+    /// <summary>Background depth mode – the last plane sits at a distance entered by hand.</summary>
     private const int BackgroundManual = 2;
 
     private bool _loadingBackground;

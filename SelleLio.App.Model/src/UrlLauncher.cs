@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace SelleLio.App;
 
 /// <summary>
-/// Abre una URL en el navegador predeterminado del usuario.
+/// Opens a URL in the user's default browser.
 /// </summary>
 public sealed class UrlLauncher : IUrlLauncher
 {
@@ -19,12 +19,12 @@ public sealed class UrlLauncher : IUrlLauncher
         // reaches the caller.
         try
         {
-            // UseShellExecute abre la URL con la aplicación asociada del sistema.
+            // UseShellExecute opens the URL with the system's associated application.
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
-            // Sin navegador que lo gestione / URL rechazada: no hay nada útil que hacer.
+            // No browser to handle it / URL rejected: nothing useful to do.
         }
     }
 }

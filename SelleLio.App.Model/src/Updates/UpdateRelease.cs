@@ -3,7 +3,7 @@ using SelleLio.Core.Localization;
 namespace SelleLio.App.Updates;
 
 /// <summary>
-/// Una versión disponible para actualizar: su número y sus notas.
+/// A version available to update to: its number and its notes.
 /// </summary>
 public sealed class UpdateRelease
 {
@@ -15,7 +15,7 @@ public sealed class UpdateRelease
 
     public string Version { get; }
 
-    /// <summary>Título visible de la entrada: el nombre de la versión, traducido.</summary>
+    /// <summary>Display title of the entry: the version name, localized.</summary>
     public string Title => Loc.Format("strVersionTitle", Version);
 
     public string Notes { get; }
