@@ -324,8 +324,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (codec != VideoCodec.Png16 && (exportW % 2 != 0 || exportH % 2 != 0))
         {
             // Even rounds to the nearest even number and never goes below 2. For example, 1081 →
-            // 1082 and 1 → 2, because Math.Round uses banker's rounding on 540.5 → 540, giving
-            // 1080.
+            // 1080, because Math.Round uses banker's rounding on 540.5 → 540, and 1 → 2.
             exportW = Even(exportW);
             exportH = Even(exportH);
             Log(Loc.Format("strLogExportRounded", exportW, exportH));
